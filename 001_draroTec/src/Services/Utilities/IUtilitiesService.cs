@@ -1,0 +1,9 @@
+using System;
+
+namespace draroTec.Services.Utilities
+{
+    public interface IUtilitiesService
+    {
+        String NullToEmptyString(String value);
+    }
+}

@@ -1,0 +1,85 @@
+using draroTec.Model.DatabaseItems;
+using draroTec.Resources.Localization;
+using draroTec.ViewModel;
+using Rg.Plugins.Popup.Pages;
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace draroTec.Views.Popups
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PopupMessagesPage : PopupPage
+    {
+        public PopupMessagesPage(List<BelmetecMessage> messages, string currentCulture)
+        {
+            InitializeComponent();
+            var messagesFormatted = new List<BelmetecMessage>();
+            try
+            {
+                foreach (var m in messages)
+                {
+                    var message = currentCulture == "en" ? m.MessageTextEn : m.MessageText;
+                    if (message.Contains("<a"))
+                    {
+                        var htmlMatches = Regex.Matches(message, "(<a.*?>.*?</a>)", RegexOptions.Singleline);
+                        var endIndex = 0;
+                        var htmlStartText = string.Empty;
+                        var htmlText = string.Empty;
+                        var htmlLink = string.Empty;
+
+                        foreach (Match match in htmlMatches)
+                        {
+                            htmlStartText = message.Substring(endIndex, match.Index - endIndex);
+                            endIndex = match.Index + match.Length;
+                            htmlLink = Regex.Match(match.Value, "(?<=href=\\\")[\\S]+(?=\\\")").Value;
+                            htmlText = Regex.Replace(match.Value, "<.*?>", string.Empty);
+                        }
+                        var htmlEndText = message.Substring(endIndex);
+
+                        m.MessageTextFormatted1 = htmlStartText;
+                        m.MessageTextFormatted2 = htmlText;
+                        m.MessageTextFormatted3 = htmlLink;
+                        m.MessageTextFormatted4 = htmlEndText;
+                        messagesFormatted.Add(m);
+                    }
+                    else
+                    {
+                        m.MessageTextFormatted1 = message;
+                        messagesFormatted.Add(m);
+                    }
+                }
+                MessagesView.ItemsSource = messagesFormatted;
+                MessagesView.CurrentItemChanged += MessagesView_CurrentItemChanged;
+
+                if (messages.Count == 1)
+                {
+                    MessagesView.IsSwipeEnabled = false;
+                    IndicatorView.IsVisible = false;
+                }
+                else
+                {
+                    MessagesView.IsSwipeEnabled = true;
+                    IndicatorView.IsVisible = true;
+                }
+            }
+            catch (Exception)
+            {
+                ErrorLabel.IsVisible = true;
+            }
+        }
+
+        private async void MessagesView_CurrentItemChanged(object sender, CurrentItemChangedEventArgs e)
+        {
+            var message = e.CurrentItem;
+            if (message is BelmetecMessage currentMessage)
+            {
+                currentMessage.MessageSeen = true;
+                await App.Database.SaveMessageAsync(currentMessage);
+                App.Locator.Map.ChangeMessagesCountProperty();
+            }
+        }
+    }
+}
