@@ -1,0 +1,34 @@
+// Stand-in for Rg.Plugins.Popup: a page shown over the current page while it is on PopupNavigation's stack.
+using System.Threading.Tasks;
+using Rg.Plugins.Popup.Services;
+using Xamarin.Forms;
+
+namespace Rg.Plugins.Popup.Pages
+{
+    /// <summary>
+    /// A ContentPage that PopupNavigation shows over the app's pages.
+    /// </summary>
+    public class PopupPage : ContentPage
+    {
+        /// <summary>
+        /// Whether a tap outside the popup's content closes it.
+        /// </summary>
+        public bool CloseWhenBackgroundIsClicked { get; set; } = true;
+
+        /// <summary>
+        /// For the host: a tap outside the content of this (topmost) popup; pops it when CloseWhenBackgroundIsClicked.
+        /// </summary>
+        public Task SendBackgroundClick() =>
+            CloseWhenBackgroundIsClicked ? PopupNavigation.Instance.PopAsync() : Task.CompletedTask;
+    }
+}
+
+namespace Rg.Plugins.Popup.Extensions
+{
+    /// <summary>
+    /// The app imports this namespace but calls none of its navigation extensions.
+    /// </summary>
+    internal static class NavigationExtensions
+    {
+    }
+}
