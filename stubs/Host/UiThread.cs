@@ -11,6 +11,7 @@ namespace draroTec.Host
     {
         readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         readonly Thread _thread;
+        long _executed;
 
         public UiThread()
         {
@@ -19,6 +20,9 @@ namespace draroTec.Host
         }
 
         public bool IsCurrent => Thread.CurrentThread == _thread;
+
+        /// <summary>How many queued actions have started so far.</summary>
+        public long Executed => Interlocked.Read(ref _executed);
 
         public override void Post(SendOrPostCallback d, object state) => _queue.Add(() => d(state));
 
@@ -58,6 +62,7 @@ namespace draroTec.Host
             SetSynchronizationContext(this);
             foreach (var action in _queue.GetConsumingEnumerable())
             {
+                Interlocked.Increment(ref _executed);
                 try { action(); }
                 catch (Exception e) { Console.Error.WriteLine("UI thread: " + e); }
             }
