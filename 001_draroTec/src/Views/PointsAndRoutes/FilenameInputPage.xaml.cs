@@ -7,6 +7,8 @@ using Xamarin.Forms.Xaml;
 
 namespace draroTec.Views.PointsAndRoutes
 {
+    using Shapefile = draroTec.ViewModel.Shapefile;
+
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class FilenameInputPage
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using draroTec.Resources;
+using Localization = draroTec.Resources.Localization;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 

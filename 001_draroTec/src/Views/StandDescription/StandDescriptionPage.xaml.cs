@@ -1,6 +1,8 @@
 using System;
 using GeometryUtils;
 using draroTec.Model.OfflineData;
+using draroTec.Resources.Localization;
+using draroTec.ViewModel.StandDescription;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -13,6 +15,8 @@ namespace draroTec.Views.StandDescription
         {
             InitializeComponent();
             BindingContext = App.Locator.StandDescription;
+            BindableLayout.SetItemTemplate(StoreysListView, CreateStoreyItemTemplate());
+            BindableLayout.SetItemTemplate(CuesListView, new DataTemplate(LoadCueItemTemplate));
             // Only these four sections start collapsed; the address section keeps the visibility
             // set in the page markup, so it can show before any toggle.
             GeneralDataStackLayout.IsVisible = false;
@@ -73,5 +77,160 @@ namespace draroTec.Views.StandDescription
             GeneralDataStackLayout.IsVisible = !GeneralDataStackLayout.IsVisible;
         }
 
+        /// <summary>
+        /// The factory runs once per realized row, so every row gets its own controls and gesture
+        /// recognizer.
+        /// </summary>
+        private DataTemplate CreateStoreyItemTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var container = new StackLayout();
+
+                var separator = new BoxView
+                {
+                    HeightRequest = 1,
+                    Color = Color.LightGray,
+                    Margin = new Thickness(0, 5, 0, 0)
+                };
+                // Hidden on the first row, so separators only appear between rows.
+                separator.SetBinding(VisualElement.IsVisibleProperty, nameof(ArodStorey.NotFirstElement));
+                container.Children.Add(separator);
+
+                // Wrapping lets the five fields flow onto extra lines on narrow screens.
+                var details = new FlexLayout
+                {
+                    Wrap = FlexWrap.Wrap,
+                    Padding = new Thickness(4),
+                    AlignContent = FlexAlignContent.Start,
+                    AlignItems = FlexAlignItems.Start
+                };
+
+                var tap = new TapGestureRecognizer();
+                // The command lives on the page's view model, not on the row, so it is bound
+                // through the list view's BindingContext; the row's own BindingContext is the
+                // storey.
+                tap.SetBinding(TapGestureRecognizer.CommandProperty,
+                    new Binding("BindingContext.StoreysListViewItemSelected", source: StoreysListView));
+                // "." passes the whole storey object as the command parameter.
+                tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+                details.GestureRecognizers.Add(tap);
+
+                details.Children.Add(CreateStoreyField(AppResources.Storey, nameof(ArodStorey.Storey)));
+                details.Children.Add(CreateStoreyField(AppResources.Mixture, nameof(ArodStorey.Mixture)));
+                details.Children.Add(CreateStoreyField(AppResources.Density, nameof(ArodStorey.Density)));
+                details.Children.Add(CreateStoreyField(AppResources.DensityIndex, nameof(ArodStorey.DensityIndex)));
+                details.Children.Add(CreateStoreyField(AppResources.TreeStock, nameof(ArodStorey.TreeStock)));
+
+                container.Children.Add(details);
+                return container;
+            });
+        }
+
+        private View CreateStoreyField(string name, string valuePath)
+        {
+            var field = new StackLayout { Orientation = StackOrientation.Horizontal };
+
+            field.Children.Add(new Label
+            {
+                Text = name,
+                TextColor = FindColor("BelmetecName")
+            });
+
+            var value = new Label { TextColor = FindColor("BelmetecValue") };
+            value.SetBinding(Label.TextProperty, valuePath);
+            field.Children.Add(value);
+
+            return field;
+        }
+
+        private Color FindColor(string key)
+        {
+            // Page-level resources take precedence; otherwise the key must exist in the
+            // application resources, or the indexer throws.
+            if (Resources != null && Resources.TryGetValue(key, out var value))
+                return (Color)value;
+            return (Color)Application.Current.Resources[key];
+        }
+
+        /// <summary>
+        /// Builds the visual tree for one cue entry; each call returns a fresh tree, so
+        /// bindings resolve against that entry's binding context.
+        /// </summary>
+        private object LoadCueItemTemplate()
+        {
+            var root = new StackLayout();
+
+            var separator = new BoxView
+            {
+                HeightRequest = 1d,
+                Color = Color.LightGray,
+                Margin = new Thickness(0, 5, 0, 0)
+            };
+            // Hidden for the first entry so the divider only appears between entries, never
+            // above the list.
+            separator.SetBinding(VisualElement.IsVisibleProperty, nameof(ArodCue.NotFirstElement));
+            root.Children.Add(separator);
+
+            var flex = new FlexLayout
+            {
+                Wrap = FlexWrap.Wrap,
+                Padding = new Thickness(4),
+                AlignContent = FlexAlignContent.Start,
+                AlignItems = FlexAlignItems.Start
+            };
+
+            var tap = new TapGestureRecognizer();
+            // The command lives on the list view's binding context, not on the cue, so the
+            // binding is sourced from CuesListView rather than the entry.
+            tap.SetBinding(TapGestureRecognizer.CommandProperty,
+                new Binding("BindingContext.CuesListViewItemSelected", source: CuesListView));
+            // "." passes the whole cue as the parameter, which is what the selection command
+            // receives.
+            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+            flex.GestureRecognizers.Add(tap);
+
+            flex.Children.Add(CreateField(AppResources.SiteNr, nameof(ArodCue.SiteNr)));
+            flex.Children.Add(CreateField(AppResources.Measure, nameof(ArodCue.Measure)));
+            flex.Children.Add(CreateField(AppResources.Urgency, nameof(ArodCue.Urgency)));
+            flex.Children.Add(CreateField(AppResources.CuttingNr, nameof(ArodCue.CuttingNr)));
+            flex.Children.Add(CreateField(AppResources.CuttingArea, nameof(ArodCue.CuttingArea)));
+
+            var volumeRow = new StackLayout { Orientation = StackOrientation.Horizontal };
+            // VolumeText is rendered as HTML, so markup in it is interpreted rather than shown
+            // literally.
+            var volumeName = new Label { TextType = TextType.Html };
+            volumeName.SetBinding(Label.TextProperty, nameof(ArodCue.VolumeText), BindingMode.OneWay);
+            volumeName.SetDynamicResource(Label.TextColorProperty, "BelmetecName");
+            volumeRow.Children.Add(volumeName);
+            var volumeValue = new Label();
+            volumeValue.SetBinding(Label.TextProperty, nameof(ArodCue.Volume));
+            volumeValue.SetDynamicResource(Label.TextColorProperty, "BelmetecValue");
+            volumeRow.Children.Add(volumeValue);
+            flex.Children.Add(volumeRow);
+
+            root.Children.Add(flex);
+            return root;
+        }
+
+        /// <summary>
+        /// Label text is fixed; only the value is bound, to valuePath on the entry's binding
+        /// context.
+        /// </summary>
+        private static StackLayout CreateField(string name, string valuePath)
+        {
+            var row = new StackLayout { Orientation = StackOrientation.Horizontal };
+
+            var nameLabel = new Label { Text = name };
+            nameLabel.SetDynamicResource(Label.TextColorProperty, "BelmetecName");
+            row.Children.Add(nameLabel);
+
+            var valueLabel = new Label();
+            valueLabel.SetBinding(Label.TextProperty, valuePath);
+            valueLabel.SetDynamicResource(Label.TextColorProperty, "BelmetecValue");
+            row.Children.Add(valueLabel);
+
+            return row;
+        }
     }
 }

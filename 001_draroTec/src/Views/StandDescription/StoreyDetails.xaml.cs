@@ -1,5 +1,4 @@
 using System;
-using draroTec.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,6 @@
 using System;
 using draroTec.Model.Wms;
+using draroTec.Resources.Localization;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
@@ -90,8 +91,8 @@ public partial class WmsServicesPage
 
     private async void OnDeleteClicked(object sender, EventArgs e)
     {
-        bool answer = await DisplayAlert(Resources.Localization.AppResources.Question, Resources.Localization.AppResources.DeleteWmsQuestion, Resources.Localization.AppResources.Yes,
-            Resources.Localization.AppResources.No);
+        bool answer = await DisplayAlert(AppResources.Question, AppResources.DeleteWmsQuestion, AppResources.Yes,
+            AppResources.No);
         if (answer)
             App.Locator.Wms.DeleteClicked.Execute(null);
     }
@@ -105,6 +106,6 @@ public partial class WmsServicesPage
 
     private async void OnWmsLoadingFailedClicked(object sender, EventArgs e)
     {
-        await DisplayAlert(Resources.Localization.AppResources.Error, Resources.Localization.AppResources.WmsLoadingError, "OK");
+        await DisplayAlert(AppResources.Error, AppResources.WmsLoadingError, "OK");
     }
 }
