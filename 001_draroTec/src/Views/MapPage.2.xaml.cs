@@ -196,7 +196,7 @@ namespace draroTec.Views
       identify.Identify(url, 2, null, mRect,
         App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
         App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
-        App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
+        App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
         false, 102100, App.GetDeviceInfo());
 
       // The flag is cleared again in ShowIdentifyPage or on the failure paths.
@@ -376,7 +376,7 @@ namespace draroTec.Views
           identifyDiagnSubarea.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_98_draroTec/MapServer", 2, new[] { "0" }, point,
             App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
             App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
-            App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
+            App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
             true, 102100, App.GetDeviceInfo());
 
           App.Locator.Map.StandDescriptionRunning = true;
@@ -394,7 +394,7 @@ namespace draroTec.Views
         identifyLnpModel.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_lnp_draroTec/MapServer", 2, new[] { "0" }, point,
           App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
           App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
-          App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
+          App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
           true, 102100, App.GetDeviceInfo());
 
         // Set again because the handler above cleared it before starting this request.
@@ -410,7 +410,7 @@ namespace draroTec.Views
       identify.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_draroTec/MapServer", 2, new[] { "0" }, point,
         App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
         App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
-        App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
+        App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
         true, 102100, App.GetDeviceInfo());
 
       App.Locator.Map.StandDescriptionRunning = true;

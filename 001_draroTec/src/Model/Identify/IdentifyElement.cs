@@ -198,7 +198,7 @@ namespace draroTec.Model.Identify
                 // Returns null when the value is not an image or no URL was extracted. new Uri
                 // throws for a relative or malformed URL.
                 if (IsImage && !string.IsNullOrEmpty(ImageUrl))
-                    return ImageSource.FromUri(new Uri(ImageUrl));
+                    return ImageSource.FromUri(Services.ServerSetting.Redirect(new Uri(ImageUrl)));
 
                 return null;
             }

@@ -36,7 +36,7 @@ namespace draroTec.Model.MasterMenu
                 // Both descriptions embed the text, so both are re-announced whenever it changes.
                 _menuText = value;
                 OnPropertyChanged(nameof(MenuImageDescription));
-                OnPropertyChanged("MenuElementText");
+                OnPropertyChanged(nameof(MenuText));
                 OnPropertyChanged(nameof(MenuSwitchDescription));
             }
         }

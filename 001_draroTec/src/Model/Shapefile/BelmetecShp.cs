@@ -23,7 +23,7 @@ namespace draroTec.Model.Shapefile
         private string _name;
         private string _columnForLabel;
         private string _shpColor;
-        private Color _shpColorAsColor;
+        private Color? _shpColorAsColor;
 
         public event EventHandler VisibleChanged;
         public event EventHandler ColumnForLabelChanged;
@@ -131,7 +131,7 @@ namespace draroTec.Model.Shapefile
                 var entries = _shpColor.Split('|');
                 if (entries.Length < 1) return;
                 ShpColorAsColor = Xamarin.Forms.Color.FromHex(entries[0]).ToMapsui();
-                if (entries.Length > 1)
+                if (entries.Length > 2)
                 {
                     PositionXInColorPicker = double.Parse(entries[1]);
                     PositionYInColorPicker = double.Parse(entries[2]);
@@ -144,7 +144,7 @@ namespace draroTec.Model.Shapefile
         public Color ShpColorAsColor
         {
             // Falls back to red when no colour has been set.
-            get => _shpColorAsColor == null ? Color.Red : _shpColorAsColor;
+            get => _shpColorAsColor ?? Color.Red;
             set
             {
                 _shpColorAsColor = value;

@@ -9,9 +9,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-using System.Collections.Generic;
-using BruTile.Cache;
-
 namespace draroTec.Services.BaseMaps
 {
     internal class BaseMapsService : IBaseMapsService
@@ -26,13 +23,13 @@ namespace draroTec.Services.BaseMaps
                 new BaseMapItem { ListViewText = "OpenStreetMap", BaseMapLayer = CreateOpenStreetMapLayer() },
 
                 //BingMaps:
-                new BaseMapItem { ListViewText = Resources.Localization.AppResources.BingRoads, BaseMapLayer = new TileLayer(BruTile.Predefined.KnownTileSources.Create(BruTile.Predefined.KnownTileSource.BingRoads)) {Name = "base:BingRoads" } },
+                new BaseMapItem { ListViewText = Resources.Localization.AppResources.BingRoads, BaseMapLayer = new TileLayer(BruTile.Predefined.KnownTileSources.Create(BruTile.Predefined.KnownTileSource.BingRoads, configureHttpRequestMessage: ServerSetting.Redirect)) {Name = "base:BingRoads" } },
 
                 //ESRI base maps:
-                new BaseMapItem { ListViewText = Resources.Localization.AppResources.EsriWorldImagery, BaseMapLayer = new TileLayer(new HttpTileSource(schema: new BruTile.Predefined.GlobalSphericalMercator(0, 19), urlFormatter:
-                    "https://services.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer/tile/{z}/{y}/{x}", name: "")) {Name = "base:EsriWorldImagery" } },
-                new BaseMapItem { ListViewText = Resources.Localization.AppResources.EsriWorldTopo, BaseMapLayer = new TileLayer(BruTile.Predefined.KnownTileSources.Create(BruTile.Predefined.KnownTileSource.EsriWorldTopo)) {Name = "base:EsriWorldTopo" } },
-                new BaseMapItem { ListViewText = Resources.Localization.AppResources.EsriWorldDarkGrayBase, BaseMapLayer = new TileLayer(BruTile.Predefined.KnownTileSources.Create(BruTile.Predefined.KnownTileSource.EsriWorldDarkGrayBase)) {Name = "base:EsriWorldDarkGrayBase" } },
+                new BaseMapItem { ListViewText = Resources.Localization.AppResources.EsriWorldImagery, BaseMapLayer = new TileLayer(new HttpTileSource(tileSchema: new BruTile.Predefined.GlobalSphericalMercator(0, 19), urlFormatter:
+                    "https://services.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer/tile/{z}/{y}/{x}", name: "", configureHttpRequestMessage: ServerSetting.Redirect)) {Name = "base:EsriWorldImagery" } },
+                new BaseMapItem { ListViewText = Resources.Localization.AppResources.EsriWorldTopo, BaseMapLayer = new TileLayer(BruTile.Predefined.KnownTileSources.Create(BruTile.Predefined.KnownTileSource.EsriWorldTopo, configureHttpRequestMessage: ServerSetting.Redirect)) {Name = "base:EsriWorldTopo" } },
+                new BaseMapItem { ListViewText = Resources.Localization.AppResources.EsriWorldDarkGrayBase, BaseMapLayer = new TileLayer(BruTile.Predefined.KnownTileSources.Create(BruTile.Predefined.KnownTileSource.EsriWorldDarkGrayBase, configureHttpRequestMessage: ServerSetting.Redirect)) {Name = "base:EsriWorldDarkGrayBase" } },
 
               new BaseMapItem { ListViewText = Resources.Localization.AppResources.NoBasemap, BaseMapLayer = null }
             }; 
@@ -63,7 +60,7 @@ namespace draroTec.Services.BaseMaps
 
         public TileLayer CreateOpenStreetMapLayer()
         {
-            TileLayer tileLayer = new TileLayer(new HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(maxZoomLevel: 18), "https://tiles.maps.example/hot/{z}/{x}/{y}.png")) { Name = "OpenStreetMap", Attribution = new Mapsui.Widgets.Hyperlink { Text= "© OpenStreetMap contributors" } };
+            TileLayer tileLayer = new TileLayer(new HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(0, 18), "https://tiles.maps.example/hot/{z}/{x}/{y}.png", configureHttpRequestMessage: ServerSetting.Redirect)) { Name = "OpenStreetMap", Attribution = new Mapsui.Widgets.ButtonWidgets.HyperlinkWidget { Text= "© OpenStreetMap contributors" } };
 
             // Before the map control exists, or while it has no resolutions, the plain tile layer
             // is returned so the items can still be built.
@@ -93,20 +90,19 @@ namespace draroTec.Services.BaseMaps
                 );
 
 
-                var openStreetMapTileSource = new HttpClientTileSource(
-                    httpClient,
+                var openStreetMapTileSource = new HttpTileSource(
                     new BruTile.Predefined.GlobalSphericalMercator(),
                     @"https://{s}.tile.openstreetmap.org/{z}/{x}/{y}.png",
                     new string[] { "a", "b", "c" },
                     null,
                     "OpenStreetMap",
                     null,
-                    null,
-                    openStreetMapAttribution
+                    openStreetMapAttribution,
+                    ServerSetting.Redirect
                 );
 
 
-                var openStreetMapLayer = new TileLayer(openStreetMapTileSource)
+                var openStreetMapLayer = new TileLayer(openStreetMapTileSource, httpClient: httpClient)
                 {
                     Name = "OpenStreetMap"
                 };
@@ -115,55 +111,6 @@ namespace draroTec.Services.BaseMaps
             }
             else
                 return tileLayer;
-        }
-    }
-
-    public class HttpClientTileSource : BruTile.ITileSource, BruTile.ITileProvider
-    {
-        private readonly HttpClient _httpClient;
-        private readonly BruTile.Web.HttpTileSource _wrappedSource;
-
-        public HttpClientTileSource(
-            HttpClient httpClient,
-            BruTile.ITileSchema tileSchema,
-            string urlFormatter,
-            IEnumerable<string> serverNodes = null,
-            string apiKey = null,
-            string name = null,
-            IPersistentCache<byte[]> persistentCache = null,
-            Func<Uri, Task<byte[]>> tileFetcher = null,
-            BruTile.Attribution attribution = null)
-        {
-            // A client is required; without it no tile could be fetched.
-            _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-            // Tile downloads are routed through FetchTileAsync, so every request uses the given
-            // client and its headers.
-            _wrappedSource = new BruTile.Web.HttpTileSource(
-                tileSchema,
-                urlFormatter,
-                serverNodes,
-                apiKey,
-                name,
-                persistentCache,
-                FetchTileAsync,
-                attribution
-            );
-        }
-
-        public BruTile.ITileSchema Schema => _wrappedSource.Schema;
-        public string Name => _wrappedSource.Name;
-        public BruTile.Attribution Attribution => _wrappedSource.Attribution;
-
-        public Task<byte[]> GetTileAsync(TileInfo tileInfo)
-        {
-            return _wrappedSource.GetTileAsync(tileInfo);
-        }
-
-        private async Task<byte[]> FetchTileAsync(Uri arg)
-        {
-            // GetByteArrayAsync throws on a non-success status, so a failed tile surfaces as a
-            // faulted task. ConfigureAwait(false) keeps the continuation off the UI context.
-            return await _httpClient.GetByteArrayAsync(arg).ConfigureAwait(false);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace draroTec.Services.BelmetecMaps
                 ListViewText = AppResources.StandardMap,
                 UrlToDownload = string.Format(urlBaseForTiles, "Mapa_podstawowa_draroTec"),
                 UrlForLegend = string.Format(urlBase, "Mapa_podstawowa_draroTec"),
-                BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_podstawowa_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.StandardMap)){Name = string.Format(urlBaseForTiles, "Mapa_podstawowa_draroTec")},
+                BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_podstawowa_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.StandardMap, configureHttpRequestMessage: ServerSetting.Redirect)){Name = string.Format(urlBaseForTiles, "Mapa_podstawowa_draroTec")},
             PathToStaticLegend = AppResources.StandardMapLegend,
                 BelmetecMapType = BelmetecMapTypes.Standard
             });
@@ -56,7 +56,7 @@ namespace draroTec.Services.BelmetecMaps
                 ListViewText = AppResources.StandsMap,
                 UrlToDownload = string.Format(urlBaseForTiles, "Mapa_drzewostanow_draroTec"),
                 UrlForLegend = string.Format(urlBase, "Mapa_drzewostanow_draroTec"),
-                BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_drzewostanow_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.StandsMap)) { Name = string.Format(urlBaseForTiles, "Mapa_drzewostanow_draroTec") },
+                BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_drzewostanow_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.StandsMap, configureHttpRequestMessage: ServerSetting.Redirect)) { Name = string.Format(urlBaseForTiles, "Mapa_drzewostanow_draroTec") },
                 PathToStaticLegend = AppResources.StandsMapLegend,
                 BelmetecMapType = BelmetecMapTypes.Stand
             });
@@ -69,7 +69,7 @@ namespace draroTec.Services.BelmetecMaps
                     ListViewText = AppResources.PlantCommunitiesMap,
                     UrlToDownload = string.Format(urlBaseForTiles, "Mapa_fito_draroTec"),
                     UrlForLegend = string.Format(urlBase, "Mapa_fito_draroTec"),
-                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_fito_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.PlantCommunitiesMap)) { Name = string.Format(urlBaseForTiles, "Mapa_fito_draroTec") },
+                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_fito_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.PlantCommunitiesMap, configureHttpRequestMessage: ServerSetting.Redirect)) { Name = string.Format(urlBaseForTiles, "Mapa_fito_draroTec") },
                     PathToStaticLegend = AppResources.PlantCommunitiesMapLegend,
                     BelmetecMapType = BelmetecMapTypes.Plant
                 });
@@ -82,7 +82,7 @@ namespace draroTec.Services.BelmetecMaps
                     ListViewText = AppResources.CategoriesMap,
                     UrlToDownload = string.Format(urlBaseForTiles, "Mapa_form_wlasnosci_obsz_lesnych_draroTec"),
                     UrlForLegend = string.Format(urlBase, "Mapa_form_wlasnosci_obsz_lesnych_draroTec"),
-                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_form_wlasnosci_obsz_lesnych_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.CategoriesMap)) { Name = string.Format(urlBaseForTiles, "Mapa_form_wlasnosci_obsz_lesnych_draroTec") },
+                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_form_wlasnosci_obsz_lesnych_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.CategoriesMap, configureHttpRequestMessage: ServerSetting.Redirect)) { Name = string.Format(urlBaseForTiles, "Mapa_form_wlasnosci_obsz_lesnych_draroTec") },
                     PathToStaticLegend = AppResources.CategoriesMapLegend,
                     BelmetecMapType = BelmetecMapTypes.Property
                 });
@@ -95,7 +95,7 @@ namespace draroTec.Services.BelmetecMaps
                     ListViewText = AppResources.HuntingMap,
                     UrlToDownload = string.Format(urlBaseForTiles, "Mapa_lowiecka_draroTec"),
                     UrlForLegend = string.Format(urlBase, "Mapa_lowiecka_draroTec"),
-                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_lowiecka_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.HuntingMap)){ Name= string.Format(urlBaseForTiles, "Mapa_lowiecka_draroTec") },
+                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_lowiecka_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.HuntingMap, configureHttpRequestMessage: ServerSetting.Redirect)){ Name= string.Format(urlBaseForTiles, "Mapa_lowiecka_draroTec") },
                     PathToStaticLegend = AppResources.HuntingMapLegend,
                     BelmetecMapType = BelmetecMapTypes.Hunting
                 });
@@ -109,7 +109,7 @@ namespace draroTec.Services.BelmetecMaps
                     ListViewText = AppResources.SiteMap,
                     UrlToDownload = string.Format(urlBaseForTiles, "Mapa_siedlisk_draroTec"),
                     UrlForLegend = string.Format(urlBase, "Mapa_siedlisk_draroTec"),
-                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_siedlisk_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.SiteMap)){Name= string.Format(urlBaseForTiles, "Mapa_siedlisk_draroTec") },
+                    BelmetecMapLayer = new Mapsui.Tiling.Layers.TileLayer(new BruTile.Web.HttpTileSource(new BruTile.Predefined.GlobalSphericalMercator(6, 17), string.Format(urlBaseForTiles, "Mapa_siedlisk_draroTec") + xyz, new string[] { "a", "b", "c" }, name: AppResources.SiteMap, configureHttpRequestMessage: ServerSetting.Redirect)){Name= string.Format(urlBaseForTiles, "Mapa_siedlisk_draroTec") },
                     PathToStaticLegend = AppResources.SiteMapLegend,
                     BelmetecMapType = BelmetecMapTypes.Site
                 });
@@ -124,7 +124,7 @@ namespace draroTec.Services.BelmetecMaps
                     UrlForLegend = string.Format(urlBase, "Mapa_turystyczna_draroTec_dynamic"),
                     BelmetecMapLayer = new Layer("Mapa_turystyczna_draroTec_dynamic")
                     {
-                        DataSource = new ArcGISDynamicProvider(string.Format(urlBase, "Mapa_turystyczna_draroTec_dynamic"))
+                        DataSource = new ArcGISDynamicProvider(ServerSetting.Redirect(string.Format(urlBase, "Mapa_turystyczna_draroTec_dynamic")))
                         {
                             CRS = "EPSG:3857"
                         }, Name = string.Format(urlBase, "Mapa_turystyczna_draroTec_dynamic"),
@@ -144,7 +144,7 @@ namespace draroTec.Services.BelmetecMaps
                         UrlForLegend = string.Format(urlBase, "Mapa_zakazow_wstepu_do_lasu_draroTec"),
                         BelmetecMapLayer = new ImageLayer("Mapa_zakazow_wstepu_do_lasu_draroTec")
                         {
-                            DataSource = new ArcGISDynamicProvider(string.Format(urlBase, "Mapa_zakazow_wstepu_do_lasu_draroTec"))
+                            DataSource = new ArcGISDynamicProvider(ServerSetting.Redirect(string.Format(urlBase, "Mapa_zakazow_wstepu_do_lasu_draroTec")))
                             {
                                 CRS = "EPSG:3857"
                             },
@@ -164,7 +164,7 @@ namespace draroTec.Services.BelmetecMaps
                         UrlForLegend = string.Format(urlBase, "Mapa_zagrozenia_pozarowego_draroTec"),
                         BelmetecMapLayer = new ImageLayer("Mapa_zagrozenia_pozarowego_draroTec")
                         {
-                            DataSource = new ArcGISDynamicProvider(string.Format(urlBase, "Mapa_zagrozenia_pozarowego_draroTec"))
+                            DataSource = new ArcGISDynamicProvider(ServerSetting.Redirect(string.Format(urlBase, "Mapa_zagrozenia_pozarowego_draroTec")))
                             {
                                 CRS = "EPSG:3857"
                             },
@@ -191,7 +191,7 @@ namespace draroTec.Services.BelmetecMaps
                 // A fresh provider is built on each selection so that Capabilities, when present,
                 // are passed in; the Name here is the MapServer address because the dynamic
                 // entries set Name from urlBase, not the tile address.
-                ArcGISDynamicProvider provider = belmetecMap.Capabilities != null ? new ArcGISDynamicProvider(belmetecMap.BelmetecMapLayer.Name, belmetecMap.Capabilities) : new ArcGISDynamicProvider(belmetecMap.BelmetecMapLayer.Name);
+                ArcGISDynamicProvider provider = belmetecMap.Capabilities != null ? new ArcGISDynamicProvider(ServerSetting.Redirect(belmetecMap.BelmetecMapLayer.Name), belmetecMap.Capabilities) : new ArcGISDynamicProvider(ServerSetting.Redirect(belmetecMap.BelmetecMapLayer.Name));
                 provider.CRS = "EPSG:3857";
                 // The dynamic map is always shown as an ImageLayer here, even though the tourist
                 // entry in the catalogue is built as a plain Layer.

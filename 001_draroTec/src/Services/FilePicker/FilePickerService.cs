@@ -28,7 +28,7 @@ namespace draroTec.Services.FilePicker
                     })
             };
 
-            return await FilePicker.PickAsync(options);
+            return await Xamarin.Essentials.FilePicker.PickAsync(options);
         }
 
         public async Task<FileResult> PickZipFileAsync()
@@ -49,7 +49,7 @@ namespace draroTec.Services.FilePicker
                     })
             };
 
-            return await FilePicker.PickAsync(options);
+            return await Xamarin.Essentials.FilePicker.PickAsync(options);
         }
 
         public async Task<FileResult> PickGpxFileAsync()
@@ -70,7 +70,7 @@ namespace draroTec.Services.FilePicker
                     })
             };
 
-            return await FilePicker.PickAsync(options);
+            return await Xamarin.Essentials.FilePicker.PickAsync(options);
         }
 
         public async Task<FileResult> PickKmlOrGpxOrZipFileAsync()
@@ -91,7 +91,7 @@ namespace draroTec.Services.FilePicker
                     })
             };
 
-            return await FilePicker.PickAsync(options);
+            return await Xamarin.Essentials.FilePicker.PickAsync(options);
         }
     }
 }

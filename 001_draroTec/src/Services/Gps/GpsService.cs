@@ -4,7 +4,6 @@ using draroTec.Services.Utilities;
 using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
 using draroTec.Resources.Localization;
-using draroTec.Services.Message;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using draroTec.Model.MasterMenu;
 using draroTec.Resources.Localization;
-using draroTec.Services.Message;
 using System;
 using System.Collections.ObjectModel;
 using draroTec.Views.PointsAndRoutes;
@@ -103,7 +102,7 @@ namespace draroTec.Services.MasterMenu
                                         // opted out.
                                         if (isBackgroundRestricted && !doNotShow)
                                         {
-                                            var popup = new PopupSavingBatteryPage(withCancel: true);
+                                            var popup = new PopupSavingBatteryPage(beforeRegisteringRoute: true);
                                             // Recording starts only after Continue; if the start
                                             // fails, the switch is turned back off so the menu
                                             // matches the real state.

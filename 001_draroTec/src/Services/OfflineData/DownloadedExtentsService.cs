@@ -18,7 +18,6 @@ using draroTec.Model.DatabaseItems;
 using draroTec.Model.OfflineData;
 using draroTec.Resources.Localization;
 using draroTec.Services.Utilities;
-using draroTec.Services.Abstract.OfflineData;
 using draroTec.Model.Search;
 using Mapsui;
 using Mapsui.Tiling;
@@ -37,6 +36,7 @@ namespace draroTec.Services.OfflineData
 
         private readonly ISQLiteService _sqliteService = Xamarin.Forms.DependencyService.Get<ISQLiteService>();
         private readonly PolygonUtils _polygonUtils;
+        private static readonly HttpClient TileClient = new HttpClient { DefaultRequestHeaders = { { "User-Agent", "drarotec" } } };
         
         public DownloadedExtentsService()
         {
@@ -172,7 +172,7 @@ namespace draroTec.Services.OfflineData
             inspectorateToDownload.ForUpdate = forUpdate;
             var uri = new Uri("https://www.forest-data.example/drarotec/" +
                               containsMap + "/" + fileName + "?ref=" + App.GetDeviceInfo());
-            var file = CrossDownloadManager.Current.CreateDownloadFile(uri.ToString());
+            var file = CrossDownloadManager.Current.CreateDownloadFile(ServerSetting.Redirect(uri.ToString()));
             inspectorateToDownload.CurrentDownloadedFile = file;
             file.PropertyChanged += File_PropertyChanged;
             CrossDownloadManager.Current.Start(file);
@@ -257,7 +257,7 @@ namespace draroTec.Services.OfflineData
                                               ".sqlite";
                             var uri = new Uri("https://www.forest-data.example/drarotec/wydzielenia/" +
                                               fileName + ".zip?ref=" + App.GetDeviceInfo());
-                            IDownloadFile subareasFile = CrossDownloadManager.Current.CreateDownloadFile(uri.ToString());
+                            IDownloadFile subareasFile = CrossDownloadManager.Current.CreateDownloadFile(ServerSetting.Redirect(uri.ToString()));
                             inspectorateToDownload.CurrentDownloadedFile = subareasFile;
                             subareasFile.PropertyChanged += SubareasFile_PropertyChanged;
                             CrossDownloadManager.Current.Start(subareasFile);
@@ -265,11 +265,11 @@ namespace draroTec.Services.OfflineData
 
                         break;
                     case DownloadFileStatus.FAILED:
-                        DeleteZipFile(downloadFile.DestinationPathName);
+                        DeleteZipFile(downloadFile.DestinationPathName.Replace("file://", ""));
                         _afterDownloadingError.Invoke(inspectorateToDownload);
                         break;
                     case DownloadFileStatus.CANCELED:
-                        DeleteZipFile(downloadFile.DestinationPathName);
+                        DeleteZipFile(downloadFile.DestinationPathName.Replace("file://", ""));
                         _afterCancellingDownload.Invoke(inspectorateToDownload);
                         break;
                 }
@@ -317,11 +317,11 @@ namespace draroTec.Services.OfflineData
                         inspectorateToDownload.IsSwitchVisible = true;
                         break;
                     case DownloadFileStatus.FAILED:
-                        DeleteZipFile(downloadFile.DestinationPathName);
+                        DeleteZipFile(downloadFile.DestinationPathName.Replace("file://", ""));
                         _afterDownloadingError.Invoke(inspectorateToDownload);
                         break;
                     case DownloadFileStatus.CANCELED:
-                        DeleteZipFile(downloadFile.DestinationPathName);
+                        DeleteZipFile(downloadFile.DestinationPathName.Replace("file://", ""));
                         _afterCancellingDownload.Invoke(inspectorateToDownload);
                         break;
                 }
@@ -522,7 +522,7 @@ namespace draroTec.Services.OfflineData
             // level outside this schema range yields no tiles.
             var schema = new GlobalSphericalMercator(YAxis.OSM, 10, 17, null);
         
-            var httpTileSourceOsm = new HttpTileSource(schema, url, null, null, "belmetec");
+            var httpTileSourceOsm = new HttpTileSource(schema, url, null, null, "belmetec", configureHttpRequestMessage: ServerSetting.Redirect);
 
             var tileInfos = new List<TileInfo>();
             // Tile counts roughly quadruple with each level, so level 17 dominates both the
@@ -558,7 +558,7 @@ namespace draroTec.Services.OfflineData
                         // A tile that fails to download is logged and skipped. It never enters the
                         // buffer, so the stored set can be smaller than the computed tile list and
                         // still count as success.
-                        tilesBuffer[tileInfo] = httpTileSourceOsm.GetTileAsync(tileInfo).Result;
+                        tilesBuffer[tileInfo] = httpTileSourceOsm.GetTileAsync(TileClient, tileInfo).Result;
                     }
                     catch (Exception e)
                     {
@@ -722,8 +722,8 @@ namespace draroTec.Services.OfflineData
                 downloadedExtent.YMin,
                 downloadedExtent.XMax,
                 downloadedExtent.YMax,
-                extent.Width,
-                extent.Height,
+                extent.Width / resolution,
+                extent.Height / resolution,
                 resolution,
                 true,
                 102100, App.GetDeviceInfo());

@@ -499,11 +499,6 @@ namespace draroTec.Services.Utilities
         public void AddSearchPointToMap(MPoint point)
         {
             //Generate "layer" with image
-            var imageInBytearray = Assembly.GetExecutingAssembly().GetManifestResourceStream("draroTec.Resources.ot.png");
-            // The icon resource is registered again on every call, which adds a new bitmap id each
-            // time.
-            var bitmapId = BitmapRegistry.Instance.Register(imageInBytearray);
-            
             const string layerName = "centroidLayer";
             var features = new List<PointFeature>
             {
@@ -519,7 +514,7 @@ namespace draroTec.Services.Utilities
                 {
                     Name = layerName,
                     Features = features,
-                    Style = new SymbolStyle {BitmapId = bitmapId, SymbolScale=0.1}
+                    Style = new ImageStyle {Image = "embedded://draroTec.Resources.ot.png", SymbolScale=0.1}
                 };
                 App.Locator.Map.MapControl.Map.Layers.Add(layer);
             }

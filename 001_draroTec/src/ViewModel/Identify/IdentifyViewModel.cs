@@ -274,10 +274,10 @@ namespace draroTec.ViewModel.Identify
             }
 
             // Administrative fields come from the definition whose service name is exactly "a".
-            var admLayerstoTest = App.Locator.Identify.BelmetecMaps.FirstOrDefault(x => x.MapServiceName.Equals("a"))?.MapLayersNames;
+            var admLayerstoTest = App.Locator.Identify.BelmetecMaps.FirstOrDefault(x => x.MapServiceName == "a")?.MapLayersNames;
             if (admLayerstoTest != null)
             {
-                var admIdentifyFields = App.Locator.Identify.BelmetecMaps.FirstOrDefault(x => x.MapServiceName.Equals("a"))?.IdentifyFields;
+                var admIdentifyFields = App.Locator.Identify.BelmetecMaps.FirstOrDefault(x => x.MapServiceName == "a")?.IdentifyFields;
 
                 foreach (var layerForAdm in admLayerstoTest)
                 {

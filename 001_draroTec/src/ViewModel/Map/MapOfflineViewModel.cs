@@ -40,10 +40,8 @@ namespace draroTec.ViewModel.Map
                 {
                     // These two map services cannot be downloaded for offline use, so the download
                     // stops with a warning.
-                    if (App.Locator.Map.CurrentBelmetecMap.Name ==
-                            "https://mobile-mapserver.belmetec.lasy.gov.pl/arcgis/services/Mobile/Mapa_zakazow_wstepu_do_lasu_draroTec/MapServer/WMSServer" ||
-                        App.Locator.Map.CurrentBelmetecMap.Name ==
-                            "https://mobile-mapserver.belmetec.lasy.gov.pl/arcgis/services/Mobile/Mapa_zagrozenia_pozarowego_draroTec/MapServer/WMSServer")
+                    if (App.Locator.Map.CurrentBelmetecMap.Name.Contains("zakazow_wstepu") ||
+                        App.Locator.Map.CurrentBelmetecMap.Name.Contains("pozarowego"))
                     {
                         await Application.Current.MainPage.DisplayAlert(Resources.Localization.AppResources.Warning,
                             Resources.Localization.AppResources.WrongMap, "OK");

@@ -342,7 +342,7 @@ namespace draroTec.ViewModel.Wms
                     var order = WmsServices.Max(x => x.Order) + 1;
 
                     // The returned group is added to the list here, after the service saves it.
-                    var newServiceAndLayers = _wmsService.CreateAndSaveWmsService(_belmetecWmsService.Name, _belmetecWmsService.Address, order, cancellationToken, add: false);
+                    var newServiceAndLayers = _wmsService.CreateAndSaveWmsService(_belmetecWmsService.Name, _belmetecWmsService.Address, order, cancellationToken);
                     WmsServices.Add(newServiceAndLayers);
                 }
             }

@@ -1,0 +1,10 @@
+namespace draroTec.Services
+{
+    public interface IMessageService
+    {
+        /// <summary>
+        /// A short toast.
+        /// </summary>
+        void ShortAlert(string message);
+    }
+}
