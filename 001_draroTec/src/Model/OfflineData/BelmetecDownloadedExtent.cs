@@ -32,6 +32,7 @@ namespace draroTec.Model.OfflineData
             set
             {
                 _name = value;
+                OnPropertyChanged(nameof(Name));
                 OnPropertyChanged(nameof(RequiredFilled));
                 OnPropertyChanged(nameof(SwitchDescription));
             }
