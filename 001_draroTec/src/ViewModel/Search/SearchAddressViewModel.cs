@@ -915,7 +915,7 @@ namespace draroTec.ViewModel.Search
         /// Doubles single quotes so a value cannot end the quoted literal in the filter condition;
         /// null stays null.
         /// </summary>
-        private static string EscapeConditionValue(string value)
+        internal static string EscapeConditionValue(string value)
         {
             return value?.Replace("'", "''");
         }
@@ -925,7 +925,7 @@ namespace draroTec.ViewModel.Search
         /// parts joined with "+and+". Example: level 1 gives
         /// inspectorate_cd='a'+and+forest_district_cd='b'.
         /// </summary>
-        private string GetAddressForL98Search(List<string> addressList, int level)
+        internal static string GetAddressForL98Search(List<string> addressList, int level)
         {
             var uriCondition = "";
             uriCondition += "inspectorate_cd='" + EscapeConditionValue(addressList[0]) + "'";
@@ -976,7 +976,7 @@ namespace draroTec.ViewModel.Search
         /// The first three LNP parts are always included, so level values below 3 produce the same
         /// three-part condition that GetCommunity relies on.
         /// </summary>
-        private string GetAddressForLNPSearch(List<string> addressList, int level)
+        internal static string GetAddressForLNPSearch(List<string> addressList, int level)
         {
             var uriCondition = "";
             uriCondition += "country_ltr='" + EscapeConditionValue(addressList[0]) + "'";
