@@ -51,6 +51,7 @@ namespace draroTec.Model.DatabaseItems
             set
             {
                 _name = value;
+                OnPropertyChanged();
                 // Both derived values depend on the name, so they are re-announced with it.
                 OnPropertyChanged(nameof(RequiredFilled));
                 OnPropertyChanged(nameof(PointSwitchDescription));

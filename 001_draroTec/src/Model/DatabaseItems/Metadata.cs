@@ -1,7 +1,7 @@
 namespace draroTec.Model.DatabaseItems
 {
     /// <summary>
-    /// Key and value pair for a metadata record. Name can be set but not read back.
+    /// Key and value pair for a metadata record.
     /// </summary>
     public class Metadata
     {
@@ -9,6 +9,7 @@ namespace draroTec.Model.DatabaseItems
 
         public string Name 
         { 
+            get => _name;
             set => _name = value; 
         }
 

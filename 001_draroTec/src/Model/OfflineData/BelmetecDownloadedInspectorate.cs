@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using draroTec.Model.BelmetecMaps;
 using draroTec.Resources.Localization;
@@ -55,11 +56,11 @@ namespace draroTec.Model.OfflineData
         }
 
         /// <summary>
-        /// Throws if TimeStamp is null or cannot be parsed; UpdateNeeded relies on that being
-        /// caught.
+        /// Throws if TimeStamp is null or not in the "dd-MM-yyyy HH:mm" form the app writes its
+        /// stamps in; UpdateNeeded relies on that being caught.
         /// </summary>
         [Ignore]
-        public DateTime TimeStampAsDateTime => DateTime.Parse(TimeStamp);
+        public DateTime TimeStampAsDateTime => DateTime.ParseExact(TimeStamp, "dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Not persisted, so it is DateTime.MinValue until set after loading. Until then

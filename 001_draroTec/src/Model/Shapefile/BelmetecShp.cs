@@ -131,7 +131,7 @@ namespace draroTec.Model.Shapefile
                 var entries = _shpColor.Split('|');
                 if (entries.Length < 1) return;
                 ShpColorAsColor = Xamarin.Forms.Color.FromHex(entries[0]).ToMapsui();
-                if (entries.Length > 1)
+                if (entries.Length > 2)
                 {
                     PositionXInColorPicker = double.Parse(entries[1]);
                     PositionYInColorPicker = double.Parse(entries[2]);

@@ -1,0 +1,134 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using draroTec.Database;
+using draroTec.Host;
+using draroTec.Model.DatabaseItems;
+using draroTec.Model.OfflineData;
+using Mapsui;
+using NetTopologySuite.Geometries;
+using NetTopologySuite.IO;
+using Xamarin.Essentials;
+using Xunit;
+
+namespace draroTec.Tests
+{
+    /// <summary>
+    /// Each test gets a new database in a folder of its own.
+    /// </summary>
+    public class DatabaseTests
+    {
+        private readonly BelmetecDatabase _database;
+
+        static DatabaseTests() => FormsPlatform.Init(new UiThread(), Path.GetTempPath());
+
+        public DatabaseTests()
+        {
+            DeviceHost.DataDirectory = Directory.CreateTempSubdirectory("draroTec").FullName;
+            _database = new BelmetecDatabase();
+        }
+
+        [Fact]
+        public void PointWithPhotos_IsReadBackWithThem()
+        {
+            // A non-zero PhotoId keeps the Photo setter from asking the app's points for a new id;
+            // no row has it, so the photo is inserted.
+            var point = new BelmetecPoint { Name = "p1", X = 21.0122876, Y = 52.2297 };
+            point.Photos.Add(new BelmetecPointPhoto { PhotoId = 99, Photo = new byte[] { 1, 2, 3 } });
+
+            _database.SavePointAsync(point).Wait();
+
+            var stored = _database.GetPointsAsync().Single();
+            Assert.Equal(("p1", 21.012288), (stored.Name, stored.X));
+            Assert.Equal(new byte[] { 1, 2, 3 }, stored.Photos.Single().Photo);
+            Assert.Equal(stored.PointId, stored.Photos.Single().PointId);
+        }
+
+        [Fact]
+        public void Route_KeepsItsLinePointsAndColour()
+        {
+            var route = new BelmetecRoute
+            {
+                Name = "r1",
+                LinePoints = new List<Coordinate> { new Coordinate(2337709.25, 6800125.5), new Coordinate(2337800, 6800200) },
+                RouteColorAsColor = new Mapsui.Styles.Color(10, 20, 30, 255),
+                PositionXInColorPicker = 0.25
+            };
+
+            _database.SaveRouteAsync(route).Wait();
+
+            var stored = _database.GetRoutesAsync().Single();
+            Assert.Equal(route.LinePoints, stored.LinePoints);
+            Assert.Equal(route.RouteColorAsColor, stored.RouteColorAsColor);
+            Assert.Equal(0.25, stored.PositionXInColorPicker);
+        }
+
+        [Fact]
+        public void OfflineSearch_NarrowsByAddressLevels()
+        {
+            _database.SaveSubareasAsync(new List<BelmetecDownloadedExtentSubarea>
+            {
+                Subarea("17-02-1-01-101-a"), Subarea("17-02-1-01-101-b"), Subarea("17-02-1-02-205-c")
+            }).Wait();
+
+            var ranges = _database.GetForestRangeOfflineAsync("17", "02", "1").Result;
+            var subareas = _database.GetSubareaOfflineAsync("17", "02", "1", "01", "101").Result;
+
+            Assert.Equal(new[] { "01", "02" }, ranges.Select(x => x.ForestRangeCd).OrderBy(x => x));
+            Assert.Equal(new[] { "a", "b" }, subareas.Select(x => x.SubareaCd).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Message_IsSeenOnceSaved()
+        {
+            _database.SaveMessageAsync(new BelmetecMessage { MessageId = 7 }).Wait();
+
+            var shown = _database.GetMessagesToShow(new List<BelmetecMessage>
+            {
+                new BelmetecMessage { MessageId = 7 }, new BelmetecMessage { MessageId = 8 }
+            });
+
+            Assert.Equal(new[] { true, false }, shown.Select(x => x.MessageSeen));
+        }
+
+        [Fact]
+        public void DownloadedSubarea_IsFoundByTappedPoint()
+        {
+            var square = new GeometryFactory().CreateMultiPolygon(new[]
+            {
+                new GeometryFactory().CreatePolygon(new[]
+                {
+                    new Coordinate(0, 0), new Coordinate(100, 0), new Coordinate(100, 100), new Coordinate(0, 100), new Coordinate(0, 0)
+                })
+            });
+            var subarea = Subarea("17-02-1-01-101-a");
+            subarea.SubareaGeom = new GaiaGeoWriter().Write(square);
+            _database.SaveSubareasAsync(new List<BelmetecDownloadedExtentSubarea> { subarea }).Wait();
+
+            Assert.Equal("17-02-1-01-101-a", _database.GetClickedDownloadedSubarea(new MPoint(50, 50)).Result.AddressForest);
+            Assert.Null(_database.GetClickedDownloadedSubarea(new MPoint(150, 50)).Result);
+        }
+
+        [Fact]
+        public void Districts_AreFoundByTheCountyLetter()
+        {
+            var districts = _database.GetDistrictAsync("W").Result;
+
+            Assert.Contains(districts, x => x.DistrictName == "piaseczyński");
+            Assert.All(districts, x => Assert.Equal("14", x.CountyCd));
+        }
+
+        /// <summary>
+        /// A subarea of extent 1 with the codes of the given address "RR-II-D-RR-CCC-S".
+        /// </summary>
+        private static BelmetecDownloadedExtentSubarea Subarea(string address)
+        {
+            var codes = address.Split('-');
+            return new BelmetecDownloadedExtentSubarea
+            {
+                ExtentId = 1, AddressForest = address, RegionCd = codes[0], InspectorateCd = codes[1], ForestDistrictCd = codes[2],
+                ForestRangeCd = codes[3], CompartmentCd = codes[4], SubareaCd = codes[5]
+            };
+        }
+    }
+}
