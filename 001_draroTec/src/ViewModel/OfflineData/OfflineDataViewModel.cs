@@ -409,9 +409,9 @@ namespace draroTec.ViewModel.OfflineData
             App.Locator.BelmetecMaps.BelmetecMapItems.First(x => x.BelmetecMapType == mapType).UrlToDownload;
 
         /// <summary>
-        /// The stamps are parsed back with DateTime.Parse in either language, so they are ISO.
+        /// The stamps are written in the app's "dd-MM-yyyy HH:mm" form, which TimeStampAsDateTime reads.
         /// </summary>
-        private static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        private static string Now() => DateTime.Now.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture);
 
         public void ChangeShowOnMapEnabledProperty() => OnPropertyChanged(nameof(ShowOnMapEnabled));
 
