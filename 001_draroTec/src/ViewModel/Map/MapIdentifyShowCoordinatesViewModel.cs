@@ -18,10 +18,8 @@ namespace draroTec.ViewModel.Map
         { 
             if (!App.Locator.Map.IsLayerOnMap("identify")) // Create a new layer when it is not yet on the map
             {  
-                 // The symbol bitmap is registered only when the layer is created, so repeated
-                 // calls reuse the same bitmap id.
-                 int bitmapIdSmall = Mapsui.Styles.BitmapRegistry.Instance.Register(Assembly.GetExecutingAssembly().GetManifestResourceStream("draroTec.Resources.identifySmall.png"));
-                 IdentifyLayer = new MemoryLayer { Style = new SymbolStyle { BitmapId = bitmapIdSmall } };
+                 // The symbol style is created only with the layer, so repeated calls reuse it.
+                 IdentifyLayer = new MemoryLayer { Style = new ImageStyle { Image = "embedded://draroTec.Resources.identifySmall.png" } };
                 IdentifyLayer.Name = "identify";
                 App.Locator.Map.MapControl.Map.Layers.Add(IdentifyLayer);  
             }
@@ -58,9 +56,8 @@ namespace draroTec.ViewModel.Map
         {
             if (!App.Locator.Map.IsLayerOnMap("showCoordinates")) // Create a new layer when it is not yet on the map
             {
-                int bitmapId = Mapsui.Styles.BitmapRegistry.Instance.Register(Assembly.GetExecutingAssembly().GetManifestResourceStream("draroTec.Resources.nav.png"));
                 // A scale of 0.1 shows the bitmap at a tenth of its size.
-                ShowCoordinatesLayer = new MemoryLayer { Style = new SymbolStyle { BitmapId = bitmapId, SymbolScale = 0.1 } };
+                ShowCoordinatesLayer = new MemoryLayer { Style = new ImageStyle { Image = "embedded://draroTec.Resources.nav.png", SymbolScale = 0.1 } };
              
                 ShowCoordinatesLayer.Name = "showCoordinates";
                 App.Locator.Map.MapControl.Map.Layers.Add(ShowCoordinatesLayer);

@@ -90,9 +90,7 @@ namespace draroTec.ViewModel.Map
                 App.Locator.Map.MapStateViewModel.OldCenter = null;
                 if (result)
                 {
-                    App.Locator.Map.LocationState = App.Locator.Map.IsNavigating
-                        ? LocationState.Directed
-                        : LocationState.NotDirected;
+                    App.Locator.Map.LocationState = LocationState.On;
                 }
                 else
                 {
@@ -119,7 +117,7 @@ namespace draroTec.ViewModel.Map
                 .GetFeatures(App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent(),
                     App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution);
             var styles = feature.ElementAt(0).Styles;
-            var symbol = styles.ElementAt(0) as SymbolStyle;
+            var symbol = styles.ElementAt(0) as IPointStyle;
             if (symbol != null)
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -204,9 +202,9 @@ namespace draroTec.ViewModel.Map
             var locationFeatures = App.Locator.Map.MapControl.MyLocationLayer
                 .GetFeatures(App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent(),
                     App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution);
-            SymbolStyle
+            IPointStyle
                 symbol = locationFeatures.First().Styles.ToList()[0] as
-                    SymbolStyle;
+                    IPointStyle;
             // A marker already scaled to 0.1 already carries the custom bitmap, so the restyle and
             // sensor setup run only on the first update. Comparing the double for exact equality
             // holds because the scale is set to the literal 0.1 just below.
@@ -214,12 +212,9 @@ namespace draroTec.ViewModel.Map
             {
                 locationFeatures.ElementAt(0).Styles.Clear();
 
-                var bitmapIdOuter =
-                    BitmapRegistry.Instance.Register(
-                        Assembly.GetExecutingAssembly().GetManifestResourceStream("draroTec.Resources.location.png"));
-                locationFeatures.ElementAt(0).Styles.Add(new SymbolStyle
+                locationFeatures.ElementAt(0).Styles.Add(new ImageStyle
                 {
-                    BitmapId = bitmapIdOuter, SymbolScale = 0.1
+                    Image = "embedded://draroTec.Resources.location.png", SymbolScale = 0.1
                 });
                 // Removing before adding keeps exactly one handler attached when this block runs
                 // more than once.
@@ -281,15 +276,11 @@ namespace draroTec.ViewModel.Map
             // the field, so the name and the field have to stay in step.
             if (!App.Locator.Map.IsLayerOnMap("sharedLocation"))
             {
-                var bitmapIdOuter =
-                    BitmapRegistry.Instance.Register(
-                        Assembly.GetExecutingAssembly().GetManifestResourceStream("draroTec.Resources.my.png"));
-
                 _sharedLocationLayer = new MemoryLayer
                 {
-                    Style = new SymbolStyle
+                    Style = new ImageStyle
                     {
-                        BitmapId = bitmapIdOuter, SymbolScale = 0.1
+                        Image = "embedded://draroTec.Resources.my.png", SymbolScale = 0.1
                     }
                 };
                 _sharedLocationLayer.Name = "sharedLocation";
@@ -311,7 +302,7 @@ namespace draroTec.ViewModel.Map
         {
             var closestResolution = App.Locator.Map.GetClosestResolutionLessThanCurrent();
             // Returns null until a shared point has been placed.
-            return _sharedLocationLayer?.GetFeatures(worldPosition.MRect, closestResolution).FirstOrDefault();
+            return _sharedLocationLayer?.GetFeatures(new MRect(worldPosition.X, worldPosition.Y), closestResolution).FirstOrDefault();
         }
 
         [SuppressMessage("ReSharper", "UnusedMember.Global")]
@@ -399,12 +390,13 @@ namespace draroTec.ViewModel.Map
                                            message));
                 App.Locator.Map.IsProhibitionVisible = false;
             };
+            var (x, y) = SphericalMercator.FromLonLat(longitude, latitude);
             // 102100 is the Web Mercator spatial reference code, which matches the
             // SphericalMercator geometry and the viewport extent passed here.
             client.Identify(
                 "https://mobile-mapserver.example/arcgis/rest/services/Mobile//Mapa_zakazow_wstepu_do_lasu_draroTec/MapServer",
                 2, null,
-                SphericalMercator.FromLonLat(longitude, latitude).ToMPoint().MRect,
+                new MRect(x, y),
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX,
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX,

@@ -390,7 +390,7 @@ namespace draroTec.ViewModel.Map
         private PointFeature MeasureVertexClicked(MPoint worldPosition, MemoryLayer layer)
         {
             var resolution = App.Locator.Map.GetClosestResolutionLessThanCurrent();
-            var features = layer?.GetFeatures(worldPosition.MRect, resolution).ToList();
+            var features = layer?.GetFeatures(new MRect(worldPosition.X, worldPosition.Y), resolution).ToList();
 
             // A null layer, meaning measuring has not started yet, yields null.
             if (features == null)

@@ -7,7 +7,6 @@ using Mapsui.Layers;
 using Mapsui.Projections;
 using Mapsui.Rendering;
 using Mapsui.Styles;
-using draroTec.Model.Data;
 using draroTec.Model.OfflineData;
 using draroTec.Resources.Localization;
 using draroTec.Services;
@@ -89,6 +88,7 @@ namespace draroTec.ViewModel.Map
                 App.Locator.Map.CanTrack = true;
                 RefreshNavigating(App.Locator.Map.PointFromGps, App.Locator.Map.PointNavigateTo);
                 await _sensorService.Start();
+                App.Locator.Map.MapCompassViewModel.SetCompassState(true, _sensorService.IsActive());
             }
             else
             {
@@ -104,6 +104,7 @@ namespace draroTec.ViewModel.Map
                     App.Locator.Map.CanTrack = true;
                     RefreshNavigating(App.Locator.Map.PointFromGps, App.Locator.Map.PointNavigateTo);
                     await _sensorService.Start();
+                    App.Locator.Map.MapCompassViewModel.SetCompassState(true, _sensorService.IsActive());
                 }
                 else
                 {
@@ -121,6 +122,7 @@ namespace draroTec.ViewModel.Map
         {
             App.Locator.Map.GpsServiceStopListening();
             _sensorService.Stop();
+            App.Locator.Map.MapCompassViewModel.SetCompassState(false, false);
             App.Locator.Map.IsNavigating = false;
             CrossDeviceOrientation.Current.UnlockOrientation();
             App.Locator.Map.IsArrowVisibleMini = false;
@@ -247,15 +249,13 @@ namespace draroTec.ViewModel.Map
 
             if (!App.Locator.Map.IsLayerOnMap("navigate"))
             {
-                // The icon bitmap is registered only when the layer is first created; later calls
-                // just swap in the new feature.
-                int iconId = BitmapRegistry.Instance.Register(Assembly.GetExecutingAssembly()
-                    .GetManifestResourceStream($"{nameof(draroTec)}.Resources.identify.png"));
+                // The layer and its icon style are created only once; later calls just swap in the
+                // new feature.
                 _navigateLayer = new MemoryLayer
                 {
-                    Style = new SymbolStyle
+                    Style = new ImageStyle
                     {
-                        BitmapId = iconId,
+                        Image = $"embedded://{nameof(draroTec)}.Resources.identify.png",
                         SymbolScale = 0.1
                     },
                     Name = "navigate",
@@ -298,6 +298,7 @@ namespace draroTec.ViewModel.Map
                             double value = directionArgs.Reading.HeadingMagneticNorth;
                             _compassValue = _averagerService.GetAverageDegrees(value);
                             _compassValueForMap = _averagerMapService.GetAverageDegrees(value);
+                            App.Locator.Map.MapCompassViewModel.ReadingReceived();
                             if (!App.Locator.Map.IsArrowVisibleMini)
                                 App.Locator.Map.MapStateViewModel.RotateToAngle(-_compassValueForMap + App.Locator.Map.OrientationAngle);
                             // Same formula as in RefreshNavigating, recomputed here so the arrow

@@ -105,7 +105,7 @@ namespace draroTec.ViewModel.Map
 
         public delegate void OfflineModeEventHandler(object sender, bool isFromMenu);
 
-        public void StartOfflineMode(bool isFromMenu)
+        public void StartOfflineMode(bool isFromMenu = false)
         {
             // Search and identify markers are cleared even when offline mode is already on.
             App.Locator.Map.MapSearchViewModel.ClearSearchLayer();
@@ -121,7 +121,7 @@ namespace draroTec.ViewModel.Map
             App.Locator.Map.IsOffline = true;
             string path = DependencyService.Get<ISQLiteService>().GetPathToPolandTiles();
             //tworzenie zewnętrznej warstwy, która obejmie cały zasięg polski
-            TileLayer tileLayer = CreateMbTilesLayer(path, "polska");
+            BaseLayer tileLayer = CreateMbTilesLayer(path, "polska");
             // Hides the country-wide layer below MinVisible, so it only draws at coarser zooms.
             tileLayer.MinVisible = 80;
 
@@ -134,7 +134,7 @@ namespace draroTec.ViewModel.Map
             OfflineModeOn?.Invoke(this, isFromMenu);
         }
 
-        private static TileLayer CreateMbTilesLayer(string url, string layerName)
+        private static BaseLayer CreateMbTilesLayer(string url, string layerName)
         {
             try
             {
@@ -154,7 +154,7 @@ namespace draroTec.ViewModel.Map
                 Logger.Error(e);
                 // On failure an empty layer is returned, so callers can still set properties and
                 // add it without a null check.
-                return new TileLayer(null);
+                return new MemoryLayer(layerName);
             }
         }
 
@@ -186,8 +186,8 @@ namespace draroTec.ViewModel.Map
 
                 // Each extent has a second file with the OSM data, inserted after (and so beneath)
                 // the map tiles.
-                TileLayer osmLayer = CreateMbTilesLayer(osmPath, "extent");
-                osmLayer.Attribution = new Hyperlink { Text = "© OpenStreetMap contributors" };
+                BaseLayer osmLayer = CreateMbTilesLayer(osmPath, "extent");
+                osmLayer.Attribution = new Mapsui.Widgets.ButtonWidgets.HyperlinkWidget { Text = "© OpenStreetMap contributors" };
                 App.Locator.Map.MapControl.Map.Layers.Insert(0, osmLayer);
             }
         }
@@ -219,7 +219,7 @@ namespace draroTec.ViewModel.Map
             }
         }
 
-        public void EndOfflineMode(bool isFromMenu)
+        public void EndOfflineMode(bool isFromMenu = false)
         {
             if (!App.Locator.Map.IsOffline) return;
             RemoveMbTilesLayers("inspectorate");

@@ -67,7 +67,7 @@ namespace draroTec.ViewModel.Map
             {
                 Text = pointName,
                 Opacity = 0.75f,
-                Offset = new Offset(0, -53, false)
+                Offset = new Offset(0, -53)
             };
         }
 
@@ -230,7 +230,7 @@ namespace draroTec.ViewModel.Map
 
             // Returns null before any points layer exists. Otherwise it returns the first feature
             // within the click position's rectangle at the chosen resolution.
-            return PointsLayer?.GetFeatures(worldPosition.MRect, currentResolution)?.FirstOrDefault();
+            return PointsLayer?.GetFeatures(new MRect(worldPosition.X, worldPosition.Y), currentResolution)?.FirstOrDefault();
         }
 
         private void CreatePointsLayer()
@@ -239,9 +239,7 @@ namespace draroTec.ViewModel.Map
             // layer is absent, so it stays as first created for later calls.
             if (!App.Locator.Map.IsLayerOnMap("points"))
             {
-                var bmpId = BitmapRegistry.Instance.Register(Assembly.GetExecutingAssembly()
-                    .GetManifestResourceStream("draroTec.Resources.pin.png"));
-                PointsLayer = new MemoryLayer { Style = new SymbolStyle { BitmapId = bmpId, SymbolScale = 0.1 } };
+                PointsLayer = new MemoryLayer { Style = new ImageStyle { Image = "embedded://draroTec.Resources.pin.png", SymbolScale = 0.1 } };
                 PointsLayer.Name = "points";
                 App.Locator.Map.MapControl.Map.Layers.Add(PointsLayer);
             }

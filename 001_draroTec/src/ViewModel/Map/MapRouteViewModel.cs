@@ -18,7 +18,6 @@ using draroTec.Services;
 using draroTec.Services.Gps;
 using NetTopologySuite.Utilities;
 using NetTopologySuite.IO;
-using draroTec.Data;
 using Mapsui.Nts;
 using Mapsui.Nts.Extensions;
 using Mapsui.Projections;
@@ -288,11 +287,11 @@ namespace draroTec.ViewModel.Map
             {
                 // On iOS hits are queried through the rasterizing wrapper. The result is null if
                 // the layer was never created.
-                return RoutesRasterizingLayer?.GetFeatures(worldPosition.MRect, resolution).FirstOrDefault();
+                return RoutesRasterizingLayer?.GetFeatures(new MRect(worldPosition.X, worldPosition.Y), resolution).FirstOrDefault();
             }
             else
             {
-                return RoutesLayern?.GetFeatures(worldPosition.MRect, resolution).FirstOrDefault();
+                return RoutesLayern?.GetFeatures(new MRect(worldPosition.X, worldPosition.Y), resolution).FirstOrDefault();
             }
         }
 
@@ -458,10 +457,10 @@ namespace draroTec.ViewModel.Map
         }
 
         /// <summary>
-        /// async void: callers continue before the save has finished. It does nothing unless a
-        /// recording is running.
+        /// Callers that do not await it continue before the save has finished. It does nothing
+        /// unless a recording is running.
         /// </summary>
-        public async void EndRegisteringRoute(bool promptUser = true)
+        public async Task EndRegisteringRoute(bool promptUser = true)
         {
             if (App.Locator.Map.IsRouteRegistering)
             {

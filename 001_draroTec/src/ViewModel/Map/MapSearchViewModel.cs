@@ -7,10 +7,7 @@ using Xamarin.Forms;
 using Mapsui;
 using Mapsui.Layers;
 using draroTec.ViewModel.Shapefile;
-using draroTec.Model.Entities;
-using draroTec.Model.Span;
 using draroTec.Resources.Localization;
-using draroTec.Libs.GeoPackage;
 using Mapsui.Nts.Extensions;
 
 namespace draroTec.ViewModel.Map
@@ -55,7 +52,7 @@ namespace draroTec.ViewModel.Map
             var layer = App.Locator.Map.MapControl.Map.Layers.FindLayer("searchLayer").FirstOrDefault();
 
             // Queried at resolution 1. Several features can match, and only the first is returned.
-            return (layer != null) ? layer.GetFeatures(worldPosition.MRect, 1).FirstOrDefault() : null;  //v tolerant gpkg režimu můžeme najít více prvků, takže first
+            return (layer != null) ? layer.GetFeatures(new MRect(worldPosition.X, worldPosition.Y), 1).FirstOrDefault() : null;  //v tolerant gpkg režimu můžeme najít více prvků, takže first
         }
 
         /// <summary>

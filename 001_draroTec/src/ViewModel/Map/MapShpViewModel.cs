@@ -95,12 +95,16 @@ namespace draroTec.ViewModel.Map
                 // Copied because the projection call below writes into the point, and the caller's
                 // position must stay in map coordinates for the next shapefile.
                 var worldPositionCopy = worldPosition.Copy();
+                // ReadShapeFile names PUWG_1992 files by their code, EPSG:2180.
                 switch (shapeFile.CRS) {
-                    case "PUWG_1992":
+                    case "EPSG:2180":
                         projAttributeForPUWG92.Project("EPSG:3857", "PUWG_1992", worldPositionCopy);
                         break;
+                    case "EPSG:3857":
+                        // Web Mercator files are in map coordinates already.
+                        break;
                     default:
-                        // Shapefiles not in PUWG_1992 are treated as longitude/latitude, so the
+                        // Other shapefiles are treated as longitude/latitude, so the
                         // tap is unprojected from spherical mercator rather than projected in
                         // place.
                         worldPositionCopy = SphericalMercator.ToLonLat(worldPosition.X, worldPosition.Y).ToMPoint();
@@ -108,36 +112,37 @@ namespace draroTec.ViewModel.Map
                 }
 
                 if (worldPositionCopy == null) continue;
+                var tapRect = new MRect(worldPositionCopy.X, worldPositionCopy.Y);
                 switch (shapeFile.ShapeType) {
                     case ShapeType.Point:
                         // A point has no area, so the tap rectangle is grown by 100 units in the
                         // file's coordinate system to give a hit tolerance.
-                        var pointsInMapView = shapeFile.GetGeometriesInView(worldPositionCopy.MRect.Grow(100));
+                        var pointsInMapView = shapeFile.GetGeometriesInView(tapRect.Grow(100));
                         foreach (var geometry in pointsInMapView) {
-                            if (!geometry.Intersects(worldPositionCopy.MRect.Grow(100).ToPolygon())) continue;
+                            if (!geometry.Intersects(tapRect.Grow(100).ToPolygon())) continue;
                             if (geometry is NetTopologySuite.Geometries.Point point) {
                                 var lonLat = point.ToMPoint();
                                 // The hit is returned in map coordinates, so it is projected back
                                 // the way the tap came in.
-                                if (shapeFile.CRS == "PUWG_1992") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);
-                                else lonLat = SphericalMercator.FromLonLat(point.X, point.Y).ToMPoint();
+                                if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);
+                                else if (shapeFile.CRS != "EPSG:3857") lonLat = SphericalMercator.FromLonLat(point.X, point.Y).ToMPoint();
 
                                 return lonLat;
                             }
                         }
 
                         break;
-                    case ShapeType.Polyline:
+                    case ShapeType.PolyLine:
                     case ShapeType.Polygon:
                         // Lines and polygons use the ungrown tap rectangle and return the centroid
                         // of the first feature that intersects it.
-                        var polylinesInMapView = shapeFile.GetGeometriesInView(worldPositionCopy.MRect);
+                        var polylinesInMapView = shapeFile.GetGeometriesInView(tapRect);
                         foreach (var geometry in polylinesInMapView) {
-                            if (!geometry.Intersects(worldPositionCopy.MRect.ToPolygon())) continue;
+                            if (!geometry.Intersects(tapRect.ToPolygon())) continue;
                             var centroid = geometry.Centroid;
                             var lonLat = centroid.ToMPoint();
-                            if (shapeFile.CRS == "PUWG_1992") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);
-                            else lonLat = SphericalMercator.FromLonLat(centroid.X, centroid.Y).ToMPoint();
+                            if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);
+                            else if (shapeFile.CRS != "EPSG:3857") lonLat = SphericalMercator.FromLonLat(centroid.X, centroid.Y).ToMPoint();
                             return lonLat;
                         }
 

@@ -4,16 +4,12 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using draroTec.DependencyServices;
-using draroTec.Extensions;
 using draroTec.Services.BaseMaps;
 using draroTec.Services.BelmetecMaps;
 using draroTec.Model.BaseMaps;
 using draroTec.Model.BelmetecMaps;
-using draroTec.Model.PointsOfInterest;
 using draroTec.Services;
 using draroTec.Views.BelmetecMaps;
-using draroTec.Views.Map;
 using Mapsui;
 using Mapsui.ArcGIS.DynamicProvider;
 using Mapsui.Extensions;
@@ -261,9 +257,9 @@ namespace draroTec.ViewModel.Map
                 // If there is no external link to app - do normal initialization.
                 if (uri == null || !IsAppLinkValid(uri))
                 {
-                    // With no valid portal link, the saved or default center and resolution become
-                    // the Home view. A valid link sets the view itself instead.
-                    map.Home = n => { App.Locator.Map.MapControl.Map.Navigator.CenterOnAndZoomTo(center, resolution); };
+                    // With no valid portal link, the map opens at the saved or default center and
+                    // resolution. A valid link sets the view itself instead.
+                    map.Navigator.CenterOnAndZoomTo(center, resolution);
                 }
                 else
                 {
@@ -502,13 +498,13 @@ namespace draroTec.ViewModel.Map
                 return false;
             }
 
-            MPoint oldCenterPixels =
+            var oldCenterPixels =
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.WorldToScreen(OldCenter);
 
             MPoint newCenter = new MPoint(App.Locator.Map.MapControl.Map.Navigator.Viewport.CenterX,
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.CenterY);
 
-            MPoint newCenterPixels =
+            var newCenterPixels =
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.WorldToScreen(newCenter);
 
             bool distanceChanged = (newCenterPixels.Distance(oldCenterPixels) > thr);

@@ -56,6 +56,8 @@ namespace draroTec.ViewModel.Map
         public MapLocationViewModel MapLocationViewModel { get; }
         public MapStateViewModel MapStateViewModel { get; }
         public MapIdentifyShowCoordinatesViewModel MapIdentifyShowCoordinatesViewModel { get; }
+        public MapCompassViewModel MapCompassViewModel { get; }
+        public MapActivityIndicatorViewModel MapActivityIndicatorViewModel { get; }
 
         #endregion SubViewModels
 
@@ -949,6 +951,8 @@ namespace draroTec.ViewModel.Map
             MapLocationViewModel = new MapLocationViewModel(gpsService);
             MapStateViewModel = new MapStateViewModel(belmetecMapsService, baseMapsService);
             MapIdentifyShowCoordinatesViewModel = new MapIdentifyShowCoordinatesViewModel();
+            MapCompassViewModel = new MapCompassViewModel();
+            MapActivityIndicatorViewModel = new MapActivityIndicatorViewModel();
 
             // Commands are built last, after all sub view models exist, because the command bodies
             // reference them.
@@ -1495,7 +1499,7 @@ namespace draroTec.ViewModel.Map
                 // null removes the current base map and leaves none.
                 int index = MapControl.Map.Layers.IndexOf(_currentBaseMap);
                 if (_currentBaseMap != null && index >= 0)
-                    MapControl.Map.Layers.Remove(MapControl.Map.Layers[0]);
+                    MapControl.Map.Layers.Remove(_currentBaseMap);
 
                 // The new base map is inserted at 0 after the old one is removed, so the other
                 // layers keep their relative order above it.
@@ -1714,9 +1718,9 @@ namespace draroTec.ViewModel.Map
             // While navigating, the tools button shows the navigation arrow instead of the idle
             // icon.
             if (IsNavigating)
-                ToolsButtonImage = "strzalka_nawigacja_mini";
+                ToolsButtonImage = "strzalka_nawigacja_mini.png";
             else
-                ToolsButtonImage = "stand_description_off";
+                ToolsButtonImage = "stand_description_off.png";
         }
         /// <summary>
         /// This returns false when clearing a distance or area measurement reports false. In that
