@@ -6,7 +6,6 @@ using draroTec.Database;
 using draroTec.Interfaces;
 using draroTec.Services;
 using Plugin.Geolocator;
-using draroTec.Services.DownloadManager;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;

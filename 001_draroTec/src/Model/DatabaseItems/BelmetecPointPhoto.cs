@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using draroTec.Extensions;
 using draroTec.Views.PointsAndRoutes;
 using SQLite;
 using Xamarin.Forms;

@@ -1,7 +1,6 @@
 using GeometryUtils;
 using draroTec.Model.OfflineData;
 using draroTec.Model.Search;
-using draroTec.ViewModels.Map;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
