@@ -1,7 +1,9 @@
 // Stand-in for the Android head's DependencyService implementations of the app's device-only
-// interfaces: what the device would show or do is printed.
+// interfaces: what the device would show or do is printed, and the route-recording service
+// runs the app's recording commands as the Android service does.
 using System.Threading.Tasks;
 using draroTec.Services;
+using Xamarin.Forms;
 
 namespace draroTec.Host
 {
@@ -30,14 +32,23 @@ namespace draroTec.Host
         public double GetSystemFontScale() => 1.0;
     }
 
+    /// <summary>
+    /// The foreground service that records a route on Android: once started it runs the map's
+    /// start-recording command, and stopping it runs the stop command with the prompt flag.
+    /// </summary>
     class LocationService : ILocationService
     {
         public Task StartLocationService()
         {
             HostApp.Print("location service started");
+            Device.BeginInvokeOnMainThread(() => App.Locator.Map.StartRegisteringRouteCommand.Execute(null));
             return Task.CompletedTask;
         }
 
-        public void StopLocationService(bool promptUser) => HostApp.Print("location service stopped");
+        public void StopLocationService(bool promptUser)
+        {
+            HostApp.Print("location service stopped");
+            Device.BeginInvokeOnMainThread(() => App.Locator.Map.StopRegisteringRouteCommand.Execute(promptUser));
+        }
     }
 }

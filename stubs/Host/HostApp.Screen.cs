@@ -14,16 +14,29 @@ namespace draroTec.Host
 {
     public sealed partial class HostApp
     {
-        readonly List<(object Dialog, string Line)> _dialogs = new List<(object, string)>();
+        readonly List<(object Dialog, string Line, string[] Buttons, Action<string> Answer)> _dialogs =
+            new List<(object, string, string[], Action<string>)>();
         List<Page> _shown = new List<Page>();
 
         static IReadOnlyList<PopupPage> Popups => PopupNavigation.Instance.PopupStack;
 
-        /// <summary>An alert, action sheet or prompt that Forms asked the platform to open.</summary>
-        void Open(object dialog, string line)
+        /// <summary>
+        /// An alert, action sheet or prompt that Forms asked the platform to open; answer gets the
+        /// button tapped, or null for the back key.
+        /// </summary>
+        void Open(object dialog, string line, IEnumerable<string> buttons, Action<string> answer)
         {
-            _dialogs.Add((dialog, line));
+            var shown = buttons.Where(b => b != null).ToArray();
+            line += string.Concat(shown.Select(b => $" [{b}]"));
+            _dialogs.Add((dialog, line, shown, answer));
             Print(line);
+        }
+
+        void Close(string button)
+        {
+            var answer = _dialogs[^1].Answer;
+            _dialogs.RemoveAt(_dialogs.Count - 1);
+            answer(button);
         }
 
         /// <summary>
@@ -82,8 +95,8 @@ namespace draroTec.Host
                     Write(text, child, names, "  ");
             }
 
-            foreach (var (_, line) in _dialogs)
-                text.AppendLine(line);
+            foreach (var dialog in _dialogs)
+                text.AppendLine(dialog.Line);
             Print(text.ToString().TrimEnd());
         }
 
@@ -241,19 +254,18 @@ namespace draroTec.Host
         /// </summary>
         Element Near(string key, Func<Element, bool> fits)
         {
-            for (var e = Find(key); e != null && !(e is Page); e = e.Parent)
+            var target = Find(key);
+            for (var e = target; e != null && !(e is Page); e = e.Parent)
             {
                 var found = Visible(e).FirstOrDefault(fits);
-                if (found != null || e is Cell)
-                    return found ?? Nothing(key);
+                if (found != null)
+                    return found;
+                if (e is Cell)
+                    break;
             }
 
-            return null;
-        }
-
-        Element Nothing(string key)
-        {
-            Print("nothing of the kind at " + key);
+            if (target != null)
+                Print("nothing of the kind at " + key);
             return null;
         }
 
@@ -314,48 +326,18 @@ namespace draroTec.Host
         /// <summary>Answers the dialog in front with the button given.</summary>
         void Answer(string key)
         {
-            bool Is(string button) => string.Equals(button, key, StringComparison.OrdinalIgnoreCase);
-            var dialog = _dialogs[^1].Dialog;
-            var buttons = dialog switch
-            {
-                AlertArguments alert => new[] { alert.Accept, alert.Cancel },
-                ActionSheetArguments sheet => sheet.Buttons.Append(sheet.Destruction).Append(sheet.Cancel).ToArray(),
-                PromptArguments prompt => new[] { prompt.Accept, prompt.Cancel },
-                _ => new string[0]
-            };
-            var answer = buttons.FirstOrDefault(Is);
-            if (answer == null)
-            {
+            var button = _dialogs[^1].Buttons.FirstOrDefault(b => string.Equals(b, key, StringComparison.OrdinalIgnoreCase));
+            if (button == null)
                 Print("the dialog has no button " + key);
-                return;
-            }
-
-            _dialogs.RemoveAt(_dialogs.Count - 1);
-            switch (dialog)
-            {
-                case AlertArguments alert:
-                    alert.SetResult(answer == alert.Accept);
-                    break;
-                case ActionSheetArguments sheet:
-                    sheet.SetResult(answer);
-                    break;
-                case PromptArguments prompt:
-                    prompt.SetResult(answer == prompt.Accept ? prompt.InitialValue : null);
-                    break;
-            }
+            else
+                Close(button);
         }
 
         /// <summary>Android's back key: the dialog, else the popup, else the modal and navigation stacks.</summary>
         void Back()
         {
             if (_dialogs.Count > 0)
-            {
-                var dialog = _dialogs[^1].Dialog;
-                _dialogs.RemoveAt(_dialogs.Count - 1);
-                (dialog as AlertArguments)?.SetResult(false);
-                (dialog as ActionSheetArguments)?.SetResult(null);
-                (dialog as PromptArguments)?.SetResult(null);
-            }
+                Close(null);
             else if (Popups.Count > 0)
             {
                 if (!Popups[^1].SendBackButtonPressed())
@@ -400,15 +382,9 @@ namespace draroTec.Host
         {
             switch (element)
             {
-                case Switch toggle:
-                    toggle.IsToggled = !toggle.IsToggled;
-                    break;
-                case CheckBox box:
-                    box.IsChecked = !box.IsChecked;
-                    break;
-                case RadioButton radio:
-                    radio.IsChecked = true;
-                    break;
+                case Switch toggle: toggle.IsToggled = !toggle.IsToggled; break;
+                case CheckBox box: box.IsChecked = !box.IsChecked; break;
+                case RadioButton radio: radio.IsChecked = true; break;
             }
         }
 
@@ -416,12 +392,8 @@ namespace draroTec.Host
         {
             switch (Near(key, e => e is Picker || e is CarouselView))
             {
-                case Picker picker:
-                    picker.SelectedIndex = index;
-                    break;
-                case CarouselView carousel:
-                    carousel.Position = index;
-                    break;
+                case Picker picker: picker.SelectedIndex = index; break;
+                case CarouselView carousel: carousel.Position = index; break;
             }
         }
 

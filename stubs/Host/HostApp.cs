@@ -59,11 +59,12 @@ namespace draroTec.Host
             DependencyService.Register<IFontService, FontService>();
             DependencyService.Register<ILocationService, LocationService>();
             MessagingCenter.Subscribe<Page, AlertArguments>(host, Page.AlertSignalName, (page, alert) => host.Open(alert,
-                $"alert: {alert.Title}: {alert.Message}" + Buttons(alert.Accept, alert.Cancel)));
+                $"alert: {alert.Title}: {alert.Message}", new[] { alert.Accept, alert.Cancel }, b => alert.SetResult(b != null && b == alert.Accept)));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(host, Page.ActionSheetSignalName, (page, sheet) => host.Open(sheet,
-                $"action sheet: {sheet.Title}" + Buttons(sheet.Buttons.Append(sheet.Destruction).Append(sheet.Cancel).ToArray())));
+                $"action sheet: {sheet.Title}", sheet.Buttons.Append(sheet.Destruction).Append(sheet.Cancel), sheet.SetResult));
             MessagingCenter.Subscribe<Page, PromptArguments>(host, Page.PromptSignalName, (page, prompt) => host.Open(prompt,
-                $"prompt: {prompt.Title}: {prompt.Message} \"{prompt.InitialValue}\"" + Buttons(prompt.Accept, prompt.Cancel)));
+                $"prompt: {prompt.Title}: {prompt.Message} \"{prompt.InitialValue}\"", new[] { prompt.Accept, prompt.Cancel },
+                b => prompt.SetResult(b != null && b == prompt.Accept ? prompt.InitialValue : null)));
             host.Servers = Servers.Start();
             ServerSetting.Address = host.Servers.Address;
             host.App = host.Ui.Invoke(() => new App());
@@ -112,87 +113,60 @@ namespace draroTec.Host
         async Task Do(string line)
         {
             var (verb, rest) = First(line);
+            var last = rest.LastIndexOf(' ');
+            var (head, tail) = last < 0 ? (rest, "") : (Unquote(rest[..last]), rest[(last + 1)..]);
             var numbers = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(n => double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ? x : double.NaN).ToArray();
             switch (verb)
             {
-                case "":
-                    return;
-                case "show":
-                    Show();
-                    return;
-                case "tap":
-                    Tap(Unquote(rest));
-                    return;
-                case "type":
-                    var (name, text) = First(rest);
-                    TypeText(Unquote(name), text);
-                    return;
-                case "toggle":
-                    Toggle(Unquote(rest));
-                    return;
-                case "pick":
-                    Pick(Unquote(rest[..rest.LastIndexOf(' ')]), int.Parse(rest[(rest.LastIndexOf(' ') + 1)..]));
-                    return;
-                case "select":
-                    Select(Unquote(rest[..rest.LastIndexOf(' ')]), int.Parse(rest[(rest.LastIndexOf(' ') + 1)..]));
-                    return;
-                case "back":
-                    Back();
-                    return;
-                case "menu":
-                    var flyout = Chain().OfType<FlyoutPage>().FirstOrDefault();
-                    if (flyout == null)
-                        Print("no menu on screen");
-                    else
-                        flyout.IsPresented = !flyout.IsPresented;
-                    return;
-                case "map":
-                    MapOnTop()?.Tap(new Position(numbers[1], numbers[0]), numbers.Length > 2 ? (int)numbers[2] : 1);
-                    return;
-                case "drag":
-                    var map = MapOnTop();
-                    map?.Drag(ScreenPoint(map, numbers[0], numbers[1]), ScreenPoint(map, numbers[2], numbers[3]));
-                    return;
-                case "gps":
-                    Gps(numbers[0], numbers[1]);
-                    return;
-                case "heading":
-                    DeviceHost.ReportHeading(numbers[0]);
-                    return;
-                case "file":
-                    DeviceHost.NextPick = Path.GetFullPath(Unquote(rest));
-                    return;
-                case "online":
-                    DeviceHost.Online = rest == "on";
-                    return;
-                case "sleep":
-                    App.SendSleep();
-                    return;
-                case "resume":
-                    App.SendResume();
-                    return;
-                case "link":
-                    App.SendOnAppLinkRequestReceived(new Uri(rest));
-                    return;
-                case "picture":
-                    var shown = _shown.SelectMany(p => Children(p).SelectMany(Visible)).OfType<MapControl>().FirstOrDefault();
-                    if (shown == null)
-                    {
-                        Print("no map on screen");
-                        return;
-                    }
-
-                    using (var file = System.IO.File.Create(Unquote(rest)))
-                        await shown.RenderToPngAsync(file);
-                    Print("picture: " + Path.GetFullPath(Unquote(rest)));
-                    return;
+                case "": break;
+                case "show": Show(); break;
+                case "tap": Tap(Unquote(rest)); break;
+                case "type": TypeText(Unquote(First(rest).Item1), First(rest).Item2); break;
+                case "toggle": Toggle(Unquote(rest)); break;
+                case "pick": Pick(head, int.Parse(tail)); break;
+                case "select": Select(head, int.Parse(tail)); break;
+                case "back": Back(); break;
+                case "menu": Menu(); break;
+                case "map": MapOnTop()?.Tap(new Position(numbers[1], numbers[0]), numbers.Length > 2 ? (int)numbers[2] : 1); break;
+                case "drag": Drag(numbers); break;
+                case "gps": Gps(numbers[0], numbers[1]); break;
+                case "heading": DeviceHost.ReportHeading(numbers[0]); break;
+                case "file": DeviceHost.NextPick = Path.GetFullPath(Unquote(rest)); break;
+                case "online": DeviceHost.Online = rest == "on"; break;
+                case "sleep": App.SendSleep(); break;
+                case "resume": App.SendResume(); break;
+                case "link": App.SendOnAppLinkRequestReceived(new Uri(rest)); break;
+                case "picture": await Picture(Path.GetFullPath(Unquote(rest))); break;
                 default:
                     Print("commands: show, tap NAME|TEXT, type NAME TEXT, toggle NAME, pick NAME INDEX, select LIST INDEX, back, menu, " +
                           "map LON LAT [2], drag LON1 LAT1 LON2 LAT2, gps LAT LON, heading DEG, file PATH, online on|off, sleep, resume, " +
                           "link URI, picture FILE.png, quit");
-                    return;
+                    break;
             }
+        }
+
+        void Menu()
+        {
+            if (Chain().OfType<FlyoutPage>().FirstOrDefault() is FlyoutPage flyout)
+                flyout.IsPresented = !flyout.IsPresented;
+            else
+                Print("no menu on screen");
+        }
+
+        /// <summary>The map on screen drawn, under whatever is over it.</summary>
+        async Task Picture(string path)
+        {
+            var map = _shown.SelectMany(p => Children(p).SelectMany(Visible)).OfType<MapControl>().FirstOrDefault();
+            if (map == null)
+            {
+                Print("no map on screen");
+                return;
+            }
+
+            using (var file = System.IO.File.Create(path))
+                await map.RenderToPngAsync(file);
+            Print("picture: " + path);
         }
 
         /// <summary>
@@ -225,10 +199,19 @@ namespace draroTec.Host
             return map;
         }
 
-        static MPoint ScreenPoint(MapControl map, double longitude, double latitude)
+        /// <summary>A one-finger drag on the map between two longitude/latitude points.</summary>
+        void Drag(double[] numbers)
         {
-            var screen = map.Map.Navigator.Viewport.WorldToScreen(new Position(latitude, longitude).ToMapsui());
-            return new MPoint(screen.X, screen.Y);
+            var map = MapOnTop();
+            if (map == null)
+                return;
+            MPoint Screen(double longitude, double latitude)
+            {
+                var point = map.Map.Navigator.Viewport.WorldToScreen(new Position(latitude, longitude).ToMapsui());
+                return new MPoint(point.X, point.Y);
+            }
+
+            map.Drag(Screen(numbers[0], numbers[1]), Screen(numbers[2], numbers[3]));
         }
 
         /// <summary>
@@ -266,8 +249,6 @@ namespace draroTec.Host
             var end = line.StartsWith("\"") ? line.IndexOf('"', 1) + 1 : line.IndexOf(' ');
             return end <= 0 ? (line, "") : (line[..end], line[end..].Trim());
         }
-
-        static string Buttons(params string[] buttons) => string.Concat(buttons.Where(b => b != null).Select(b => $" [{b}]"));
 
         static string Unquote(string text) => text.Trim().Trim('"');
     }
