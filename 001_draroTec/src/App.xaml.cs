@@ -9,6 +9,7 @@ using Plugin.Geolocator;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using DeviceInfo = Xamarin.Essentials.DeviceInfo;
 using Xamarin.Forms.Xaml;
 using draroTec.Views.MasterMenu;
 using System.Threading.Tasks;

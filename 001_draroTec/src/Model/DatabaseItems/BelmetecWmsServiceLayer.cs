@@ -52,7 +52,7 @@ namespace draroTec.Model.DatabaseItems
         }
 
         [Ignore]
-        public ImageSource LegendImageSource => string.IsNullOrEmpty(LegendUrl) ? null : ImageSource.FromUri(new Uri(LegendUrl));
+        public ImageSource LegendImageSource => string.IsNullOrEmpty(LegendUrl) ? null : ImageSource.FromUri(Services.ServerSetting.Redirect(new Uri(LegendUrl)));
 
         [Ignore]
         public string LegendImageDescription => Name;

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using Region = draroTec.Model.Search.Region;
 
 namespace draroTec.Services.Search
 {

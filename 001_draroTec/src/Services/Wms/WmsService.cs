@@ -72,7 +72,7 @@ namespace draroTec.Services.Wms
                 {
                     InnerName = Child(x, "Name"),
                     Name = Child(x, "Title") ?? Child(x, "Name"),
-                    LegendImageSource = LegendUrl(x) == null ? null : ImageSource.FromUri(ServerSetting.Redirect(new Uri(LegendUrl(x))))
+                    LegendUrl = LegendUrl(x)
                 }).ToList();
             cancellationToken.ThrowIfCancellationRequested();
             App.Database.SaveWmsServiceAsync(service).Wait(cancellationToken);

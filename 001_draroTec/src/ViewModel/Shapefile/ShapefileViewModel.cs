@@ -619,8 +619,8 @@ namespace draroTec.ViewModel.Shapefile
 
                 // Layers are rendered into raster tiles, so their styles are fixed when the layer
                 // is built. A colour or name change needs a new layer.
-                var rasterizingLayer = new RasterizingTileLayer(featuresLayer);
-                return rasterizingLayer;
+                var rasterizingKmlLayer = new RasterizingTileLayer(featuresLayer);
+                return rasterizingKmlLayer;
             }
 
 
@@ -636,7 +636,7 @@ namespace draroTec.ViewModel.Shapefile
             IStyle style;
             // Polylines get only a line pen. All other shape types get a fill with alpha 128 over
             // the same colour, plus a 1-pixel outline.
-            if (fileStreamShp.ShapeType == ShapeType.Polyline)
+            if (fileStreamShp.ShapeType == ShapeType.PolyLine)
             {
                 style = new VectorStyle { Line = new Pen(shp.ShpColorAsColor, 2) };
             }
