@@ -27,6 +27,8 @@ namespace Xamarin.Essentials
 
     public class PickOptions
     {
+        public static PickOptions Images => new PickOptions();
+
         public FilePickerFileType FileTypes { get; set; }
     }
 

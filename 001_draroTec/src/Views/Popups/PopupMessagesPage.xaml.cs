@@ -20,37 +20,7 @@ namespace draroTec.Views.Popups
             try
             {
                 foreach (var m in messages)
-                {
-                    var message = currentCulture == "en" ? m.MessageTextEn : m.MessageText;
-                    if (message.Contains("<a"))
-                    {
-                        var htmlMatches = Regex.Matches(message, "(<a.*?>.*?</a>)", RegexOptions.Singleline);
-                        var endIndex = 0;
-                        var htmlStartText = string.Empty;
-                        var htmlText = string.Empty;
-                        var htmlLink = string.Empty;
-
-                        foreach (Match match in htmlMatches)
-                        {
-                            htmlStartText = message.Substring(endIndex, match.Index - endIndex);
-                            endIndex = match.Index + match.Length;
-                            htmlLink = Regex.Match(match.Value, "(?<=href=\\\")[\\S]+(?=\\\")").Value;
-                            htmlText = Regex.Replace(match.Value, "<.*?>", string.Empty);
-                        }
-                        var htmlEndText = message.Substring(endIndex);
-
-                        m.MessageTextFormatted1 = htmlStartText;
-                        m.MessageTextFormatted2 = htmlText;
-                        m.MessageTextFormatted3 = htmlLink;
-                        m.MessageTextFormatted4 = htmlEndText;
-                        messagesFormatted.Add(m);
-                    }
-                    else
-                    {
-                        m.MessageTextFormatted1 = message;
-                        messagesFormatted.Add(m);
-                    }
-                }
+                    messagesFormatted.Add(FormatMessage(m, currentCulture));
                 MessagesView.ItemsSource = messagesFormatted;
                 MessagesView.CurrentItemChanged += MessagesView_CurrentItemChanged;
 
@@ -69,6 +39,43 @@ namespace draroTec.Views.Popups
             {
                 ErrorLabel.IsVisible = true;
             }
+        }
+
+        /// <summary>
+        /// Splits the message's text in the culture's language around its link into the parts the
+        /// templates show: text before, link text, link address and text after; a message without
+        /// a link keeps its whole text in the first part.
+        /// </summary>
+        public static BelmetecMessage FormatMessage(BelmetecMessage m, string currentCulture)
+        {
+            var message = currentCulture == "en" ? m.MessageTextEn : m.MessageText;
+            if (message.Contains("<a"))
+            {
+                var htmlMatches = Regex.Matches(message, "(<a.*?>.*?</a>)", RegexOptions.Singleline);
+                var endIndex = 0;
+                var htmlStartText = string.Empty;
+                var htmlText = string.Empty;
+                var htmlLink = string.Empty;
+
+                foreach (Match match in htmlMatches)
+                {
+                    htmlStartText = message.Substring(endIndex, match.Index - endIndex);
+                    endIndex = match.Index + match.Length;
+                    htmlLink = Regex.Match(match.Value, "(?<=href=\\\")[\\S]+(?=\\\")").Value;
+                    htmlText = Regex.Replace(match.Value, "<.*?>", string.Empty);
+                }
+                var htmlEndText = message.Substring(endIndex);
+
+                m.MessageTextFormatted1 = htmlStartText;
+                m.MessageTextFormatted2 = htmlText;
+                m.MessageTextFormatted3 = htmlLink;
+                m.MessageTextFormatted4 = htmlEndText;
+            }
+            else
+            {
+                m.MessageTextFormatted1 = message;
+            }
+            return m;
         }
 
         private async void MessagesView_CurrentItemChanged(object sender, CurrentItemChangedEventArgs e)
