@@ -16,6 +16,7 @@ using Xunit;
 
 namespace draroTec.Tests
 {
+    [Collection(nameof(ServerSetting))]
     public class ServicesTests
     {
         [Fact]

@@ -793,6 +793,15 @@ namespace draroTec.Views
         }
 
         /// <summary>
+        /// The route panel's stop button turns the menu's route switch off, as the user would; the
+        /// switch's command then ends and saves the recording and hides the panel.
+        /// </summary>
+        private void StopRouteButton_Clicked(object sender, EventArgs e)
+        {
+            App.Locator.MasterMenu.DeselectRegisterRouteMenuItem();
+        }
+
+        /// <summary>
         /// Runs an identify against the current map server and, once it returns results, a
         /// GetFeatureInfo on each connected WMS service; the results page opens only after every
         /// service has answered, failed or thrown.
