@@ -19,6 +19,7 @@ namespace draroTec.Host
         static readonly HttpClient Http = new HttpClient();
         readonly UiThread _ui;
         readonly string _storeFolder;
+        static bool _hosted;
 
         FormsPlatform(UiThread ui, string dataFolder)
         {
@@ -27,8 +28,13 @@ namespace draroTec.Host
         }
 
         /// <summary>Sets up Forms as the Android platform would, with the UI thread given.</summary>
-        public static void Init(UiThread ui, string dataFolder)
+        public static void Init(UiThread ui, string dataFolder, bool host = false)
         {
+            // Once the host has started the app, later calls (tests of single classes in the same
+            // process) leave the app's platform as it is.
+            if (_hosted)
+                return;
+            _hosted = host;
             Device.PlatformServices = new FormsPlatform(ui, dataFolder);
             Device.SetIdiom(TargetIdiom.Phone);
             Device.Info = new PhoneInfo();

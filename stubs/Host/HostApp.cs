@@ -52,7 +52,7 @@ namespace draroTec.Host
             DeviceHost.DataDirectory = Path.Combine(Path.GetFullPath(dataFolder), "data");
             var host = _current = new HostApp(echo);
             DeviceHost.Requested += Print;
-            FormsPlatform.Init(host.Ui, DeviceHost.DataDirectory);
+            FormsPlatform.Init(host.Ui, DeviceHost.DataDirectory, true);
             DependencyService.Register<IBatteryInfo, BatteryInfo>();
             DependencyService.Register<IMessageService, MessageService>();
             DependencyService.Register<INotificationService, NotificationService>();

@@ -216,7 +216,8 @@ namespace draroTec.Stubs
 
         /// <summary>
         /// Parses the where-clause forms the app sends: terms "field = 'text'", "field &lt;&gt; 1",
-        /// "field like 'te%'" joined by "and" ('' inside quotes, "+" as a space). Null if it does not parse.
+        /// "field like 'te%'" joined by "and" ('' inside quotes, "+" as a space); "=" ignores trailing blanks, as SQL
+        /// compares the blank-padded text fields. Null if it does not parse.
         /// </summary>
         private static Func<IAttributesTable, bool> ParseWhere(string where)
         {
@@ -235,7 +236,7 @@ namespace draroTec.Stubs
                 Func<string, bool> compare = term.Groups[2].Value.ToLowerInvariant() switch
                 {
                     "like" => s => s != null && like.IsMatch(s),
-                    "=" => s => s == value,
+                    "=" => s => s?.TrimEnd() == value.TrimEnd(),
                     _ => s => s != null && s != value
                 };
                 var previous = test;
