@@ -181,6 +181,7 @@ namespace draroTec.Host
             ListView list => Rows(list).Select(r => (Element)r.Cell),
             ViewCell cell => new Element[] { cell.View },
             CarouselView carousel => CurrentItemView(carousel),
+            ItemsView items => ItemViews(items),
             ContentPage page => new Element[] { page.Content },
             Page _ => Enumerable.Empty<Element>(),
             _ => ((IElementController)element).LogicalChildren
@@ -220,6 +221,27 @@ namespace draroTec.Host
             if (!Equals(carousel.CurrentItem, item))
                 carousel.CurrentItem = item;
             return new[] { view };
+        }
+
+        /// <summary>The views of a collection's items made from its template, as a renderer does.</summary>
+        static IEnumerable<Element> ItemViews(ItemsView items)
+        {
+            var made = ((IElementController)items).LogicalChildren.OfType<View>().ToList();
+            if (items.ItemsSource == null || items.ItemTemplate == null)
+                return made;
+            return items.ItemsSource.Cast<object>().Select(item =>
+            {
+                var view = made.FirstOrDefault(v => Equals(v.BindingContext, item));
+                if (view == null)
+                {
+                    var template = items.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : items.ItemTemplate;
+                    view = (View)template.CreateContent();
+                    view.BindingContext = item;
+                    items.AddLogicalChild(view);
+                }
+
+                return view;
+            }).ToList();
         }
 
         /// <summary>What a tap can reach, front first: the top popup, else the tabs, the toolbar and the page in front.</summary>

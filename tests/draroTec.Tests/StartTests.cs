@@ -5,6 +5,10 @@ using draroTec.Resources.Localization;
 using Xamarin.Forms;
 using Xunit;
 
+// Forms' platform and ServerSetting are process-wide: the tests that set their own (FormsPlatform.Init,
+// ServerSetting.Address) must not run while the app's tests do.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace draroTec.Tests
 {
     /// <summary>

@@ -489,20 +489,7 @@ namespace draroTec.Views
                             listActionList.Add(AppResources.EditPoint);
                             listActionList.Add(AppResources.InsertPoint);
 
-                            int popupCount = 0;
                             PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                            // This handler is added to the shared Popped event and never removed,
-                            // so one is added for every menu opened. popupCount makes it act only
-                            // on the second pop it sees.
-                            PopupNavigation.Instance.Popped += (_, _) =>
-                                {
-                                    if (popupCount == 1)
-                                    {
-                                        _editingPoint = false;
-                                        App.Locator.Map.MapMeasureViewModel.RefreshMeasureDistance(true);
-                                    }
-                                    popupCount++;
-                                };
                             newPopupPage.OptionSelected += (option, _) =>
                             {
                                 if (Equals(option, AppResources.DeletePoint))
@@ -556,18 +543,7 @@ namespace draroTec.Views
                             listActionList.Add(AppResources.EditPoint);
                             listActionList.Add(AppResources.InsertPoint);
 
-                            int popupCount = 0;
                             PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                            PopupNavigation.Instance.Popped += (_, _) =>
-                                {
-                                    if (popupCount == 1)
-                                    {
-                                        _editingPoint = false;
-                                        App.Locator.Map.MapMeasureViewModel.RefreshMeasureArea(true);
-                                    }
-
-                                    popupCount++;
-                                };
                             newPopupPage.OptionSelected += (option, _) =>
                             {
                                 if (Equals(option, AppResources.DeletePoint))
