@@ -103,6 +103,7 @@ namespace draroTec.Views
                     DistanceLabel.Text = AppResources.Distance;
                     MeasureAreaLabel.Text = AppResources.MeasureResult;
                     BlockLabel.Text = AppResources.Block;
+                    NoInternetBanner.Text = AppResources.NoInternet;
                 };
             }
             catch (Exception exception)

@@ -99,6 +99,7 @@ namespace draroTec.ViewModel.BelmetecMaps
                         _prevTime = DateTime.ParseExact(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), "dd-MM-yyyy HH:mm:ss",
             null);
                     }
+                    SelectedBelmetecMapItem = selected;
                     
                     // PopToRootAsync gets called earlier than the map is updated, so first set state of the map then change page state
                     if (Application.Current.MainPage is FlyoutPage flyoutPage)
