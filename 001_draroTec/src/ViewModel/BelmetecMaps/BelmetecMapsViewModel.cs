@@ -99,6 +99,8 @@ namespace draroTec.ViewModel.BelmetecMaps
                         _prevTime = DateTime.ParseExact(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), "dd-MM-yyyy HH:mm:ss",
             null);
                     }
+                    // Set after the report: the pages still bound to this view model raise the
+                    // selection again, and the throttle keeps those from being reported twice.
                     SelectedBelmetecMapItem = selected;
                     
                     // PopToRootAsync gets called earlier than the map is updated, so first set state of the map then change page state
