@@ -103,6 +103,7 @@ namespace draroTec.Views
                     DistanceLabel.Text = AppResources.Distance;
                     MeasureAreaLabel.Text = AppResources.MeasureResult;
                     BlockLabel.Text = AppResources.Block;
+                    NoInternetBanner.Text = AppResources.NoInternet;
                 };
             }
             catch (Exception exception)
@@ -489,20 +490,7 @@ namespace draroTec.Views
                             listActionList.Add(AppResources.EditPoint);
                             listActionList.Add(AppResources.InsertPoint);
 
-                            int popupCount = 0;
                             PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                            // This handler is added to the shared Popped event and never removed,
-                            // so one is added for every menu opened. popupCount makes it act only
-                            // on the second pop it sees.
-                            PopupNavigation.Instance.Popped += (_, _) =>
-                                {
-                                    if (popupCount == 1)
-                                    {
-                                        _editingPoint = false;
-                                        App.Locator.Map.MapMeasureViewModel.RefreshMeasureDistance(true);
-                                    }
-                                    popupCount++;
-                                };
                             newPopupPage.OptionSelected += (option, _) =>
                             {
                                 if (Equals(option, AppResources.DeletePoint))
@@ -556,18 +544,7 @@ namespace draroTec.Views
                             listActionList.Add(AppResources.EditPoint);
                             listActionList.Add(AppResources.InsertPoint);
 
-                            int popupCount = 0;
                             PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                            PopupNavigation.Instance.Popped += (_, _) =>
-                                {
-                                    if (popupCount == 1)
-                                    {
-                                        _editingPoint = false;
-                                        App.Locator.Map.MapMeasureViewModel.RefreshMeasureArea(true);
-                                    }
-
-                                    popupCount++;
-                                };
                             newPopupPage.OptionSelected += (option, _) =>
                             {
                                 if (Equals(option, AppResources.DeletePoint))
