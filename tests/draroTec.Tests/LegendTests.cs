@@ -11,7 +11,7 @@ using Xunit;
 
 namespace draroTec.Tests
 {
-    [Collection("App")]
+    [Collection(nameof(ServerSetting))]
     public class LegendTests
     {
         static LegendTests() =>

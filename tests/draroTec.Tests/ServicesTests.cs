@@ -16,7 +16,7 @@ using Xunit;
 
 namespace draroTec.Tests
 {
-    [Collection("App")]
+    [Collection(nameof(ServerSetting))]
     public class ServicesTests
     {
         [Fact]
