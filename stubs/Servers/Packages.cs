@@ -1,6 +1,6 @@
 // Stand-in for the offline package server (/drarotec/): the tiles zip of an inspectorate (one
 // MBTiles file, rows in XYZ order as the app reads them) and the subareas zip (one SQLite file
-// with the columns the app copies), both built on request from the data.
+// with the columns the app copies), both built on request from the data, and each map folder's date.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -42,6 +42,10 @@ namespace draroTec.Stubs
         /// </summary>
         private static Reply Package(string path)
         {
+            // A map's folder answers with the date of that map's newest data, which the app
+            // compares with the dates of the extents it downloaded of it.
+            if (Regex.IsMatch(path, "^/drarotec/[^/]+$") && FindService(path[10..], out _) != null)
+                return new Reply(200, "text/plain", Array.Empty<byte>(), PackageDate);
             var match = Regex.Match(path, @"^/drarotec/([^/]+)/((\d\d)-(\d\d)_(.+)\.(mbtiles|sqlite))\.zip$");
             if (!match.Success)
                 return NotFound;

@@ -47,6 +47,7 @@ namespace draroTec.Model.OfflineData
             set
             {
                 _timeStamp = value;
+                OnPropertyChanged(nameof(TimeStamp));
                 OnPropertyChanged(nameof(UpdateNeeded));
             }
         }

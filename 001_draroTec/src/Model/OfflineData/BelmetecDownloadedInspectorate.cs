@@ -51,6 +51,7 @@ namespace draroTec.Model.OfflineData
             set
             {
                 _timeStamp = value;
+                OnPropertyChanged(nameof(TimeStamp));
                 OnPropertyChanged(nameof(UpdateNeeded));
             }
         }
