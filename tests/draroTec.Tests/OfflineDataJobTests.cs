@@ -125,7 +125,9 @@ namespace draroTec.Tests
             Assert.Equal(new[] { "inspectorate", "polska", "points" },
                 _host.Ui.Invoke(() => App.Locator.Map.MapControl.Map.Layers.Select(x => x.Name).Take(3).ToList()));
             // The country file is not shipped: the map draws without it.
-            Assert.Contains("picture:", _host.Run("picture " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "offline.png")));
+            var picture = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "offline.png");
+            Assert.Contains("picture:", _host.Run("picture " + picture));
+            File.Delete(picture);
 
             // The stand description of a downloaded subarea.
             ZoomTo("21.38,52.0573", 2000);
