@@ -36,7 +36,10 @@ namespace draroTec.Tests
             ToMap();
             Assert.Equal(new[] { "OpenStreetMap", Basic }, Layers().Take(2));
 
-            // The base map's tiles (beige) and the thematic map's green tiles over them.
+            // The base map's tiles (beige) and the thematic map's green tiles over them, seen from
+            // the start's country-wide view (another job may have zoomed in).
+            var (x, y) = SphericalMercator.FromLonLat(19.48, 52.06);
+            _host.Ui.Invoke(() => Navigator.CenterOnAndZoomTo(new MPoint(x, y), Navigator.Resolutions[6]));
             var picture = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
             _host.Run("picture " + picture);
             using (var bitmap = SKBitmap.Decode(picture))
