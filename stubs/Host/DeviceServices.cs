@@ -7,10 +7,13 @@ using Xamarin.Forms;
 
 namespace draroTec.Host
 {
-    /// <summary>The app is never restricted in the background here; opening its settings is printed.</summary>
-    class BatteryInfo : IBatteryInfo
+    /// <summary>The app is restricted in the background while BackgroundRestricted is set; opening its settings is printed.</summary>
+    public class BatteryInfo : IBatteryInfo
     {
-        public bool CheckIsBackgroundRestricted() => false;
+        /// <summary>The device's battery saving restricts the app in the background.</summary>
+        public static bool BackgroundRestricted { get; set; }
+
+        public bool CheckIsBackgroundRestricted() => BackgroundRestricted;
 
         public void OpenAppSettings() => HostApp.Print("app settings opened");
     }

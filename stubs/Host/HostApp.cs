@@ -131,7 +131,7 @@ namespace draroTec.Host
                 case "map": MapOnTop()?.Tap(new Position(numbers[1], numbers[0]), numbers.Length > 2 ? (int)numbers[2] : 1); break;
                 case "drag": Drag(numbers); break;
                 case "gps": Gps(numbers[0], numbers[1]); break;
-                case "heading": DeviceHost.ReportHeading(numbers[0]); break;
+                case "heading": Heading(numbers[0]); break;
                 case "file": DeviceHost.NextPick = Path.GetFullPath(Unquote(rest)); break;
                 case "online": DeviceHost.Online = rest == "on"; break;
                 case "sleep": App.SendSleep(); break;
@@ -189,6 +189,16 @@ namespace draroTec.Host
             DeviceHost.SetLocation(latitude, longitude);
             _lastFix = new GpsFix(latitude, longitude) { Speed = speed, Timestamp = time };
             CrossGeolocator.Current.ReportPosition(_lastFix);
+        }
+
+        /// <summary>
+        /// The device, lying flat, turned to a heading in degrees: the compass reads it, and the
+        /// orientation sensor gives the same turn about the up axis (counter-clockwise positive).
+        /// </summary>
+        static void Heading(double degrees)
+        {
+            DeviceHost.ReportHeading(degrees);
+            DeviceHost.ReportOrientation(System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitZ, (float)(-degrees * Math.PI / 180)));
         }
 
         MapControl MapOnTop()

@@ -205,9 +205,13 @@ namespace draroTec.ViewModel.Map
             IPointStyle
                 symbol = locationFeatures.First().Styles.ToList()[0] as
                     IPointStyle;
+            // Removing before adding keeps exactly one handler attached, on every update, so the
+            // marker turns again after ShowLocation(false) has detached it.
+            OrientationSensor.ReadingChanged -= OrientationSensor_ReadingChanged;
+            OrientationSensor.ReadingChanged += OrientationSensor_ReadingChanged;
             // A marker already scaled to 0.1 already carries the custom bitmap, so the restyle and
-            // sensor setup run only on the first update. Comparing the double for exact equality
-            // holds because the scale is set to the literal 0.1 just below.
+            // the sensor start run only on the first update. Comparing the double for exact
+            // equality holds because the scale is set to the literal 0.1 just below.
             if (symbol != null && symbol.SymbolScale != 0.1)
             {
                 locationFeatures.ElementAt(0).Styles.Clear();
@@ -216,10 +220,6 @@ namespace draroTec.ViewModel.Map
                 {
                     Image = "embedded://draroTec.Resources.location.png", SymbolScale = 0.1
                 });
-                // Removing before adding keeps exactly one handler attached when this block runs
-                // more than once.
-                OrientationSensor.ReadingChanged -= OrientationSensor_ReadingChanged;
-                OrientationSensor.ReadingChanged += OrientationSensor_ReadingChanged;
 
                 try
                 {
