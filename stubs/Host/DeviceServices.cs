@@ -5,6 +5,14 @@ using System.Threading.Tasks;
 using draroTec.Services;
 using Xamarin.Forms;
 
+// Registered as the Android head does, so view models made before the host starts (tests of
+// single classes) find them too.
+[assembly: Dependency(typeof(draroTec.Host.BatteryInfo))]
+[assembly: Dependency(typeof(draroTec.Host.MessageService))]
+[assembly: Dependency(typeof(draroTec.Host.NotificationService))]
+[assembly: Dependency(typeof(draroTec.Host.FontService))]
+[assembly: Dependency(typeof(draroTec.Host.LocationService))]
+
 namespace draroTec.Host
 {
     /// <summary>The app is restricted in the background while BackgroundRestricted is set; opening its settings is printed.</summary>

@@ -53,11 +53,6 @@ namespace draroTec.Host
             var host = _current = new HostApp(echo);
             DeviceHost.Requested += Print;
             FormsPlatform.Init(host.Ui, DeviceHost.DataDirectory, true);
-            DependencyService.Register<IBatteryInfo, BatteryInfo>();
-            DependencyService.Register<IMessageService, MessageService>();
-            DependencyService.Register<INotificationService, NotificationService>();
-            DependencyService.Register<IFontService, FontService>();
-            DependencyService.Register<ILocationService, LocationService>();
             MessagingCenter.Subscribe<Page, AlertArguments>(host, Page.AlertSignalName, (page, alert) => host.Open(alert,
                 $"alert: {alert.Title}: {alert.Message}", new[] { alert.Accept, alert.Cancel }, b => alert.SetResult(b != null && b == alert.Accept)));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(host, Page.ActionSheetSignalName, (page, sheet) => host.Open(sheet,
