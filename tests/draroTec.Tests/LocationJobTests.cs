@@ -36,7 +36,7 @@ namespace draroTec.Tests
 
         private T Ui<T>(Func<T> work) => _host.Ui.Invoke(work);
 
-        /// <summary>The screen once it shows the text (timers and server answers come later), at most 5 s.</summary>
+        /// <summary>The screen once it is as wanted (timers and server answers come later), waiting at most 5 s.</summary>
         private string ShowWhen(Func<string, bool> shown)
         {
             var screen = Run("show");
