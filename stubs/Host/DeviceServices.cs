@@ -5,12 +5,23 @@ using System.Threading.Tasks;
 using draroTec.Services;
 using Xamarin.Forms;
 
+// Registered as the Android head does, so view models made before the host starts (tests of
+// single classes) find them too.
+[assembly: Dependency(typeof(draroTec.Host.BatteryInfo))]
+[assembly: Dependency(typeof(draroTec.Host.MessageService))]
+[assembly: Dependency(typeof(draroTec.Host.NotificationService))]
+[assembly: Dependency(typeof(draroTec.Host.FontService))]
+[assembly: Dependency(typeof(draroTec.Host.LocationService))]
+
 namespace draroTec.Host
 {
-    /// <summary>The app is never restricted in the background here; opening its settings is printed.</summary>
-    class BatteryInfo : IBatteryInfo
+    /// <summary>The app is restricted in the background while BackgroundRestricted is set; opening its settings is printed.</summary>
+    public class BatteryInfo : IBatteryInfo
     {
-        public bool CheckIsBackgroundRestricted() => false;
+        /// <summary>The device's battery saving restricts the app in the background.</summary>
+        public static bool BackgroundRestricted { get; set; }
+
+        public bool CheckIsBackgroundRestricted() => BackgroundRestricted;
 
         public void OpenAppSettings() => HostApp.Print("app settings opened");
     }
