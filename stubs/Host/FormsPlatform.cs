@@ -35,6 +35,9 @@ namespace draroTec.Host
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();
         }
 
+        /// <summary>True while an animation runs (the ticker is on); the host waits for it to end.</summary>
+        internal static bool Animating { get; private set; }
+
         public bool IsInvokeRequired => !_ui.IsCurrent;
 
         public OSAppTheme RequestedTheme => OSAppTheme.Light;
@@ -123,10 +126,17 @@ namespace draroTec.Host
 
             public UiTicker(UiThread ui) => _ui = ui;
 
-            protected override void EnableTimer() =>
+            protected override void EnableTimer()
+            {
+                Animating = true;
                 _timer = new Timer(_ => _ui.BeginInvoke(() => SendSignals()), null, 16, 16);
+            }
 
-            protected override void DisableTimer() => _timer?.Dispose();
+            protected override void DisableTimer()
+            {
+                Animating = false;
+                _timer?.Dispose();
+            }
         }
 
         class FolderStore : IIsolatedStorageFile

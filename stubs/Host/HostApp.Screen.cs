@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
+using Udara.Plugin.XFColorPickerControl;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -388,12 +389,17 @@ namespace draroTec.Host
             }
         }
 
+        /// <summary>A picker's or carousel's item; on a colour picker, a touch on its middle (full-hue) row, index percent across.</summary>
         void Pick(string key, int index)
         {
-            switch (Near(key, e => e is Picker || e is CarouselView))
+            switch (Near(key, e => e is Picker || e is CarouselView || e is ColorPicker))
             {
                 case Picker picker: picker.SelectedIndex = index; break;
                 case CarouselView carousel: carousel.Position = index; break;
+                case ColorPicker colours:
+                    colours.PointerRingPositionXUnits = index / 100d;
+                    colours.PointerRingPositionYUnits = 0.5;
+                    break;
             }
         }
 

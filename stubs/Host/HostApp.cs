@@ -49,6 +49,9 @@ namespace draroTec.Host
         /// </summary>
         public static HostApp Start(string dataFolder, TextWriter echo = null)
         {
+            // Threads for the app's background work at once: a pool growing a thread at a time (on a
+            // machine of few cores) leaves that work queued while the screen looks settled.
+            ThreadPool.SetMinThreads(32, 32);
             DeviceHost.DataDirectory = Path.Combine(Path.GetFullPath(dataFolder), "data");
             var host = _current = new HostApp(echo);
             DeviceHost.Requested += Print;
@@ -216,7 +219,8 @@ namespace draroTec.Host
 
         /// <summary>
         /// Shows the screen on the UI thread until a round passes in which nothing else ran there,
-        /// for at most SettleTime.
+        /// no background work (the app's database writes) waits on the thread pool and no animation
+        /// runs, for at most SettleTime.
         /// </summary>
         void Settle()
         {
@@ -237,7 +241,7 @@ namespace draroTec.Host
                 }
 
                 var executed = Ui.Executed;
-                if (executed == last + 1)
+                if (executed == last + 1 && ThreadPool.PendingWorkItemCount == 0 && !FormsPlatform.Animating)
                     return;
                 last = executed;
                 Thread.Sleep(100);

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Schema;
@@ -367,7 +368,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                                     {
                                         List<Tuple<FileResult, string>> fileInZip = await Unzip(pickedFile);
 
-                                        foreach (var file in fileInZip)
+                                        // Photos in the zip are read with their point or route, not on their own.
+                                        foreach (var file in fileInZip.Where(x => x.Item1.FileName.EndsWith("kml") || x.Item1.FileName.EndsWith("gpx")))
                                         {
                                             if(file.Item1 != null) fileToProcess = file.Item1;
                                             if(!string.IsNullOrEmpty(file.Item2)) photoFolderName = file.Item2;
@@ -487,8 +489,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                             }
                         }
 
-                        var fileResult = new FileResult(Path.Combine(destinationPath, entryNameWithoutFolder));
-                        filesInZip.Add(new Tuple<FileResult, string>(fileResult, entryNameWithoutFolder));
+                        var fileResult = new FileResult(dest);
+                        filesInZip.Add(new Tuple<FileResult, string>(fileResult, zipFileNameWithoutExtension));
                     }
 
                     return filesInZip;
@@ -752,8 +754,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                 foreach (var selectedPoint in selectedPoints)
                 {
                     kml += "<Placemark>\n";
-                    kml += "  <name>" + selectedPoint.Name + "</name>\n";
-                    kml += "  <description>" + selectedPoint.Description + "</description>\n";
+                    kml += "  <name>" + SecurityElement.Escape(selectedPoint.Name) + "</name>\n";
+                    kml += "  <description>" + SecurityElement.Escape(selectedPoint.Description) + "</description>\n";
                     kml += "  <Point>\n";
                     kml += "      <coordinates>" + selectedPoint.X.ToString().Replace(',', '.') + "," + selectedPoint.Y.ToString().Replace(',', '.') + "</coordinates>\n";
                     kml += "  </Point>\n";
@@ -773,8 +775,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                 foreach (var selectedPoint in selectedPoints)
                 {                    
                     gpx += "<wpt lat=\"" + selectedPoint.Y.ToString().Replace(',', '.') + "\" lon=\"" + selectedPoint.X.ToString().Replace(',', '.') + "\">\n";
-                    gpx += "  <name>" + selectedPoint.Name + "</name>\n";
-                    gpx += "  <desc>" + selectedPoint.Description + "</desc>\n";
+                    gpx += "  <name>" + SecurityElement.Escape(selectedPoint.Name) + "</name>\n";
+                    gpx += "  <desc>" + SecurityElement.Escape(selectedPoint.Description) + "</desc>\n";
                     gpx += "</wpt>\n";
                 }
                 gpx += "</gpx>";
@@ -799,8 +801,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                     }
 
                     kml += "<Placemark>\n";
-                    kml += "  <name>" + selectedRoute.Name + "</name>\n";
-                    kml += "  <description>" + selectedRoute.Description + " (" + selectedRoute.Duration + ")</description>\n";
+                    kml += "  <name>" + SecurityElement.Escape(selectedRoute.Name) + "</name>\n";
+                    kml += "  <description>" + SecurityElement.Escape(selectedRoute.Description + " (" + selectedRoute.Duration + ")") + "</description>\n";
                     kml += "  <LineString>\n";
                     kml += "      <coordinates>\n" + linePoints;
                     kml += "      </coordinates>\n";
@@ -828,8 +830,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                     }
 
                     gpx += "<trk>\n";
-                    gpx += "  <name>" + selectedRoute.Name + "</name>\n";
-                    gpx += "  <desc>" + selectedRoute.Description + " (" + selectedRoute.Duration + ")</desc>\n";
+                    gpx += "  <name>" + SecurityElement.Escape(selectedRoute.Name) + "</name>\n";
+                    gpx += "  <desc>" + SecurityElement.Escape(selectedRoute.Description + " (" + selectedRoute.Duration + ")") + "</desc>\n";
                     gpx += "  <trkseg>\n";
                     gpx += " " + linePoints;
                     gpx += "  </trkseg>\n";
@@ -1514,7 +1516,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
             var showAll = Points.All(x => x.Visible);
             var anyVisible = Points.Any(x => x.Visible);
             if ((showAll && !ShowAllPoints) || (ShowAllPoints && !anyVisible)) {
-                _pointVisibleChanging = true;
+                // Set only on a real change: only then does the switch's command run and clear it.
+                _pointVisibleChanging = ShowAllPoints != showAll;
                 ShowAllPoints = showAll;
             }
         }
@@ -1635,7 +1638,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
             var showAll = Routes.All(x => x.Visible);
             var anyVisible = Routes.Any(x => x.Visible);
             if ((showAll && !ShowAllRoutes) || (ShowAllRoutes && !anyVisible)) {
-                _routeVisibleChanging = true;
+                // Set only on a real change: only then does the switch's command run and clear it.
+                _routeVisibleChanging = ShowAllRoutes != showAll;
                 ShowAllRoutes = showAll;
             }
         }
