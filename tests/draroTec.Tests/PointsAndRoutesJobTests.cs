@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using draroTec.Host;
 using draroTec.Model.DatabaseItems;
@@ -30,7 +31,7 @@ namespace draroTec.Tests
         public PointsAndRoutesJobTests(AppFixture app) => _host = app.Host;
 
         [Fact]
-        public void Import_TellsPointsFromRoutesAndSkipsDuplicateNamesWithTheMessage()
+        public void Import_TellsPointsFromRoutesSkipsDuplicateNamesWithTheMessageAndReadsZips()
         {
             Open();
             Assert.Contains($"*{R(() => AppResources.Routes)}*", _host.Run("show"));
@@ -41,6 +42,21 @@ namespace draroTec.Tests
             Assert.Contains(R(() => string.Format(AppResources.PointsExist, "Dąb, Buk")), Import(PointsKml, "points.kml"));
             _host.Run("tap OK");
             Assert.Equal(2, Points().Count);
+
+            // A zip as zip tools make it: folder entries, the file in a folder, the photos in foto/<name>/.
+            var zip = Path.Combine(_folder, "hand.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                foreach (var folder in new[] { "dane/", "foto/", "foto/Sosna/" })
+                    archive.CreateEntry(folder);
+                using (var gpx = new StreamWriter(archive.CreateEntry("dane/sosna.gpx").Open()))
+                    gpx.Write("<gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><wpt lat=\"52.03\" lon=\"19.53\"><name>Sosna</name></wpt></gpx>");
+                using (var photo = archive.CreateEntry("foto/Sosna/1.jpg").Open())
+                    photo.Write(new byte[] { 4, 5 });
+            }
+
+            Import(zip);
+            Assert.Equal(new byte[] { 4, 5 }, Points().Single(p => p.Name == "Sosna").Photos.Single().Photo);
             ToMap();
         }
 

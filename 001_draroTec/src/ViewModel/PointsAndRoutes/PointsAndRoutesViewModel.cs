@@ -462,6 +462,9 @@ namespace draroTec.ViewModel.PointsAndRoutes
                 {
                     while (s.GetNextEntry() is { } entry)
                     {
+                        // Folders come with the files in them.
+                        if (entry.IsDirectory)
+                            continue;
                         var entryNameWithoutFolder = entry.Name.Substring(entry.Name.LastIndexOf("/", StringComparison.Ordinal) + 1);
                         var entryFolder = entry.Name.Contains("/") ? entry.Name.Substring(0, entry.Name.LastIndexOf("/", StringComparison.Ordinal)) : string.Empty;
 
