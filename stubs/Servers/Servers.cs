@@ -35,7 +35,7 @@ namespace draroTec.Stubs
 
         private sealed record Layer(int Id, string Name, string Key, bool Visible, string Data, Func<IAttributesTable, bool> Filter, string[] Legend);
 
-        private sealed record Service(string Name, string Title, uint Color, Layer[] Layers);
+        private sealed record Service(string Name, string Title, uint Color, Layer[] Layers, string Crs);
 
         private static readonly GeometryFactory Factory = new GeometryFactory(new PrecisionModel(), 3857);
         private static readonly JObject Config = JObject.Parse(Resource("services.json"));
@@ -45,7 +45,8 @@ namespace draroTec.Stubs
             p => new Service(p.Name, (string)p.Value["title"] ?? p.Name, Convert.ToUInt32((string)p.Value["color"], 16),
                 ((bool?)p.Value["common"] == true ? Config["common"].Concat(p.Value["layers"]) : p.Value["layers"]).Select(l =>
                     new Layer((int)l["id"], (string)l["name"], (string)l["key"] ?? (string)l["id"], (bool?)l["visible"] ?? true,
-                        (string)l["data"], ParseWhere((string)l["where"]), l["legend"]?.ToObject<string[]>() ?? new[] { "" })).ToArray()));
+                        (string)l["data"], ParseWhere((string)l["where"]), l["legend"]?.ToObject<string[]>() ?? new[] { "" })).ToArray(),
+                (string)p.Value["crs"] ?? "EPSG:3857"));
         private static readonly DateTime PackageDate = DateTime.Parse((string)Config["packageDate"], CultureInfo.InvariantCulture,
             DateTimeStyles.AdjustToUniversal);
         private static readonly ConcurrentDictionary<(int, int, uint), byte[]> Pngs = new ConcurrentDictionary<(int, int, uint), byte[]>();

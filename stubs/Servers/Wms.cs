@@ -1,8 +1,9 @@
-// Stand-in for a WMS server (1.3.0, EPSG:3857): capabilities, GetMap and legend pictures
+// Stand-in for a WMS server (1.3.0, EPSG:3857 or the service's "crs"): capabilities, GetMap and legend pictures
 // (placeholders) and GetFeatureInfo, which selects the features of the queried layers under the
 // clicked pixel. Addresses in the capabilities keep the asked host, for the app's server
-// setting to send on. ".../{Service}/MapServer/WMSServer" answers for that map service; any other
-// address answers for the "Obszary_chronione" service of Data/services.json.
+// setting to send on. ".../{Service}/MapServer/WMSServer" answers for that map service (not found
+// for an unknown one); any other address answers for the "Obszary_chronione" service of
+// Data/services.json.
 using System;
 using System.Collections.Specialized;
 using System.Globalization;
@@ -22,7 +23,9 @@ namespace draroTec.Stubs
         private static Reply Wms(string host, string path, string operation, NameValueCollection args)
         {
             var match = Regex.Match(path, @"/([^/]+)/MapServer/WMSServer", RegexOptions.IgnoreCase);
-            var service = (match.Success ? FindService(match.Groups[1].Value, out _) : null) ?? Services["Obszary_chronione"];
+            var service = match.Success ? FindService(match.Groups[1].Value, out _) : Services["Obszary_chronione"];
+            if (service == null)
+                return NotFound;
             var box = Numbers(args["BBOX"]);
             var (width, height) = (int.Parse(args["WIDTH"] ?? "20"), int.Parse(args["HEIGHT"] ?? "20"));
             if (operation == "getcapabilities")
@@ -72,13 +75,13 @@ namespace draroTec.Stubs
                     new XElement(W + "Request", Operation("GetCapabilities", "text/xml"), Operation("GetMap", "image/png"),
                         Operation("GetFeatureInfo", "text/xml", "application/vnd.ogc.gml")),
                     new XElement(W + "Exception", new XElement(W + "Format", "XML")),
-                    new XElement(W + "Layer", new XElement(W + "Title", service.Title), new XElement(W + "CRS", "EPSG:3857"),
+                    new XElement(W + "Layer", new XElement(W + "Title", service.Title), new XElement(W + "CRS", service.Crs),
                         new XElement(W + "EX_GeographicBoundingBox", new XElement(W + "westBoundLongitude", min[0]),
                             new XElement(W + "eastBoundLongitude", max[0]), new XElement(W + "southBoundLatitude", min[1]),
                             new XElement(W + "northBoundLatitude", max[1])),
                         Box(extent),
                         service.Layers.Select(l => new XElement(W + "Layer", new XAttribute("queryable", "1"),
-                            new XElement(W + "Name", l.Key), new XElement(W + "Title", Pick(l.Name, false)), new XElement(W + "CRS", "EPSG:3857"),
+                            new XElement(W + "Name", l.Key), new XElement(W + "Title", Pick(l.Name, false)), new XElement(W + "CRS", service.Crs),
                             Box(Extent(new[] { l })),
                             new XElement(W + "Style", new XElement(W + "Name", "default"), new XElement(W + "Title", "default"),
                                 new XElement(W + "LegendURL", new XAttribute("width", 20), new XAttribute("height", 20),

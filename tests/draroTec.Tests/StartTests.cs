@@ -9,7 +9,9 @@ namespace draroTec.Tests
 {
     /// <summary>
     /// The app as the host starts it, with a fresh data folder. Forms and the device are
-    /// process-wide, so all tests that run the app share this one start: [Collection("App")].
+    /// process-wide, so all tests that run the app share this one start: [Collection("App")],
+    /// which runs alone, after the other tests, that set Forms, the data folder and the server
+    /// address for themselves.
     /// </summary>
     public sealed class AppFixture : IDisposable
     {
@@ -20,7 +22,7 @@ namespace draroTec.Tests
         public void Dispose() => Host.Dispose();
     }
 
-    [CollectionDefinition("App")]
+    [CollectionDefinition("App", DisableParallelization = true)]
     public class AppCollection : ICollectionFixture<AppFixture>
     {
     }

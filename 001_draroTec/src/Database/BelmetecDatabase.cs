@@ -108,7 +108,15 @@ namespace draroTec.Database
         public ObservableCollection<BelmetecShp> GetShapefilesAsync() =>
             Locked(c => new ObservableCollection<BelmetecShp>(c.Table<BelmetecShp>().ToList()));
 
-        public Task SaveShpAsync(BelmetecShp shp) => _database.RunInTransactionAsync(c => Upsert(c, shp));
+        /// <summary>
+        /// Inserts a new shapefile and updates a stored one. A save that comes late for a deleted
+        /// shapefile (its list row being unbound resets the label column) does not store it again.
+        /// </summary>
+        public Task SaveShpAsync(BelmetecShp shp) => _database.RunInTransactionAsync(c =>
+        {
+            if (shp.ShpId == 0) c.Insert(shp);
+            else c.Update(shp);
+        });
 
         public Task DeleteShpAsync(BelmetecShp shp) => _database.DeleteAsync(shp);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using SQLite;
@@ -19,6 +20,7 @@ namespace draroTec.Model.DatabaseItems
         private string _name;
         private string _address;
         private bool _connected;
+        private IList<BelmetecWmsServiceLayer> _layers = new List<BelmetecWmsServiceLayer>();
 
         [PrimaryKey, AutoIncrement]
         public int WmsId { get; set; }
@@ -83,10 +85,27 @@ namespace draroTec.Model.DatabaseItems
         public bool IsServicePredefined { get; set; }
 
         /// <summary>
-        /// Service layers, stored in their own table.
+        /// Service layers, stored in their own table. Unless the service ignores its layers, a
+        /// layer switched on or off makes the service connected while any layer is, and raises
+        /// ConnectedChanged so the choice is saved.
         /// </summary>
         [Ignore]
-        public IList<BelmetecWmsServiceLayer> Layers { get; set; } = new List<BelmetecWmsServiceLayer>();
+        public IList<BelmetecWmsServiceLayer> Layers
+        {
+            get => _layers;
+            set
+            {
+                _layers = value;
+                foreach (var layer in value)
+                    layer.PropertyChanged += (s, e) =>
+                    {
+                        if (IgnoreLayers) return;
+                        _connected = _layers.Any(x => x.Connected);
+                        ConnectedChanged?.Invoke(this, EventArgs.Empty);
+                        OnPropertyChanged(nameof(Connected));
+                    };
+            }
+        }
 
         /// <summary>
         /// WMS version from the capabilities, looked up on the first feature info request.

@@ -88,9 +88,10 @@ namespace draroTec.ViewModel.Map
             var projAttributeForPUWG92 = new ProjectionWithPUWG92();
             var visibleShps = App.Locator.Shapefile.Shapefiles.Where(x => x.Visible).ToList();
             foreach (var belmetecShp in visibleShps) {
-                // Only shapefiles drawn through a rasterizing tile layer over a shapefile source
-                // can be hit-tested; any other layer shape is skipped.
-                var shapeFile = (((belmetecShp.Layer as RasterizingTileLayer)?.SourceLayer as Layer)?.DataSource as ShapeFile);
+                // Only shapefiles can be hit-tested; KML and GPX layers are skipped. The drawn layer
+                // reads the file through a projecting provider, so the file is opened again here in
+                // its own CRS.
+                using var shapeFile = belmetecShp.IsShpFile ? App.Locator.Shapefile.ReadShapeFile(belmetecShp) : null;
                 if (shapeFile == null) continue;
                 // Copied because the projection call below writes into the point, and the caller's
                 // position must stay in map coordinates for the next shapefile.
@@ -134,11 +135,12 @@ namespace draroTec.ViewModel.Map
                         break;
                     case ShapeType.PolyLine:
                     case ShapeType.Polygon:
-                        // Lines and polygons use the ungrown tap rectangle and return the centroid
+                        // Lines and polygons use the ungrown tap (the point itself: a zero-size
+                        // rectangle as a polygon meets only rectangles) and return the centroid
                         // of the first feature that intersects it.
                         var polylinesInMapView = shapeFile.GetGeometriesInView(tapRect);
                         foreach (var geometry in polylinesInMapView) {
-                            if (!geometry.Intersects(tapRect.ToPolygon())) continue;
+                            if (!geometry.Intersects(worldPositionCopy.ToPoint())) continue;
                             var centroid = geometry.Centroid;
                             var lonLat = centroid.ToMPoint();
                             if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);

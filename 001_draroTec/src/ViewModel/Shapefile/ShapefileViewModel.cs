@@ -545,7 +545,7 @@ namespace draroTec.ViewModel.Shapefile
             return columnsForLabels;
         }
 
-        private ShapeFile ReadShapeFile(BelmetecShp shp)
+        public ShapeFile ReadShapeFile(BelmetecShp shp)
         {
             var fileName = Path.GetFileNameWithoutExtension(shp.Filename);
             var path = FileSystemService.GetPathToShpFile(fileName);

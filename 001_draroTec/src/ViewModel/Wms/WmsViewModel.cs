@@ -254,6 +254,7 @@ namespace draroTec.ViewModel.Wms
                         if (WmsServices.IndexOf(SelectedItem) > -1 && WmsServices.IndexOf(SelectedItem) - 1 >= 0)
                         {
                             WmsServices.Move(WmsServices.IndexOf(SelectedItem), WmsServices.IndexOf(SelectedItem) - 1);
+                            SaveOrder();
                             ItemMoved?.Invoke(this, EventArgs.Empty);
                             RefreshMoveUpAndDownEnabled(SelectedItem);
                         }
@@ -269,6 +270,7 @@ namespace draroTec.ViewModel.Wms
                         if (WmsServices.IndexOf(SelectedItem) > -1 && WmsServices.IndexOf(SelectedItem) + 1 < WmsServices.Count)
                         {
                             WmsServices.Move(WmsServices.IndexOf(SelectedItem), WmsServices.IndexOf(SelectedItem) + 1);
+                            SaveOrder();
                             ItemMoved?.Invoke(this, EventArgs.Empty);
                             RefreshMoveUpAndDownEnabled(SelectedItem);
                         }
@@ -293,6 +295,18 @@ namespace draroTec.ViewModel.Wms
             {
                 Logger.Error(e);
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// Numbers the services in list order and saves them, so the order is kept.
+        /// </summary>
+        private void SaveOrder()
+        {
+            for (var i = 0; i < WmsServices.Count; i++)
+            {
+                WmsServices[i].Order = WmsServices[i].Service.Order = i;
+                App.Database.SaveWmsServiceAsync(WmsServices[i].Service);
             }
         }
 
@@ -341,9 +355,12 @@ namespace draroTec.ViewModel.Wms
                     // error alert.
                     var order = WmsServices.Max(x => x.Order) + 1;
 
-                    // The returned group is added to the list here, after the service saves it.
+                    // The returned group is added to the list here, after the service saves it, on
+                    // the UI thread (this runs in the loading popup's task), with the same handler
+                    // as the loaded groups.
                     var newServiceAndLayers = _wmsService.CreateAndSaveWmsService(_belmetecWmsService.Name, _belmetecWmsService.Address, order, cancellationToken);
-                    WmsServices.Add(newServiceAndLayers);
+                    newServiceAndLayers.Service.ConnectedChanged += WmsGroup_ConnectedChanged;
+                    Device.BeginInvokeOnMainThread(() => WmsServices.Add(newServiceAndLayers));
                 }
             }
             catch (OperationCanceledException e)
