@@ -29,6 +29,9 @@ namespace draroTec.Host
         /// <summary>Sets up Forms as the Android platform would, with the UI thread given.</summary>
         public static void Init(UiThread ui, string dataFolder)
         {
+            // A started app keeps its host's UI thread; code that only needs Forms shares it.
+            if (HostApp._current != null && HostApp._current.Ui != ui)
+                return;
             Device.PlatformServices = new FormsPlatform(ui, dataFolder);
             Device.SetIdiom(TargetIdiom.Phone);
             Device.Info = new PhoneInfo();

@@ -359,8 +359,11 @@ namespace draroTec.Host
             switch (Near(key, e => e is InputView))
             {
                 case Entry entry:
+                    // The user's tap into the field focuses it first.
+                    entry.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
                     entry.Text = text;
                     entry.SendCompleted();
+                    entry.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
                     break;
                 case Editor editor:
                     editor.Text = text;

@@ -30,7 +30,7 @@ namespace draroTec.Host
     public sealed partial class HostApp : IDisposable
     {
         static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(10);
-        static HostApp _current;
+        internal static HostApp _current;
         readonly StringBuilder _output = new StringBuilder();
         readonly TextWriter _echo;
         GpsFix _lastFix;

@@ -25,6 +25,7 @@ namespace draroTec.Tests
         public async Task FullLegendPage_PutsTheServersCapabilitiesAndLegendOnTheItem()
         {
             using var servers = Servers.Start();
+            var previous = ServerSetting.Address;
             ServerSetting.Address = servers.Address;
             try
             {
@@ -40,7 +41,7 @@ namespace draroTec.Tests
             }
             finally
             {
-                ServerSetting.Address = null;
+                ServerSetting.Address = previous;
             }
         }
     }

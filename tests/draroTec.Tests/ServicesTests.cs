@@ -62,6 +62,7 @@ namespace draroTec.Tests
                 t.Result.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 t.Result.Response.Close();
             });
+            var previous = ServerSetting.Address;
             ServerSetting.Address = $"http://127.0.0.1:{port}";
             try
             {
@@ -72,7 +73,7 @@ namespace draroTec.Tests
             }
             finally
             {
-                ServerSetting.Address = null;
+                ServerSetting.Address = previous;
             }
         }
 

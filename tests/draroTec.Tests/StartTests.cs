@@ -5,6 +5,9 @@ using draroTec.Resources.Localization;
 using Xamarin.Forms;
 using Xunit;
 
+// The app, Forms and the server setting are process-wide: test classes take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace draroTec.Tests
 {
     /// <summary>
