@@ -25,7 +25,7 @@ namespace draroTec.Tests
         public async Task FullLegendPage_PutsTheServersCapabilitiesAndLegendOnTheItem()
         {
             using var servers = Servers.Start();
-            var previous = ServerSetting.Address;
+            var address = ServerSetting.Address;
             ServerSetting.Address = servers.Address;
             try
             {
@@ -41,7 +41,7 @@ namespace draroTec.Tests
             }
             finally
             {
-                ServerSetting.Address = previous;
+                ServerSetting.Address = address;
             }
         }
     }

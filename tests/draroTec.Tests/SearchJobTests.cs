@@ -33,6 +33,8 @@ namespace draroTec.Tests
         {
             for (var i = 0; i < 5 && !_host.Run("show").Contains("> MapPage]"); i++)
                 _host.Run("back");
+            var navigator = _host.Ui.Invoke(() => App.Locator.Map.MapControl.Map.Navigator);
+            var (centre, resolution) = _host.Ui.Invoke(() => (new MPoint(navigator.Viewport.CenterX, navigator.Viewport.CenterY), navigator.Viewport.Resolution));
 
             _host.Run("tap SearchButton");
             _host.Run("tap Lasy niepaństwowe");
@@ -59,6 +61,7 @@ namespace draroTec.Tests
             for (var watch = Stopwatch.StartNew(); SearchFeatures().Length > 0 && watch.ElapsedMilliseconds < 30000;)
                 _host.Run("show");
             Assert.Empty(SearchFeatures());
+            _host.Ui.Invoke(() => navigator.CenterOnAndZoomTo(centre, resolution));
         }
     }
 }

@@ -5,7 +5,8 @@ using draroTec.Resources.Localization;
 using Xamarin.Forms;
 using Xunit;
 
-// The app, Forms and the server setting are process-wide: test classes take turns.
+// Forms' platform and ServerSetting are process-wide: the tests that set their own (FormsPlatform.Init,
+// ServerSetting.Address) must not run while the app's tests do.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace draroTec.Tests
