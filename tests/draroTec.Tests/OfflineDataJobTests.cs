@@ -25,6 +25,8 @@ namespace draroTec.Tests
         [Fact]
         public void DownloadExtent_FetchesTheTilesAndSubareasOfTheViewWithinTheLimit()
         {
+            // From the start's country-wide view, whatever an earlier job left.
+            ZoomOut();
             OpenOfflineData();
             _host.Run("tap AddExtentButton");
             Assert.Contains(_host.Ui.Invoke(() => AppResources.TooLargeArea), _host.Run("tap ButtonDownload"));
