@@ -52,10 +52,9 @@ namespace draroTec.Tests
             _host.Run("file " + folder + ".zip");
             _host.Run("tap plus.png");
             _host.Run("tap OK");
+            OverlaySteps.Until(_host, "dzialki.shp");
+            OverlaySteps.Until(_host, "lasy.shp");
             _host.Run("pick dzialki.shp 1");
-            var list = _host.Run("show");
-            Assert.Contains("dzialki.shp", list);
-            Assert.Contains("lasy.shp", list);
             var shapefiles = _host.Ui.Invoke(() => App.Database.GetShapefilesAsync().Where(x => x.Name == "dzialki" || x.Name == "lasy").ToList());
             var layers = OverlaySteps.Layers(_host);
             Assert.Equal(2, shapefiles.Count);
@@ -75,6 +74,7 @@ namespace draroTec.Tests
             _host.Run("tap kosz.png");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Yes));
             _host.Run("tap OK");
+            OverlaySteps.Until(_host, "lasy.shp", false);
             Assert.DoesNotContain(_host.Ui.Invoke(() => App.Database.GetShapefilesAsync()), x => x.Name == "dzialki" || x.Name == "lasy");
             Assert.All(shapefiles, x => Assert.False(File.Exists(x.Filename)));
             _host.Run("back");
@@ -94,13 +94,14 @@ namespace draroTec.Tests
             _host.Run("file " + file);
             _host.Run("tap plus.png");
             _host.Run("tap OK");
-            Assert.Contains("obszar.kml", _host.Run("show"));
+            OverlaySteps.Until(_host, "obszar.kml");
             Assert.Contains("shp:obszar.kml", OverlaySteps.Layers(_host));
 
             OverlaySteps.SelectRows(_host, "ShapefilesListView", "obszar.kml");
             _host.Run("tap kosz.png");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Yes));
             _host.Run("tap OK");
+            OverlaySteps.Until(_host, "obszar.kml", false);
             Assert.DoesNotContain("shp:obszar.kml", OverlaySteps.Layers(_host));
             _host.Run("back");
         }
@@ -122,13 +123,16 @@ namespace draroTec.Tests
         public static List<string> Layers(HostApp host) =>
             host.Ui.Invoke(() => App.Locator.Map.MapControl.Map.Layers.Select(x => x.Name).ToList());
 
-        /// <summary>The screen once it shows the text, as work off the UI thread (a server's answer) may end later.</summary>
-        public static string Until(HostApp host, string text)
+        /// <summary>
+        /// The screen once it shows the text (or no longer does), as work off the UI thread (a
+        /// server's answer, the loading popup) may end later.
+        /// </summary>
+        public static string Until(HostApp host, string text, bool shown = true)
         {
             var screen = host.Run("show");
-            for (var i = 0; i < 50 && !screen.Contains(text); i++, Thread.Sleep(200))
+            for (var i = 0; i < 50 && screen.Contains(text) != shown; i++, Thread.Sleep(200))
                 screen = host.Run("show");
-            Assert.Contains(text, screen);
+            Assert.Equal(shown, screen.Contains(text));
             return screen;
         }
 

@@ -40,6 +40,7 @@ namespace draroTec.Tests
             _host.Run($"type \"{name}\" Obszary");
             _host.Run("tap ok.png");
             OverlaySteps.Until(_host, "group: Obszary");
+            OverlaySteps.Until(_host, "PopupLoadingPage", false);
             _host.Run("toggle Rezerwaty przyrody");
             _host.Run("tap Obszary");
             _host.Run("tap up.png");
@@ -60,11 +61,12 @@ namespace draroTec.Tests
             _host.Run("tap edit.png");
             _host.Run($"type \"{name}\" Obszary chronione");
             _host.Run("tap ok.png");
-            Assert.Contains("group: Obszary chronione", _host.Run("show"));
+            Assert.Contains("group: Obszary chronione", OverlaySteps.Until(_host, "PopupLoadingPage", false));
             Assert.Equal("Obszary chronione", _host.Ui.Invoke(() => App.Database.GetWmsServices()).Single(x => x.Address == Address).Name);
 
             _host.Run("tap kosz.png");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Yes));
+            OverlaySteps.Until(_host, "group: Obszary chronione", false);
             Assert.DoesNotContain(_host.Ui.Invoke(() => App.Database.GetWmsServices()), x => x.Address == Address);
             _host.Run("back");
             Assert.DoesNotContain(OverlaySteps.Layers(_host), x => x.StartsWith("wms:"));
