@@ -56,8 +56,7 @@ namespace draroTec.Tests
 
             _host.Run("menu");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.WmsMaps));
-            if (!_host.Run("show").Contains("kosz.png"))
-                _host.Run("tap Obszary");
+            // The selection outlives the page: the view model is app-wide.
             _host.Run("tap edit.png");
             _host.Run($"type \"{name}\" Obszary chronione");
             _host.Run("tap ok.png");
