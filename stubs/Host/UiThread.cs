@@ -50,13 +50,6 @@ namespace draroTec.Host
 
         public void Invoke(Action work) => Invoke(() => { work(); return true; });
 
-        /// <summary>Waits until everything queued so far, and what it queued in turn, has run.</summary>
-        public void Drain(int rounds = 3)
-        {
-            for (var i = 0; i < rounds; i++)
-                Invoke(() => { });
-        }
-
         void Loop()
         {
             SetSynchronizationContext(this);

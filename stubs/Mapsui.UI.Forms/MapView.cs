@@ -16,14 +16,11 @@ namespace Mapsui.UI.Forms
             nameof(MyLocationEnabled), typeof(bool), typeof(MapView), false,
             propertyChanged: (view, oldValue, newValue) => ((MapView)view).MyLocationLayer.Enabled = (bool)newValue);
 
-        public static readonly BindableProperty MyLocationFollowProperty = BindableProperty.Create(
-            nameof(MyLocationFollow), typeof(bool), typeof(MapView), false);
-
         private readonly ILayer[] _ownLayers;
 
         public MapView()
         {
-            MyLocationLayer = new MyLocationLayer(this) { Enabled = false };
+            MyLocationLayer = new MyLocationLayer { Enabled = false };
             _ownLayers = new ILayer[] { new MemoryLayer(), new MemoryLayer(), new MemoryLayer(), MyLocationLayer };
         }
 
@@ -34,13 +31,6 @@ namespace Mapsui.UI.Forms
         {
             get => (bool)GetValue(MyLocationEnabledProperty);
             set => SetValue(MyLocationEnabledProperty, value);
-        }
-
-        /// <summary>Centres the map on each new location.</summary>
-        public bool MyLocationFollow
-        {
-            get => (bool)GetValue(MyLocationFollowProperty);
-            set => SetValue(MyLocationFollowProperty, value);
         }
 
         protected override void OnMapChanged(Map oldMap)

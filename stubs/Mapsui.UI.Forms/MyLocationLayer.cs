@@ -11,12 +11,10 @@ namespace Mapsui.UI.Forms
     /// </summary>
     public class MyLocationLayer : BaseLayer
     {
-        private readonly MapView _mapView;
         private readonly PointFeature _feature = new PointFeature(0, 0);
 
-        public MyLocationLayer(MapView mapView) : base("MyLocation")
+        public MyLocationLayer() : base("MyLocation")
         {
-            _mapView = mapView;
             Style = null;
             _feature.Styles.Add(new SymbolStyle
             {
@@ -26,7 +24,7 @@ namespace Mapsui.UI.Forms
 
         public Position MyLocation { get; private set; }
 
-        /// <summary>Moves the marker; the map follows when MyLocationFollow is set.</summary>
+        /// <summary>Moves the marker.</summary>
         public void UpdateMyLocation(Position newLocation, bool animated = false)
         {
             MyLocation = newLocation;
@@ -34,8 +32,6 @@ namespace Mapsui.UI.Forms
             _feature.Point.X = point.X;
             _feature.Point.Y = point.Y;
             _feature.Modified();
-            if (_mapView.MyLocationFollow)
-                _mapView.Map?.Navigator.CenterOn(point);
             DataHasChanged();
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Plugin.DeviceOrientation: locking the screen orientation; the host reads the lock.
+// Stand-in for Plugin.DeviceOrientation: locking the screen orientation, which this host has not.
 using Plugin.DeviceOrientation.Abstractions;
 
 namespace Plugin.DeviceOrientation
@@ -10,14 +10,13 @@ namespace Plugin.DeviceOrientation
 
     public class DeviceOrientationImplementation
     {
-        /// <summary>
-        /// The orientation the screen is locked to, or null when it turns freely.
-        /// </summary>
-        public DeviceOrientations? LockedOrientation { get; private set; }
+        public void LockOrientation(DeviceOrientations orientation)
+        {
+        }
 
-        public void LockOrientation(DeviceOrientations orientation) => LockedOrientation = orientation;
-
-        public void UnlockOrientation() => LockedOrientation = null;
+        public void UnlockOrientation()
+        {
+        }
     }
 }
 

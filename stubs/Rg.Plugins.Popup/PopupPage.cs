@@ -1,6 +1,4 @@
 // Stand-in for Rg.Plugins.Popup: a page shown over the current page while it is on PopupNavigation's stack.
-using System.Threading.Tasks;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 
 namespace Rg.Plugins.Popup.Pages
@@ -11,15 +9,9 @@ namespace Rg.Plugins.Popup.Pages
     public class PopupPage : ContentPage
     {
         /// <summary>
-        /// Whether a tap outside the popup's content closes it.
+        /// Whether a tap outside the popup's content closes it; the host has no such tap.
         /// </summary>
         public bool CloseWhenBackgroundIsClicked { get; set; } = true;
-
-        /// <summary>
-        /// For the host: a tap outside the content of this (topmost) popup; pops it when CloseWhenBackgroundIsClicked.
-        /// </summary>
-        public Task SendBackgroundClick() =>
-            CloseWhenBackgroundIsClicked ? PopupNavigation.Instance.PopAsync() : Task.CompletedTask;
     }
 }
 

@@ -148,9 +148,11 @@ namespace draroTec.Stubs
                 return MapServer(path, args);
             if (path.StartsWith("/drarotec/"))
                 return Package(path);
-            // Every other image request is a base-map tile.
+            // Every other image request is a base-map tile, in an opaque colour of its base map: the
+            // path without the tile's numbers (subdomains and keys aside) names the map.
+            var map = new string(path.Where(c => !char.IsDigit(c)).ToArray());
             return path.Contains("/tile/") || path.EndsWith(".png") || path.EndsWith(".jpeg") || path.EndsWith(".jpg")
-                ? Image(Png(256, 256, 0xEEEADEFF)) : NotFound;
+                ? Image(Png(256, 256, map.Aggregate(17u, (hash, c) => hash * 31 + c) | 0xFF)) : NotFound;
         }
 
         private static string Resource(string name)

@@ -2,9 +2,10 @@
 // (placeholders) and GetFeatureInfo, which selects the features of the queried layers under the
 // clicked pixel. Addresses in the capabilities keep the asked host, for the app's server
 // setting to send on. ".../{Service}/MapServer/WMSServer" answers for that map service (not found
-// for an unknown one); any other address answers for the "Obszary_chronione" service of
-// Data/services.json.
+// for an unknown one); another address answers for the service that Data/services.json keys by its
+// path, else for the "Obszary_chronione" service. GetMap colours only where the asked LAYERS lie.
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
@@ -23,7 +24,8 @@ namespace draroTec.Stubs
         private static Reply Wms(string host, string path, string operation, NameValueCollection args)
         {
             var match = Regex.Match(path, @"/([^/]+)/MapServer/WMSServer", RegexOptions.IgnoreCase);
-            var service = match.Success ? FindService(match.Groups[1].Value, out _) : Services["Obszary_chronione"];
+            var service = match.Success ? FindService(match.Groups[1].Value, out _)
+                : Services.GetValueOrDefault(path) ?? Services["Obszary_chronione"];
             if (service == null)
                 return NotFound;
             var box = Numbers(args["BBOX"]);
@@ -32,7 +34,7 @@ namespace draroTec.Stubs
                 return Text(Capabilities(service, "https://" + host + path).ToString(), "text/xml; charset=utf-8");
             if (operation != "getfeatureinfo")
                 return Image(Png(width, height,
-                    box == null || Extent(service.Layers).Intersects(new Envelope(box[0], box[2], box[1], box[3])) ? service.Color : 0));
+                    box == null || Extent(service.Layers.Where(l => (args["LAYERS"] ?? "").Split(',').Contains(l.Key))).Intersects(new Envelope(box[0], box[2], box[1], box[3])) ? service.Color : 0));
 
             // The pixel's centre, grown by three pixels, in the map's x,y (EPSG:3857 keeps x,y order in 1.3.0).
             var (dx, dy) = ((box[2] - box[0]) / width, (box[3] - box[1]) / height);

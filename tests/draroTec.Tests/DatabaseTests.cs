@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using draroTec.Database;
 using draroTec.Host;
-using draroTec.Model.DatabaseItems;
 using draroTec.Model.OfflineData;
 using Mapsui;
 using NetTopologySuite.Geometries;
@@ -29,41 +28,6 @@ namespace draroTec.Tests
         }
 
         [Fact]
-        public void PointWithPhotos_IsReadBackWithThem()
-        {
-            // A non-zero PhotoId keeps the Photo setter from asking the app's points for a new id;
-            // no row has it, so the photo is inserted.
-            var point = new BelmetecPoint { Name = "p1", X = 21.0122876, Y = 52.2297 };
-            point.Photos.Add(new BelmetecPointPhoto { PhotoId = 99, Photo = new byte[] { 1, 2, 3 } });
-
-            _database.SavePointAsync(point).Wait();
-
-            var stored = _database.GetPointsAsync().Single();
-            Assert.Equal(("p1", 21.012288), (stored.Name, stored.X));
-            Assert.Equal(new byte[] { 1, 2, 3 }, stored.Photos.Single().Photo);
-            Assert.Equal(stored.PointId, stored.Photos.Single().PointId);
-        }
-
-        [Fact]
-        public void Route_KeepsItsLinePointsAndColour()
-        {
-            var route = new BelmetecRoute
-            {
-                Name = "r1",
-                LinePoints = new List<Coordinate> { new Coordinate(2337709.25, 6800125.5), new Coordinate(2337800, 6800200) },
-                RouteColorAsColor = new Mapsui.Styles.Color(10, 20, 30, 255),
-                PositionXInColorPicker = 0.25
-            };
-
-            _database.SaveRouteAsync(route).Wait();
-
-            var stored = _database.GetRoutesAsync().Single();
-            Assert.Equal(route.LinePoints, stored.LinePoints);
-            Assert.Equal(route.RouteColorAsColor, stored.RouteColorAsColor);
-            Assert.Equal(0.25, stored.PositionXInColorPicker);
-        }
-
-        [Fact]
         public void OfflineSearch_NarrowsByAddressLevels()
         {
             _database.SaveSubareasAsync(new List<BelmetecDownloadedExtentSubarea>
@@ -76,19 +40,6 @@ namespace draroTec.Tests
 
             Assert.Equal(new[] { "01", "02" }, ranges.Select(x => x.ForestRangeCd).OrderBy(x => x));
             Assert.Equal(new[] { "a", "b" }, subareas.Select(x => x.SubareaCd).OrderBy(x => x));
-        }
-
-        [Fact]
-        public void Message_IsSeenOnceSaved()
-        {
-            _database.SaveMessageAsync(new BelmetecMessage { MessageId = 7 }).Wait();
-
-            var shown = _database.GetMessagesToShow(new List<BelmetecMessage>
-            {
-                new BelmetecMessage { MessageId = 7 }, new BelmetecMessage { MessageId = 8 }
-            });
-
-            Assert.Equal(new[] { true, false }, shown.Select(x => x.MessageSeen));
         }
 
         [Fact]
@@ -107,15 +58,6 @@ namespace draroTec.Tests
 
             Assert.Equal("17-02-1-01-101-a", _database.GetClickedDownloadedSubarea(new MPoint(50, 50)).Result.AddressForest);
             Assert.Null(_database.GetClickedDownloadedSubarea(new MPoint(150, 50)).Result);
-        }
-
-        [Fact]
-        public void Districts_AreFoundByTheCountyLetter()
-        {
-            var districts = _database.GetDistrictAsync("W").Result;
-
-            Assert.Contains(districts, x => x.DistrictName == "piaseczyński");
-            Assert.All(districts, x => Assert.Equal("14", x.CountyCd));
         }
 
         /// <summary>

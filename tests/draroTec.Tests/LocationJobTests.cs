@@ -235,6 +235,12 @@ namespace draroTec.Tests
             Assert.Contains("Regut (2)", message);
             Run("tap OK");
 
+            // Outside every feature: no forest data, so no warning.
+            Check(52.2, 21.0);
+            Assert.DoesNotContain("ProhibitionButton", ShowWhen(s => !s.Contains("ProhibitionButton")));
+            Check(52.0573, 21.3889);
+            Assert.Contains("ProhibitionButton", ShowWhen(s => s.Contains("ProhibitionButton")));
+
             Check(52.0573, 21.3709);
             Assert.DoesNotContain("ProhibitionButton", ShowWhen(s => !s.Contains("ProhibitionButton")));
 

@@ -1,13 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
+using BruTile;
+using BruTile.Web;
 using draroTec.Host;
 using draroTec.Resources.Localization;
 using draroTec.Services;
 using draroTec.Views;
 using Mapsui;
 using Mapsui.Projections;
+using Mapsui.Tiling.Layers;
 using SkiaSharp;
 using SQLite;
 using Xamarin.Essentials;
@@ -31,23 +35,39 @@ namespace draroTec.Tests
         private Navigator Navigator => App.Locator.Map.MapControl.Map.Navigator;
 
         [Fact]
-        public void Start_ShowsTheServersBaseAndThematicMapsAndTheTutorialOnce()
+        public void Start_ShowsTheMapPageWithTheServersMapsTheMenuAndTheTutorialOnce()
         {
+            // Back closes what lies over the map: the first run's tutorial, popups, alerts.
             ToMap();
+            Assert.Contains("MapView MapControl", _host.Run("show"));
             Assert.Equal(new[] { "OpenStreetMap", Basic }, Layers().Take(2));
 
-            // The base map's tiles (beige) and the thematic map's green tiles over them, seen from
-            // the start's country-wide view (another job may have zoomed in).
+            // The base map's tiles, as its server draws them, and the thematic map's green tiles
+            // over them, seen from the start's country-wide view (another job may have zoomed in).
             var (x, y) = SphericalMercator.FromLonLat(19.48, 52.06);
             _host.Ui.Invoke(() => Navigator.CenterOnAndZoomTo(new MPoint(x, y), Navigator.Resolutions[6]));
             var picture = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
             _host.Run("picture " + picture);
+            var source = _host.Ui.Invoke(() => (HttpTileSource)((TileLayer)App.Locator.Map.MapControl.Map.Layers.First()).TileSource);
+            using var client = new HttpClient { DefaultRequestHeaders = { { "User-Agent", "draroTec.Tests" } } };
+            using var tile = SKBitmap.Decode(source.GetTileAsync(client, new TileInfo { Index = new TileIndex(0, 0, 0) }).Result);
             using (var bitmap = SKBitmap.Decode(picture))
             {
-                Assert.Contains(bitmap.Pixels, p => p.Red == 0xEE && p.Green == 0xEA && p.Blue == 0xDE);
+                Assert.Contains(tile.GetPixel(0, 0), bitmap.Pixels);
                 Assert.Contains(bitmap.Pixels, p => p.Green > p.Red + 20 && p.Green > p.Blue + 20);
             }
             File.Delete(picture);
+
+            var menu = _host.Run("menu") + _host.Run("show");
+            _host.Run("menu");
+            Assert.Contains("[MasterMenuPage > ContentPage]", menu);
+            foreach (var item in _host.Ui.Invoke(() => new[]
+                     {
+                         AppResources.BelmetecMaps, AppResources.BasemapMaps, AppResources.WmsMaps, AppResources.RegisterRoute,
+                         AppResources.PointsAndRoutes, AppResources.OfflineData, AppResources.Shapefiles, AppResources.WorkOffline,
+                         AppResources.Help
+                     }))
+                Assert.Contains(item, menu);
 
             // The tutorial came at the first start; a later start does not show it.
             _host.Ui.Invoke(() => ((MapPage)((NavigationPage)((FlyoutPage)App.Current.MainPage).Detail).RootPage).ShowTutorial());

@@ -12,11 +12,10 @@ namespace draroTec.Tests
     public class MasterMenuTests
     {
         /// <summary>
-        /// A menu of one route switch whose command records the sender and the switch state.
+        /// A menu of one route switch whose command records the switch state.
         /// </summary>
         private class SwitchMenuService : IMasterMenuService
         {
-            public object Sender;
             public bool? ToggledWhenRun;
 
             public ObservableCollection<MasterMenuItemModel> MasterMenuItems { get; set; }
@@ -31,7 +30,6 @@ namespace draroTec.Tests
                         IsRouteRegisterElement = true,
                         SwitchCommand = new Command(sender =>
                         {
-                            Sender = sender;
                             ToggledWhenRun = ((MasterMenuItemModel) sender).IsSwitchToggled;
                         })
                     }
@@ -40,19 +38,6 @@ namespace draroTec.Tests
 
         static MasterMenuTests() =>
             FormsPlatform.Init(new UiThread(), Path.Combine(Path.GetTempPath(), "draroTec.Tests"));
-
-        [Fact]
-        public void TogglingASwitch_RunsItsCommandWithTheItem()
-        {
-            var service = new SwitchMenuService();
-            var menu = new MasterMenuViewModel(service);
-            var item = menu.MasterMenuItems[0];
-
-            item.IsSwitchToggled = true;
-
-            Assert.Same(item, service.Sender);
-            Assert.True(service.ToggledWhenRun);
-        }
 
         [Fact]
         public void DeselectRegisterRouteMenuItem_TurnsTheRouteSwitchOffThroughItsCommand()

@@ -104,10 +104,28 @@ namespace draroTec.Tests
             _host.Run("tap " + R(() => AppResources.Edit));
             _host.Run($"type \"{R(() => AppResources.EnterName)}\" ");
             Assert.Contains("disabled", _host.Run("tap ButtonOk"));
+            _host.Run($"type \"{R(() => AppResources.EnterName)}\" buk");
+            Assert.Contains(R(() => AppResources.PointExists), _host.Run("tap ButtonOk"));
+            _host.Run("tap OK");
             _host.Run($"type \"{R(() => AppResources.EnterName)}\" Jesion");
             _host.Run($"type \"{R(() => AppResources.EnterDescription)}\" nowy");
             _host.Run("tap ButtonOk");
             Assert.Equal("Jesion|nowy", Points().Select(p => $"{p.Name}|{p.Description}").First());
+            ToMap();
+        }
+
+        [Fact]
+        public void RenamedRoute_IsSavedAfterAColourChangeOnItsEditPage()
+        {
+            Open();
+            _host.Run("select RoutesListView 0");
+            _host.Run("tap " + R(() => AppResources.Edit));
+            _host.Run($"type \"{R(() => AppResources.EnterName)}\" Ścieżka");
+            _host.Run("tap " + R(() => AppResources.ChangeColor));
+            _host.Run("pick ColorPickerName 30");
+            _host.Run("tap ButtonOk");
+            Assert.DoesNotContain(R(() => AppResources.RouteExists), _host.Run("tap ButtonOk"));
+            Assert.Equal("Ścieżka|#FF33FF00|0.3|0.5", Routes().Select(r => $"{r.Name}|{r.RouteColor}").Single());
             ToMap();
         }
 

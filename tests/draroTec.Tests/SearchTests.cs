@@ -84,10 +84,6 @@ namespace draroTec.Tests
         {
             Assert.Null(SearchInitialViewModel.GetLonLat(new SearchCoordinatesModel { SearchType = SearchTypes.WGS84Both, NE = "52.2297" }));
             Assert.Null(SearchInitialViewModel.GetLonLat(new SearchCoordinatesModel { SearchType = SearchTypes.WGS84, N = "52,2297", E = "21" }));
-            Assert.Null(SearchInitialViewModel.GetLonLat(new SearchCoordinatesModel
-            {
-                SearchType = SearchTypes.DMS, DegreesN = "52", MinutesN = "60", SecondsN = "0", DegreesE = "21", MinutesE = "0", SecondsE = "0"
-            }));
         }
 
         [Fact]

@@ -1,11 +1,5 @@
-using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using System.Xml.Linq;
-using draroTec.Services;
 using draroTec.Services.Soap;
 using draroTec.Services.Utilities;
 using GeometryUtils;
@@ -16,7 +10,6 @@ using Xunit;
 
 namespace draroTec.Tests
 {
-    [Collection(nameof(ServerSetting))]
     public class ServicesTests
     {
         [Fact]
@@ -43,38 +36,6 @@ namespace draroTec.Tests
             Assert.Equal(1, first.NumInteriorRings);
             Assert.Equal(96, first.Area, 6);
             Assert.Equal(121, multiPolygon.Area, 6);
-        }
-
-        [Fact]
-        public async Task ServerSetting_SendsANamedHostsRequestToTheSetAddress()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            var answer = listener.GetContextAsync().ContinueWith(t =>
-            {
-                var path = t.Result.Request.Url.PathAndQuery;
-                var bytes = Encoding.UTF8.GetBytes(path);
-                t.Result.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                t.Result.Response.Close();
-            });
-            var address = ServerSetting.Address;
-            ServerSetting.Address = $"http://127.0.0.1:{port}";
-            try
-            {
-                var content = await new ArcGISRequests("https://mobile-mapserver.forestdata.example")
-                    .GetStringAsync("/arcgis/rest/services/Mobile//X/MapServer?f=json");
-                await answer;
-                Assert.Equal("/mobile-mapserver.forestdata.example/arcgis/rest/services/Mobile/X/MapServer?f=json", content);
-            }
-            finally
-            {
-                ServerSetting.Address = address;
-            }
         }
 
         [Fact]

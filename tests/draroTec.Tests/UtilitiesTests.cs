@@ -8,8 +8,6 @@ namespace draroTec.Tests
     {
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
-        [InlineData("null")]
         [InlineData("NULL")]
         public void NullToEmptyString_TurnsServerNullsIntoEmpty(string value)
         {

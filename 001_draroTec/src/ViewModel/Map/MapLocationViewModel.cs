@@ -350,8 +350,7 @@ namespace draroTec.ViewModel.Map
                 var results = info.Results;
                 try
                 {
-                    // When nothing comes back, or either layer is missing, the prohibition flag
-                    // keeps its earlier value.
+                    // When nothing comes back, or either layer is missing, there is no prohibition here.
                     if (results.Length > 0)
                     {
                         var prohibitionResult = results.FirstOrDefault(z =>
@@ -376,7 +375,11 @@ namespace draroTec.ViewModel.Map
                             else
                                 App.Locator.Map.IsProhibitionVisible = false;
                         }
+                        else
+                            App.Locator.Map.IsProhibitionVisible = false;
                     }
+                    else
+                        App.Locator.Map.IsProhibitionVisible = false;
                 }
                 catch (Exception)
                 {

@@ -286,11 +286,8 @@ namespace draroTec.ViewModel.Search
             SearchCoordinatesClicked = new Command(async () =>
             {
                 var lonLat = GetLonLat(CoordinatesModel);
-                // Poland lies within 14.07-24.15 E and 49.00-54.84 N.
                 if (lonLat == null)
                     await Application.Current.MainPage.DisplayAlert(AppResources.Information, AppResources.WrongCoordinates, AppResources.Close);
-                else if (!(lonLat.X >= 14 && lonLat.X <= 24.2 && lonLat.Y >= 49 && lonLat.Y <= 54.9))
-                    await Application.Current.MainPage.DisplayAlert(AppResources.Information, AppResources.CoordinatesOutsidePoland, AppResources.Close);
                 else
                     await ShowPointOnMap(lonLat);
             });
@@ -428,7 +425,7 @@ namespace draroTec.ViewModel.Search
 
         /// <summary>
         /// Reads the coordinates of the chosen form as WGS84 longitude (X) and latitude (Y); null
-        /// when a field is empty or not a number, or minutes or seconds reach 60. Decimals take a
+        /// when a field is empty or not a number. Decimals take a
         /// point; the combined fields take "N, E" or "N E". PUWG 1992 (EPSG:2180) X is the northing
         /// and Y the easting, as usual in Poland.
         /// </summary>
@@ -449,7 +446,6 @@ namespace draroTec.ViewModel.Search
             switch (type)
             {
                 case SearchTypes.DMS:
-                    if (v[1] >= 60 || v[2] >= 60 || v[4] >= 60 || v[5] >= 60) return null;
                     return new MPoint(v[3] + v[4] / 60 + v[5] / 3600, v[0] + v[1] / 60 + v[2] / 3600);
                 case SearchTypes.PUWG92:
                 case SearchTypes.PUWG92Both:

@@ -123,11 +123,11 @@ namespace draroTec.Views.PointsAndRoutes
                 if (_pointAddedOrEdited)
                 {
                     var points = App.Database.GetPointsAsync();
-                    var namesToCompare = points.Select(x => x.Name.ToLowerInvariant()).ToList();
+                    var namesToCompare = points.Where(x => x.PointId != _point.PointId).Select(x => x.Name.ToLowerInvariant()).ToList();
 
                     // When editing, a match is ignored while the name equals the one the page
-                    // opened with, because the item's own stored name would otherwise always
-                    // match.
+                    // opened with, and the item's own row is left out: a colour change may have
+                    // saved it with the edited name already.
                     if (namesToCompare.Contains(_point.Name.ToLowerInvariant()) && _pointOriginalName != _point.Name)
                     {
                         await DisplayAlert(AppResources.Warning, AppResources.PointExists, "OK");
@@ -140,7 +140,7 @@ namespace draroTec.Views.PointsAndRoutes
                 else
                 {
                     var routes = App.Database.GetRoutesAsync();
-                    var namesToCompare = routes.Select(x => x.Name.ToLowerInvariant()).ToList();
+                    var namesToCompare = routes.Where(x => x.RouteId != _route.RouteId).Select(x => x.Name.ToLowerInvariant()).ToList();
 
                     if (namesToCompare.Contains(_route.Name.ToLowerInvariant()) && _routeOriginalName != _route.Name)
                     {
