@@ -21,7 +21,7 @@ namespace draroTec.Tests
         public IdentifyJobTests(AppFixture app) => _host = app.Host;
 
         [Fact]
-        public void Identify_ShowsUnitsForestDivisionAndThematicData_AndOpensALink()
+        public void Identify_ShowsUnitsForestDivisionAndThematicData_OpensALink_AndSaysWhenThereIsNothing()
         {
             ToMap();
             _host.Run("menu");
@@ -40,6 +40,12 @@ namespace draroTec.Tests
             screen = _host.Run("show");
             var link = _host.Run("tap \"Opis:link\"");
             _host.Run("back");
+            _host.Run("map 15.0 51.0"); // nothing there
+            var none = WaitFor("alert:");
+            _host.Run("tap OK");
+            _host.Run("map 21.373166 52.054579");
+            var again = WaitFor("IdentifyPage");
+            _host.Run("back");
             _host.Run("tap ToolsButton");
             _host.Run("tap ToolsOffButton");
             _host.Run("menu");
@@ -53,6 +59,8 @@ namespace draroTec.Tests
             Assert.Contains("Label \"17-01-1-01-12    -b\"", screen);
             Assert.Contains("Label \"Nazwa:Ścieżka przyrodnicza Regut\"", screen);
             Assert.Contains("open: https://www.forest-data.example/sciezka-regut", link);
+            Assert.Contains(_host.Ui.Invoke(() => AppResources.IdentifyError), none);
+            Assert.Contains("IdentifyPage", again);
         }
 
         [Fact]

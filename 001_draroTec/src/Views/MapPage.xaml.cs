@@ -781,7 +781,7 @@ namespace draroTec.Views
         /// <summary>
         /// Runs an identify against the current map server and, once it returns results, a
         /// GetFeatureInfo on each connected WMS service; the results page opens only after every
-        /// service has answered, failed or thrown.
+        /// service has answered, failed or thrown. An answer with no results shows an error.
         /// </summary>
         private void RequestIdentify(MPoint point)
         {
@@ -938,6 +938,13 @@ namespace draroTec.Views
                         });
                     }
                 }
+                else
+                    Device.BeginInvokeOnMainThread(async () =>
+                    {
+                        ConnectMapClickedEvent();
+                        await DisplayAlert(AppResources.Error, AppResources.IdentifyError, "OK");
+                        App.Locator.Map.IdentifyRunning = false;
+                    });
             };
             // This failure only logs; no alert is shown.
             identify.IdentifyFailed += (sender, message) =>
@@ -962,7 +969,7 @@ namespace draroTec.Views
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
                 false, 102100, App.GetDeviceInfo());
 
-            // The flag is cleared again in ShowIdentifyPage or on the failure paths.
+            // The flag is cleared again in ShowIdentifyPage, on an answer with no results or on the failure paths.
             App.Locator.Map.IdentifyRunning = true;
         }
 
