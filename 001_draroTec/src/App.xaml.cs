@@ -106,7 +106,10 @@ namespace draroTec
             }
             catch (Exception e)
             {
+                // Without the database or the map page the app cannot start, so the error is
+                // passed on to the host.
                 Logger.Error(e);
+                throw;
             }
         }
 

@@ -38,7 +38,7 @@ namespace draroTec.Views
 			(bindable, oldVal, newVal) =>
 			{
 				var badgeView = (BadgeView)bindable;
-				badgeView.BadgeCircle.BackgroundColor = (Color)newVal;
+				badgeView.BadgeCircle.Color = (Color)newVal;
 			});
 
         public BadgeView()

@@ -16,6 +16,7 @@ using draroTec.Model.MasterMenu;
 using draroTec.Services;
 using draroTec.ViewModel;
 using draroTec.Model;
+using Rg.Plugins.Popup.Events;
 using Rg.Plugins.Popup.Services;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using draroTec.Services.Wms;
@@ -570,8 +571,8 @@ namespace draroTec.Views
                     else
                     {
                         // Feature checks go in priority order: saved point, my location, route,
-                        // search hit, then shapefile point. Points, routes and search hits return
-                        // early, but the my-location menu does not.
+                        // search hit, then shapefile point. Each menu shown returns early, so one
+                        // tap opens one menu.
                         var feature = App.Locator.Map.MapPointViewModel.PointFeatureClicked(clickedPoint);
                         if (feature != null)
                         {
@@ -591,11 +592,18 @@ namespace draroTec.Views
 
                                 int popupCount = 0;
                                 PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                                PopupNavigation.Instance.Popped += (_, _) =>
+                                EventHandler<PopupNavigationEventArgs> onPopped = null;
+                                onPopped = (_, _) =>
                                 {
-                                    if (popupCount == 1) RefreshOnStart();
+                                    if (popupCount == 1)
+                                    {
+                                        RefreshOnStart();
+                                        // Once it has acted it leaves the shared event.
+                                        PopupNavigation.Instance.Popped -= onPopped;
+                                    }
                                     popupCount++;
                                 };
+                                PopupNavigation.Instance.Popped += onPopped;
                                 newPopupPage.OptionSelected += async (option, _) =>
                                 {
                                     if (Equals(option, AppResources.NavigateTo))
@@ -622,13 +630,20 @@ namespace draroTec.Views
 
                             int popupCount = 0;
                             PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                            PopupNavigation.Instance.Popped += (_, _) =>
+                            EventHandler<PopupNavigationEventArgs> onPopped = null;
+                            onPopped = (_, _) =>
                             {
-                                if (popupCount == 1) RefreshOnStart();
+                                if (popupCount == 1)
+                                {
+                                    RefreshOnStart();
+                                    PopupNavigation.Instance.Popped -= onPopped;
+                                }
                                 popupCount++;
                             };
+                            PopupNavigation.Instance.Popped += onPopped;
                             newPopupPage.OptionSelected += async (_, _) => await App.Locator.Map.MapLocationViewModel.SavePointWithMyLocation();
                             await PopupNavigation.Instance.PushAsync(newPopupPage, true);
+                            return;
                         }
                         feature = App.Locator.Map.MapRouteViewModel.RouteFeatureClicked(clickedPoint);
                         if (feature != null)
@@ -645,14 +660,17 @@ namespace draroTec.Views
 
                                 int popupCount = 0;
                                 PopupMenuPage newPopupPage = new PopupMenuPage(listActionList.ToArray());
-                                PopupNavigation.Instance.Popped += (_, _) =>
+                                EventHandler<PopupNavigationEventArgs> onPopped = null;
+                                onPopped = (_, _) =>
                                 {
                                     if (popupCount == 1)
                                     {
                                         RefreshOnStart();
+                                        PopupNavigation.Instance.Popped -= onPopped;
                                     }
                                     popupCount++;
                                 };
+                                PopupNavigation.Instance.Popped += onPopped;
                                 newPopupPage.OptionSelected += async (option, _) =>
                                 {
                                     // A route is navigated to from its first point.
@@ -708,6 +726,10 @@ namespace draroTec.Views
             catch (Exception exception)
             {
                 await Logger.Error(exception);
+                // A tap that failed half way (a stand description lookup, say) must not leave the
+                // map deaf to taps or the activity indicator running.
+                ConnectMapClickedEvent();
+                App.Locator.Map.MapActivityIndicatorViewModel.StopActivityIndicator();
             }
         }
 
@@ -802,16 +824,17 @@ namespace draroTec.Views
                         var x = MapControl.Map.Navigator.Viewport.WorldToScreen(point).X;
                         var y = MapControl.Map.Navigator.Viewport.WorldToScreen(point).Y;
 
-                        // Includes "ortofotomapa" services, which send no request; the loop counts them up
-                        // front so that the counter can still reach this total.
+                        // Includes "ortofotomapa" services, which send no request; they count as answered
+                        // from the start, before any answer of another service is counted, so that the
+                        // counter can still reach this total.
                         var connectedServicesCount = App.Locator.Wms.WmsServices.Count(x => x.Service.Connected);
-                        var connectedServicesCounter = 0;
+                        var connectedServicesCounter = App.Locator.Wms.WmsServices.Count(x => x.Service.Connected && x.DisplayedName.ToLowerInvariant().Contains("ortofotomapa"));
 
                         IDictionary<string, FeatureInfo> featureInfos = new Dictionary<string, FeatureInfo>();
 
-                        // With no connected services, or only an "ortofotomapa" one, no GetFeatureInfo
+                        // With no connected services, or only "ortofotomapa" ones, no GetFeatureInfo
                         // callback will ever fire, so the page has to be shown here or it would never open.
-                        if (App.Locator.Wms.WmsServices.Count(x => x.Service.Connected) == 0 || (App.Locator.Wms.WmsServices.Count(x => x.Service.Connected) == 1 && App.Locator.Wms.WmsServices.Where(x => x.Service.Connected).ToList()[0].DisplayedName.ToLowerInvariant().Contains("ortofotomapa")))
+                        if (connectedServicesCounter == connectedServicesCount)
                         {
                             Device.BeginInvokeOnMainThread(() =>
                             {
@@ -823,12 +846,6 @@ namespace draroTec.Views
 
                         foreach (var wmsService in App.Locator.Wms.WmsServices)
                         {
-                            if (wmsService.Service.Connected && wmsService.DisplayedName.ToLowerInvariant().Contains("ortofotomapa"))
-                            {
-                                // These services are skipped below, so they count as already answered.
-                                connectedServicesCounter++;
-                            }
-
                             if (!wmsService.Service.Connected || wmsService.DisplayedName.ToLowerInvariant().Contains("ortofotomapa")) continue;
 
                             var getFeatureInfo = new GetFeatureInfo(null);
@@ -909,8 +926,9 @@ namespace draroTec.Views
                                     (int)width,
                                     (int)height);
                             }
-                            catch (Exception)
+                            catch (Exception e)
                             {
+                                Logger.Error(e);
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
                                     connectedServicesCounter++;
@@ -1032,9 +1050,9 @@ namespace draroTec.Views
                 App.Locator.Map.StandDescriptionRunning = false;
                 if (info.Results.Length > 0)
                 {
-                    try
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        Device.BeginInvokeOnMainThread(async () =>
+                        try
                         {
                             var standDescriptionPage = GetStandDescriptionPage();
                             standDescriptionPage.CreateStandDescription(info.Results[0]);
@@ -1044,41 +1062,6 @@ namespace draroTec.Views
                             if (geometry == null) await DisplayAlert(AppResources.Error, AppResources.GeometryError, "OK");
                             else _geometryHelpersService.AddSubareaGraphicToMap(geometry);
                             ShowStandDescriptionPage(standDescriptionPage);
-                        });
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.Error(e);
-
-                        Device.BeginInvokeOnMainThread(async () =>
-                        {
-                            await DisplayAlert(AppResources.Error, AppResources.StandDescError, "OK");
-                        });
-
-                        ConnectMapClickedEvent();
-                    }
-
-                    // The fallback services are queried only when this one returns no results.
-                    return;
-                }
-
-                // The second service is queried only when the first returns nothing.
-                var identifyLnpModel = new ArcGISRequests("https://gis.example");
-                identifyLnpModel.IdentifyFinished += (sender2, info2) =>
-                {
-                    App.Locator.Map.StandDescriptionRunning = false;
-                    if (info2.Results.Length > 0)
-                    {
-                        try
-                        {
-                            Device.BeginInvokeOnMainThread(async () =>
-                            {
-                                var standDescriptionPage = GetStandDescriptionPage();
-                                standDescriptionPage.CreateStandDescription(info2.Results[0]);
-                                var geometry = await _geometryHelpersService.GetSubareaGeometry(App.Locator.StandDescription.AddressForest, false, App.Locator.StandDescription.GetForestType);
-                                if (geometry != null) _geometryHelpersService.AddSubareaGraphicToMap(geometry);
-                                ShowStandDescriptionPage(standDescriptionPage);
-                            });
                         }
                         catch (Exception e)
                         {
@@ -1091,27 +1074,28 @@ namespace draroTec.Views
 
                             ConnectMapClickedEvent();
                         }
+                    });
 
-                        return;
-                    }
+                    // The fallback services are queried only when this one returns no results.
+                    return;
+                }
 
-                    // Last fallback; if it also returns nothing, the user is told that no subarea was found.
-                    var identifyDiagnSubarea = new ArcGISRequests("https://gis.example");
-                    identifyDiagnSubarea.IdentifyFinished += (sender3, info3) =>
+                // The second service is queried only when the first returns nothing.
+                var identifyLnpModel = new ArcGISRequests("https://gis.example");
+                identifyLnpModel.IdentifyFinished += (sender2, info2) =>
+                {
+                    App.Locator.Map.StandDescriptionRunning = false;
+                    if (info2.Results.Length > 0)
                     {
-                        App.Locator.Map.StandDescriptionRunning = false;
-                        if (info3.Results.Length > 0)
+                        Device.BeginInvokeOnMainThread(async () =>
                         {
                             try
                             {
-                                Device.BeginInvokeOnMainThread(async () =>
-                                {
-                                    var standDescriptionPage = GetStandDescriptionPage();
-                                    standDescriptionPage.CreateStandDescription(info3.Results[0]);
-                                    var geometry = await _geometryHelpersService.GetSubareaGeometry(App.Locator.StandDescription.AddressForest, false, App.Locator.StandDescription.GetForestType);
-                                    if (geometry != null) _geometryHelpersService.AddSubareaGraphicToMap(geometry);
-                                    ShowStandDescriptionPage(standDescriptionPage);
-                                });
+                                var standDescriptionPage = GetStandDescriptionPage();
+                                standDescriptionPage.CreateStandDescription(info2.Results[0]);
+                                var geometry = await _geometryHelpersService.GetSubareaGeometry(App.Locator.StandDescription.AddressForest, false, App.Locator.StandDescription.GetForestType);
+                                if (geometry != null) _geometryHelpersService.AddSubareaGraphicToMap(geometry);
+                                ShowStandDescriptionPage(standDescriptionPage);
                             }
                             catch (Exception e)
                             {
@@ -1124,6 +1108,40 @@ namespace draroTec.Views
 
                                 ConnectMapClickedEvent();
                             }
+                        });
+
+                        return;
+                    }
+
+                    // Last fallback; if it also returns nothing, the user is told that no subarea was found.
+                    var identifyDiagnSubarea = new ArcGISRequests("https://gis.example");
+                    identifyDiagnSubarea.IdentifyFinished += (sender3, info3) =>
+                    {
+                        App.Locator.Map.StandDescriptionRunning = false;
+                        if (info3.Results.Length > 0)
+                        {
+                            Device.BeginInvokeOnMainThread(async () =>
+                            {
+                                try
+                                {
+                                    var standDescriptionPage = GetStandDescriptionPage();
+                                    standDescriptionPage.CreateStandDescription(info3.Results[0]);
+                                    var geometry = await _geometryHelpersService.GetSubareaGeometry(App.Locator.StandDescription.AddressForest, false, App.Locator.StandDescription.GetForestType);
+                                    if (geometry != null) _geometryHelpersService.AddSubareaGraphicToMap(geometry);
+                                    ShowStandDescriptionPage(standDescriptionPage);
+                                }
+                                catch (Exception e)
+                                {
+                                    Logger.Error(e);
+
+                                    Device.BeginInvokeOnMainThread(async () =>
+                                    {
+                                        await DisplayAlert(AppResources.Error, AppResources.StandDescError, "OK");
+                                    });
+
+                                    ConnectMapClickedEvent();
+                                }
+                            });
                         }
                         else
                         {
@@ -1153,11 +1171,12 @@ namespace draroTec.Views
 
                 };
 
-                // Unlike the final fallback, these failure handlers do not reconnect the map click
-                // handler.
+                // Like the final fallback, these failure handlers reconnect the map click handler, so
+                // another place can be tapped.
                 identifyLnpModel.IdentifyFailed += (sender2, message2) =>
                 {
                     App.Locator.Map.StandDescriptionRunning = false;
+                    ConnectMapClickedEvent();
                     Logger.Error(new Exception("IdentifyFailed"), message2);
                 };
 
@@ -1174,6 +1193,7 @@ namespace draroTec.Views
             identify.IdentifyFailed += (sender, message) =>
             {
                 App.Locator.Map.StandDescriptionRunning = false;
+                ConnectMapClickedEvent();
                 Logger.Error(new Exception("IdentifyFailed"), message);
             };
 

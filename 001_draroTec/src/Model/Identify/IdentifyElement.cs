@@ -247,8 +247,8 @@ namespace draroTec.Model.Identify
             unchecked
             {
                 int hashCode = _key != null ? _key.GetHashCode() : 0;
+                // Order is left out, as Equals leaves it out.
                 hashCode = (hashCode * 397) ^ (_value != null ? _value.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ _order;
                 return hashCode;
             }
         }

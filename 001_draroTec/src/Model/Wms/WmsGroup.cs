@@ -10,7 +10,7 @@ namespace draroTec.Model.Wms
 {
     /// <summary>
     /// Groups the layers of one map service so a list can show them under a header. Selection,
-    /// display name and load failure are raised through this class's own PropertyChanged.
+    /// display name and load failure are raised through the collection's PropertyChanged.
     /// </summary>
     public class WmsGroup : ObservableCollection<BelmetecWmsServiceLayer>
     {
@@ -93,12 +93,14 @@ namespace draroTec.Model.Wms
             Order = order;
         }
 
-        protected override event PropertyChangedEventHandler PropertyChanged;
-
+        /// <summary>
+        /// Raised through the collection's own event, which also carries its Count and indexer
+        /// changes.
+        /// </summary>
         [NotifyPropertyChangedInvocator]
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            base.OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
         }
     }
 }

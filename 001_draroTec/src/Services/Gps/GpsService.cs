@@ -14,6 +14,7 @@ namespace draroTec.Services.Gps
         private static readonly ILogger Logger = DependencyService.Get<ILogManager>().GetLog();
         private static readonly IMessageService MessageService = DependencyService.Get<IMessageService>();
         private bool _stopTimer;
+        private int _timerGeneration;
 
         /// <summary>
         /// Returns null if permission is not granted, no fix arrives, or an error occurs; callers
@@ -115,14 +116,15 @@ namespace draroTec.Services.Gps
 
         /// <summary>
         /// Runs every 10 s until StopListening sets _stopTimer; returning false ends the timer.
-        /// Each call starts another timer, and they all share one flag.
+        /// Each call starts another timer and ends the one before, so only the newest runs.
         /// </summary>
         private void StartGpsTimer()
         {
             _stopTimer = false;
+            var generation = ++_timerGeneration;
             Device.StartTimer(TimeSpan.FromSeconds(10), () =>
             {
-                if (_stopTimer) return false;
+                if (_stopTimer || generation != _timerGeneration) return false;
                 bool available = CrossGeolocator.Current.IsGeolocationAvailable;
                 bool enabled = CrossGeolocator.Current.IsGeolocationEnabled;
 
@@ -193,6 +195,8 @@ namespace draroTec.Services.Gps
         public async Task StopListening()
         {
             _stopTimer = true;
+            // A stop also ends a pause, so a later resume does not start listening again.
+            _paused = false;
             if (!IsListening()) return;
             await CrossGeolocator.Current.StopListeningAsync();
 

@@ -103,11 +103,14 @@ namespace draroTec.Services.MasterMenu
                                         if (isBackgroundRestricted && !doNotShow)
                                         {
                                             var popup = new PopupSavingBatteryPage(beforeRegisteringRoute: true);
+                                            var buttonClicked = false;
                                             // Recording starts only after Continue; if the start
-                                            // fails, the switch is turned back off so the menu
-                                            // matches the real state.
+                                            // fails, or the popup is closed without a button, the
+                                            // switch is turned back off so the menu matches the
+                                            // real state.
                                             popup.ContinueClicked += async (action, evt) =>
                                             {
+                                                buttonClicked = true;
                                                 App.Locator.Map.MapRouteViewModel.AfterSettings = true;
                                                 _gpsSucceeded = await App.Locator.Map.MapRouteViewModel.StartRegisteringRoute();
                                                 // Reverting the switch re-runs this command with
@@ -124,9 +127,18 @@ namespace draroTec.Services.MasterMenu
                                             // switch off still calls EndRegisteringRoute.
                                             popup.OpenSettingsClicked += (action, evt) =>
                                             {
+                                                buttonClicked = true;
                                                 App.Locator.Map.MapRouteViewModel.AfterSettings = true;
                                                 BatteryService.OpenAppSettings();
                                                 _gpsSucceeded = true;
+                                            };
+                                            // No route was opened, so an earlier recording's
+                                            // success must not make the switch-off end one.
+                                            popup.Disappearing += (action, evt) =>
+                                            {
+                                                if (buttonClicked) return;
+                                                _gpsSucceeded = false;
+                                                menuItem.IsSwitchToggled = false;
                                             };
                                             await PopupNavigation.Instance.PushAsync(popup);
                                         }

@@ -226,14 +226,25 @@ namespace draroTec.Services.OfflineData
 
                         await App.Database.SaveInspectorateAsync(inspectorateToDownload);
                         var zipFileName = downloadFile.DestinationPathName.Replace("file://", "");
-                        // Both branches make the same call, so district code "79" gets no special
-                        // unpacking here.
-                        if (inspectorateToDownload.InspectorateCd == "79")
-                            Unzip(zipFileName, inspectorateToDownload.InspectorateName,
-                                inspectorateToDownload.BelmetecMapType);
-                        else
-                            Unzip(zipFileName, inspectorateToDownload.InspectorateName,
-                                inspectorateToDownload.BelmetecMapType);
+                        try
+                        {
+                            // Both branches make the same call, so district code "79" gets no
+                            // special unpacking here.
+                            if (inspectorateToDownload.InspectorateCd == "79")
+                                Unzip(zipFileName, inspectorateToDownload.InspectorateName,
+                                    inspectorateToDownload.BelmetecMapType);
+                            else
+                                Unzip(zipFileName, inspectorateToDownload.InspectorateName,
+                                    inspectorateToDownload.BelmetecMapType);
+                        }
+                        catch (Exception)
+                        {
+                            // A damaged package (Unzip has logged it) ends as a failed download,
+                            // which takes the district saved above off again.
+                            DeleteZipFile(zipFileName);
+                            _afterDownloadingError.Invoke(inspectorateToDownload);
+                            break;
+                        }
                         DeleteZipFile(zipFileName);
 
 
@@ -307,7 +318,16 @@ namespace draroTec.Services.OfflineData
                         // The stand-record file is named after the zip with ".zip" removed. The
                         // inner Unzip and the delete then add ".zip" back to find the archive.
                         var fileName = downloadFile.DestinationPathName.Replace(".zip", "").Replace("file://", "");
-                        Unzip(fileName);
+                        try
+                        {
+                            Unzip(fileName);
+                        }
+                        catch (Exception)
+                        {
+                            DeleteZipFile(fileName + ".zip");
+                            _afterDownloadingError.Invoke(inspectorateToDownload);
+                            break;
+                        }
                         DeleteZipFile(fileName + ".zip");
                         // Stand records are copied from the unpacked SQLite file before that file
                         // is deleted, so this order must not change.
@@ -555,14 +575,15 @@ namespace draroTec.Services.OfflineData
                     
                     try
                     {
-                        // A tile that fails to download is logged and skipped. It never enters the
-                        // buffer, so the stored set can be smaller than the computed tile list and
-                        // still count as success.
+                        // A tile that fails to download is logged and fails the download, which
+                        // DownloadExtent reports as an error, so no extent is kept with tiles
+                        // missing.
                         tilesBuffer[tileInfo] = httpTileSourceOsm.GetTileAsync(TileClient, tileInfo).Result;
                     }
                     catch (Exception e)
                     {
                         Logger.Error(e);
+                        throw;
                     }
 
                     // The counter is read before it is incremented, so the last tile reports
@@ -743,20 +764,23 @@ namespace draroTec.Services.OfflineData
         
         private async Task InsertTilesAsync(IEnumerable<Tile> tiles, string areaName)
         {
+            var db = _sqliteService.GetAsyncConnection(areaName + ".mbtiles");
             try
             {
-                var db = _sqliteService.GetAsyncConnection(areaName + ".mbtiles");
-
                 // Existing tiles are deleted before the insert, so downloading again under the
-                // same area name replaces the tiles instead of merging with them. Errors are only
-                // logged, so the caller sees success even if nothing was stored.
+                // same area name replaces the tiles instead of merging with them. Errors are
+                // logged and passed on, so the caller reports the download as failed.
                 await db.DeleteAllAsync<Tile>();
                 await db.InsertAllAsync(tiles, true);
-                await db.CloseAsync();
             }
             catch (Exception e)
             {
                 await Logger.Error(e);
+                throw;
+            }
+            finally
+            {
+                await db.CloseAsync();
             }
         }
 

@@ -39,6 +39,8 @@ namespace draroTec.Services.Sensor
                     return;
                 }
 
+                // Removed first: a start that failed after this line left the handler attached.
+                Compass.ReadingChanged -= SensorValueChanged;
                 Compass.ReadingChanged += SensorValueChanged;
                 // The handler is attached before starting so that no early readings are lost. The
                 // low-pass filter smooths the readings.

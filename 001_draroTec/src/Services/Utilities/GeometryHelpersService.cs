@@ -619,11 +619,9 @@ namespace draroTec.Services.Utilities
                         string[] pointsStr = resultFeature.Split(',');
                         for (int i=0;i<pointsStr.Length;i++) 
                         {
-                            // Pairs are split on a single space, so the first coordinate of every
-                            // pair after the first starts with the space left by ", ", and
-                            // coords[0] is empty there; double.Parse then throws and no polygon is
-                            // returned.
-                            string[] coords = pointsStr[i].Split(' ');
+                            // The space that ", " leaves before a pair is trimmed, so pairs
+                            // split on a single space whichever separator the answer uses.
+                            string[] coords = pointsStr[i].Trim().Split(' ');
                             // Values are parsed as is, with no reprojection, because the request
                             // asks for srid=3857, which is already the map's spherical Mercator
                             // system; InvariantCulture keeps the decimal point independent of the

@@ -135,10 +135,11 @@ namespace draroTec.ViewModel.BaseMaps
 
         private void RefreshSelection()
         {
-            // With no current base map, the item that has no layer is selected.
+            // With no current base map, the item that has no layer is selected. The selection is
+            // set through the property, so the list shows it.
             if (App.Locator.Map.CurrentBasemap == null)
             {
-                _selectedBaseMapItem = _baseMapItems.FirstOrDefault(x => x.BaseMapLayer == null);
+                SelectedBaseMapItem = _baseMapItems.FirstOrDefault(x => x.BaseMapLayer == null);
             }
             else
             {
@@ -149,8 +150,7 @@ namespace draroTec.ViewModel.BaseMaps
                                                       x.BaseMapLayer != null && x.BaseMapLayer.Name.Equals(App.Locator
                                                           .Map.CurrentBasemap.Name));
 
-                // Assigned to the field, so bindings are not notified of the new selection.
-                _selectedBaseMapItem = selected;
+                SelectedBaseMapItem = selected;
             }
         }
     }

@@ -83,6 +83,8 @@ namespace draroTec.ViewModel.BelmetecMaps
                     // SelectedItemChangedEventArgs; any other shape throws here.
                     var arguments = (List<object>) sender;
                     var selected = (arguments[1] as SelectedItemChangedEventArgs)?.SelectedItem as BelmetecMapItem;
+                    // A list that loses its selection reports no item; there is no map to set.
+                    if (selected == null) return;
                     var endTime= DateTime.ParseExact(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), "dd-MM-yyyy HH:mm:ss",
             null);
                     // Whole-second difference since the last reported use, e.g. 12:00:01 to

@@ -66,7 +66,7 @@ namespace draroTec.ViewModel.Map
 
         /// <summary>
         /// Navigation stays switched on only when a location is known or obtained; if the user
-        /// refuses, the flags are rolled back.
+        /// refuses, the flags, the screen-on setting and the orientation lock are rolled back.
         /// </summary>
         public async Task StartNavigating(MPoint pointTo)
         {
@@ -110,6 +110,8 @@ namespace draroTec.ViewModel.Map
                 {
                     App.Locator.Map.IsNavigating = false;
                     App.Locator.Map.LocationState = LocationState.Off;
+                    CrossDeviceOrientation.Current.UnlockOrientation();
+                    DeviceDisplay.KeepScreenOn = false;
                 }
             }
         }

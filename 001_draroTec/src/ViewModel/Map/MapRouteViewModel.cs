@@ -70,15 +70,20 @@ namespace draroTec.ViewModel.Map
                     if (_gpsService.IsListening()) await _gpsService.StopListening();
                     await _gpsService.StartListening(true);
                     // If listening failed to start, the recording is ended and the menu item
-                    // deselected. The timer still starts below, but its callback returns false on
-                    // the first tick because IsRouteRegistering is not true.
-                    if (_gpsService.IsListening()) App.Locator.Map.IsRouteRegistering = true;
+                    // deselected. The route is already added, so the flag is set for the end
+                    // routine to stop it and delete the one-point route, and the timer, which
+                    // shows the panel, is not started.
+                    if (_gpsService.IsListening())
+                    {
+                        App.Locator.Map.IsRouteRegistering = true;
+                        StartRegisteringRouteTimer();
+                    }
                     else
                     {
+                        App.Locator.Map.IsRouteRegistering = true;
                         EndRegisteringRoute(false); //debug je tady OK, release zpřeskakuje, možná kvůli Await? 
                         App.Locator.MasterMenu.DeselectRegisterRouteMenuItem();
                     }
-                    StartRegisteringRouteTimer();
                     MapViewModel.FirstLocationPoint = true; //neudělá se HACK v LocationOnMapPositionChanged a nezobrazí se Snackbar po prvním volání při touchMove 
                 }
                 else
@@ -415,13 +420,17 @@ namespace draroTec.ViewModel.Map
                         //nechat znovu naslouchat GPS
                         if (_gpsService.IsListening()) await _gpsService.StopListening();
                         await _gpsService.StartListening(true);
-                        if (_gpsService.IsListening()) App.Locator.Map.IsRouteRegistering = true;
+                        if (_gpsService.IsListening())
+                        {
+                            App.Locator.Map.IsRouteRegistering = true;
+                            StartRegisteringRouteTimer();
+                        }
                         else
                         {
+                            App.Locator.Map.IsRouteRegistering = true;
                             EndRegisteringRoute(false); //debug je tady OK, release zpřeskakuje, možná kvůli Await? 
                             App.Locator.MasterMenu.DeselectRegisterRouteMenuItem();
                         }
-                        StartRegisteringRouteTimer();
                         MapViewModel.FirstLocationPoint = true; //neudělá se HACK v LocationOnMapPositionChanged a nezobrazí se Snackbar po prvním volání při touchMove 
                     }
                     else
@@ -511,12 +520,13 @@ namespace draroTec.ViewModel.Map
                 selectedRoute.Visible = true;
 
             // An empty route has no extent. With a single point the box is grown by 100 map units
-            // around that point.
+            // around that point, so the points are taken as a multipoint, which a single point
+            // may form (a line may not).
             if (selectedRoute.LinePoints.Count == 0)
                 return;
 
             //projde i case, kdy je trasa jen z počátečních souřadnic (aktive), ale ZoomToFeature provádím už i v Export shapefile trasy (Handling.cs - ale to ošetřeno na >=2)
-            App.Locator.Map.MapStateViewModel.NavigateToBoundingBox(new LineString(selectedRoute.LinePoints.ToArray()).ToFeature().Extent.Grow(100));
+            App.Locator.Map.MapStateViewModel.NavigateToBoundingBox(GeometryFactory.Default.CreateMultiPointFromCoords(selectedRoute.LinePoints.ToArray()).ToFeature().Extent.Grow(100));
         }
     }
 }

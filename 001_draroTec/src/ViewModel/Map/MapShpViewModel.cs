@@ -56,8 +56,9 @@ namespace draroTec.ViewModel.Map
             if (layerToRefresh != null) App.Locator.Map.MapControl.Map.Layers.Remove(layerToRefresh);
             if (shp.Visible) {
                 // The shape layer is always rebuilt here, unlike the labels, which reuse a cached
-                // layer when one exists.
-                var layer = App.Locator.Shapefile.CreateShpLayer(shp);
+                // layer when one exists. It is kept on the shapefile, which hit-testing, zooming
+                // and the next full refresh use.
+                var layer = shp.Layer = App.Locator.Shapefile.CreateShpLayer(shp);
                 App.Locator.Map.AddLayerToMap(layer, indexOfLayerToRefresh);
             }
         }
@@ -114,13 +115,16 @@ namespace draroTec.ViewModel.Map
 
                 if (worldPositionCopy == null) continue;
                 var tapRect = new MRect(worldPositionCopy.X, worldPositionCopy.Y);
+                // The hit tolerance is 100 m: 100 units in the metric systems, and about 0.001 in
+                // degrees of longitude/latitude.
+                var tolerance = shapeFile.CRS == "EPSG:2180" || shapeFile.CRS == "EPSG:3857" ? 100 : 0.001;
                 switch (shapeFile.ShapeType) {
                     case ShapeType.Point:
-                        // A point has no area, so the tap rectangle is grown by 100 units in the
-                        // file's coordinate system to give a hit tolerance.
-                        var pointsInMapView = shapeFile.GetGeometriesInView(tapRect.Grow(100));
+                        // A point has no area, so the tap rectangle is grown by the tolerance in
+                        // the file's coordinate system.
+                        var pointsInMapView = shapeFile.GetGeometriesInView(tapRect.Grow(tolerance));
                         foreach (var geometry in pointsInMapView) {
-                            if (!geometry.Intersects(tapRect.Grow(100).ToPolygon())) continue;
+                            if (!geometry.Intersects(tapRect.Grow(tolerance).ToPolygon())) continue;
                             if (geometry is NetTopologySuite.Geometries.Point point) {
                                 var lonLat = point.ToMPoint();
                                 // The hit is returned in map coordinates, so it is projected back
@@ -135,12 +139,13 @@ namespace draroTec.ViewModel.Map
                         break;
                     case ShapeType.PolyLine:
                     case ShapeType.Polygon:
-                        // Lines and polygons use the ungrown tap (the point itself: a zero-size
-                        // rectangle as a polygon meets only rectangles) and return the centroid
-                        // of the first feature that intersects it.
-                        var polylinesInMapView = shapeFile.GetGeometriesInView(tapRect);
+                        // Polygons are hit by the tap itself (a zero-size rectangle as a polygon
+                        // meets only rectangles); a line, which a point almost never meets, by the
+                        // tap grown like a point's. The centroid of the first feature hit is
+                        // returned.
+                        var polylinesInMapView = shapeFile.GetGeometriesInView(tapRect.Grow(tolerance));
                         foreach (var geometry in polylinesInMapView) {
-                            if (!geometry.Intersects(worldPositionCopy.ToPoint())) continue;
+                            if (!geometry.Intersects(shapeFile.ShapeType == ShapeType.PolyLine ? tapRect.Grow(tolerance).ToPolygon() : worldPositionCopy.ToPoint())) continue;
                             var centroid = geometry.Centroid;
                             var lonLat = centroid.ToMPoint();
                             if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);

@@ -92,10 +92,10 @@ public class MapWmsViewModel
 
     private ILayer FindWMSLayerOnMap(BelmetecWmsService service)
     {
-        // Matches by substring, so the first layer whose name contains "{WmsId}:{Address}" is
-        // returned.
+        // Matches the whole name, "wms:{WmsId}:{Address}", so a service whose id ends in this
+        // one's digits is not taken for it.
         return App.Locator.Map.MapControl.Map.Layers.FirstOrDefault(x =>
-            x.Name.Contains(service.WmsId.ToString() + ":" + service.Address));
+            x.Name == "wms:" + service.WmsId + ":" + service.Address);
     }
 
     /// <summary>

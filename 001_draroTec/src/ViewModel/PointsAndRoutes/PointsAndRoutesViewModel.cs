@@ -349,11 +349,14 @@ namespace draroTec.ViewModel.PointsAndRoutes
                     var newPopupPage = new PopupMenuPage(new[] {AppResources.ChooseKmlOrGpxFile});
                     var popupCount = 0;
                     var objectFromFile = ObjectsFromFile.Other;
-                    PopupNavigation.Instance.Popped +=  async (s, evt) =>
+                    // The handler acts on the menu's own pop only and then leaves the shared event.
+                    EventHandler<Rg.Plugins.Popup.Events.PopupNavigationEventArgs> onPopped = null;
+                    onPopped = async (s, evt) =>
                     {
                         if (popupCount == 1) return;
                         if (evt.Page is PopupMenuPage page)
                         {
+                            PopupNavigation.Instance.Popped -= onPopped;
                             var action = page.SelectedOption;
 
                             if (action.Equals(AppResources.ChooseKmlOrGpxFile))
@@ -401,6 +404,9 @@ namespace draroTec.ViewModel.PointsAndRoutes
                                             {
                                                 await Application.Current.MainPage.DisplayAlert(AppResources.Warning, AppResources.NoPointsOrRoutes, "OK");
                                             }
+                                            // Reported here; the block below reports only a zip
+                                            // with no data file.
+                                            objectFromFile = ObjectsFromFile.None;
                                         }
                                     }
                                     else if (fileToProcess.FileName.EndsWith("kml"))
@@ -436,6 +442,7 @@ namespace draroTec.ViewModel.PointsAndRoutes
                             popupCount++;
                         }
                     };
+                    PopupNavigation.Instance.Popped += onPopped;
                     await PopupNavigation.Instance.PushAsync(newPopupPage);
                 });
             }
@@ -873,8 +880,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
                 settings.Schemas.Add(null, LoadAsXmlReader("ogckml22.xsd"));
                 settings.ValidationType = ValidationType.Schema;
 
-                var stream = await pickedFile.OpenReadAsync();
-                var rd = XmlReader.Create(stream, settings);
+                using var stream = await pickedFile.OpenReadAsync();
+                using var rd = XmlReader.Create(stream, settings);
                 var doc = new XmlDocument();
                 doc.Load(rd);
                 doc.Validate(ValidationEventHandler);
@@ -1649,7 +1656,8 @@ namespace draroTec.ViewModel.PointsAndRoutes
 
         public BelmetecRoute FindRoute(MPoint point)
         {
-            var routes = Routes.Where(x => new NetTopologySuite.Geometries.LineString(x.LinePoints.ToArray()).Envelope.ToFeature().Extent.Contains(point) && x.Visible).ToList();
+            // A route of fewer than 2 points makes no line and is not drawn, so it is skipped.
+            var routes = Routes.Where(x => x.LinePoints.Count >= 2 && new NetTopologySuite.Geometries.LineString(x.LinePoints.ToArray()).Envelope.ToFeature().Extent.Contains(point) && x.Visible).ToList();
             if(routes.Count > 1)
             {
                 // check wchich one is closest to tapped point

@@ -383,10 +383,9 @@ namespace draroTec.ViewModel.Search
                     var addressLp = tfLp.Replace(' ', 'X') + "-" + tcLp + "-" + ntaLp;
                     // Restores the previous address when every field has just become empty but the
                     // previous address was filled; this happens when the list is reloaded. The
-                    // extra check on the first two characters only passes if they are not "XX",
-                    // which an all-empty address never satisfies, so as written this branch is
-                    // reached only when those characters differ.
-                    if (_prevSearchAddressLP != null && !_prevSearchAddressLP.Equals(pattLp) && addressLp.Equals(pattLp) && addressLp.Substring(0, 2) != "XX")
+                    // extra check on the previous address's first two characters asks that its
+                    // first level was chosen.
+                    if (_prevSearchAddressLP != null && !_prevSearchAddressLP.Equals(pattLp) && addressLp.Equals(pattLp) && _prevSearchAddressLP.Substring(0, 2) != "XX")
                     {
                         // Splitting on '-' gives six segments for LP, matching list positions 0 to
                         // 5, so segment i is restored into item i; segments still starting with
@@ -429,7 +428,7 @@ namespace draroTec.ViewModel.Search
                     // fields this yields exactly "98-XX-X-XX-XXXXXX-XXXX" only because the padded
                     // range plus "XX" plus four-char tc fills the six-char slot.
                     var address98 = tf98.Replace(' ', 'X') + tc98 + "-" + nta98;
-                    if (_prevSearchAddress98 != null && !_prevSearchAddress98.Equals(patt98) && address98.Equals(patt98) && address98.Substring(3, 2) != "XX")
+                    if (_prevSearchAddress98 != null && !_prevSearchAddress98.Equals(patt98) && address98.Equals(patt98) && _prevSearchAddress98.Substring(3, 2) != "XX")
                     {
                         try
                         {
@@ -473,7 +472,7 @@ namespace draroTec.ViewModel.Search
                                 SearchAddressList[3].Text.PadRight(4) +
                                 "-" + SearchAddressList[4].Text.PadRight(2);
                     var addressLnp = tfLnp.Replace(' ', 'X') + tcLnp + "-" + ntaLnp;
-                    if (_prevSearchAddressLNP != null && !_prevSearchAddressLNP.Equals(pattLnp) && addressLnp.Equals(pattLnp) && addressLnp.Substring(0, 1) != "X")
+                    if (_prevSearchAddressLNP != null && !_prevSearchAddressLNP.Equals(pattLnp) && addressLnp.Equals(pattLnp) && _prevSearchAddressLNP.Substring(0, 1) != "X")
                     {
                         try
                         {

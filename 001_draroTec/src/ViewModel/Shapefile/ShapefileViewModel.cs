@@ -228,7 +228,7 @@ namespace draroTec.ViewModel.Shapefile
                 var fileNamesExists = new List<string>();
                 var errorMessages = string.Empty;
                 var fileProcessedWithSuccessCount = 0;
-                if (pickedFile.FileName.EndsWith("zip"))
+                if (pickedFile.FileName.EndsWith("zip", StringComparison.OrdinalIgnoreCase))
                 {
                     //files to be unzipped will be placed in the directory with name of a zip file
                     var zipFileNameWithoutExtension = pickedFile.FileName.Substring(0, pickedFile.FileName.Length - 4); 
@@ -274,15 +274,15 @@ namespace draroTec.ViewModel.Shapefile
                             var fileNameWithoutExtension = fileName.Substring(0, fileName.Length - 4);
 
                             // Shapefile entries are expected in a folder named after the .shp
-                            // file. When the zip name differs, every extracted entry whose name
-                            // contains the shapefile's base name is moved into that folder. For
+                            // file. When the zip name differs, every extracted entry named after
+                            // the shapefile's base name and a dot is moved into that folder. For
                             // example, in "export.zip" holding "roads.shp", "roads.dbf" and
                             // "roads.shx", the three files move from the "export" folder to the
                             // "roads" folder before the checks below.
                             if (!fileNameWithoutExtension.ToLowerInvariant().Equals(zipFileNameWithoutExtension.ToLowerInvariant()))
                             {
                                 //if files are not in the right folder - sometimes there are problems with zip files from Androind where there is this redundant directory
-                                var filesToMove = fileNamesInZip.Where(x => x.ToLowerInvariant().Contains(fileNameWithoutExtension.ToLowerInvariant())).ToList();
+                                var filesToMove = fileNamesInZip.Where(x => x.ToLowerInvariant().StartsWith(fileNameWithoutExtension.ToLowerInvariant() + ".")).ToList();
                                 var pathToZipShpFolder = FileSystemService.GetPathToShpFolder(zipFileNameWithoutExtension);
                                 var pathToShpFolder = FileSystemService.GetPathToShpFolder(fileNameWithoutExtension);
                                 foreach (var file in filesToMove)
@@ -361,8 +361,8 @@ namespace draroTec.ViewModel.Shapefile
                     {
                         // The whole file is read into memory and stored as the content in
                         // Filename.
-                        var stream = await pickedFile.OpenReadAsync();
-                        var reader = new StreamReader(stream);
+                        using var stream = await pickedFile.OpenReadAsync();
+                        using var reader = new StreamReader(stream);
                         var content = reader.ReadToEnd();
 
                         var belmetecShp = CreateKmlGpxObject(pickedFile.FileName, content);
@@ -390,6 +390,8 @@ namespace draroTec.ViewModel.Shapefile
             catch (Exception e)
             {
                 await Logger.Error(e);
+                await Application.Current.MainPage.DisplayAlert(Resources.Localization.AppResources.Error,
+                    Resources.Localization.AppResources.OperationFailed, "OK");
             }
         }
 
@@ -457,6 +459,10 @@ namespace draroTec.ViewModel.Shapefile
                         // names.
                         fileNamesInZip.Add(entryNameWithoutFolder);
                         if (string.IsNullOrEmpty(entryNameWithoutFolder))
+                            continue;
+                        // A zip named like a stored shapefile unzips into that shapefile's folder:
+                        // its files there are kept, and the caller reports the name as existing.
+                        if (File.Exists(Path.Combine(destinationPath, entryNameWithoutFolder)) && DoesShpNameAlreadyExist(zipFileNameWithoutExtension))
                             continue;
 
                         using (var streamWriter = File.Create(Path.Combine(destinationPath, entryNameWithoutFolder)))
@@ -858,8 +864,9 @@ namespace draroTec.ViewModel.Shapefile
                         var childNodes = node.ChildNodes;
                         foreach (XmlNode childNode in childNodes)
                         {
-                            // Each "trkseg" becomes one line string. A segment with no valid
-                            // "trkpt" still produces a line with no coordinates.
+                            // Each "trkseg" becomes one line string, or a point when it has one
+                            // "trkpt". A segment with no valid "trkpt" still produces a line with no
+                            // coordinates.
                             if (childNode.Name == "trkseg" && childNode.HasChildNodes)
                             {
                                 var coordinates = new List<NetTopologySuite.Geometries.Coordinate>();
@@ -881,7 +888,9 @@ namespace draroTec.ViewModel.Shapefile
                                     }
                                 }
 
-                                lines.Add(new LineString(coordinates.ToArray()));
+                                // A single track point makes no line, so it is shown as a point.
+                                if (coordinates.Count == 1) points.Add(coordinates[0].ToMPoint());
+                                else lines.Add(new LineString(coordinates.ToArray()));
                             }
                         }
                     }

@@ -146,8 +146,9 @@ namespace draroTec.ViewModel.Wms
             try
             {
                 // Services are checked one after another, so the total time is the sum of every
-                // request; one slow server delays all later ones.
-                foreach (var wmsGroup in WmsServices)
+                // request; one slow server delays all later ones. A copy of the list is checked,
+                // so a service added or removed meanwhile does not end the loop.
+                foreach (var wmsGroup in WmsServices.ToList())
                 {
                     try
                     {
@@ -166,6 +167,7 @@ namespace draroTec.ViewModel.Wms
             }
             catch (Exception e)
             {
+                await Logger.Error(e);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Localization = draroTec.Resources.Localization;
@@ -18,8 +19,12 @@ namespace draroTec.Views.Popups {
 			var task = Task.Run(taskToRun);
 
 			// Closes the overlay whenever the job ends, whether it finished, faulted or was
-			// cancelled.
-			task.ContinueWith(async t => { await PopupNavigation.Instance.PopAsync(false); });
+			// cancelled, on the UI thread, unless the cancel button has already closed it.
+			task.ContinueWith(t => Device.BeginInvokeOnMainThread(async () =>
+			{
+				if (PopupNavigation.Instance.PopupStack.Contains(this))
+					await PopupNavigation.Instance.PopAsync(false);
+			}));
 		}
 
 		private async void OnCancelClicked(object sender, EventArgs e) {

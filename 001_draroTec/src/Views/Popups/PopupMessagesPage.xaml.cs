@@ -59,7 +59,8 @@ namespace draroTec.Views.Popups
 
                 foreach (Match match in htmlMatches)
                 {
-                    htmlStartText = message.Substring(endIndex, match.Index - endIndex);
+                    // All text before the last link, earlier links as their text, is kept.
+                    htmlStartText = Regex.Replace(message.Substring(0, match.Index), "<.*?>", string.Empty);
                     endIndex = match.Index + match.Length;
                     htmlLink = Regex.Match(match.Value, "(?<=href=\\\")[\\S]+(?=\\\")").Value;
                     htmlText = Regex.Replace(match.Value, "<.*?>", string.Empty);

@@ -43,6 +43,8 @@ namespace draroTec.Views.Search
 			{
 				case SearchTypes.WGS84:
 					RadioWGS.IsChecked = true;
+					// Checking the radio sets the combined type, so the saved one is put back.
+					App.Locator.SearchInitial.CoordinatesModel.SearchType = SearchTypes.WGS84;
 					ClearDMSEntries ();
 					ClearPUWG92Entries ();
 					SetEntryFontItalic ( EntryNE );
@@ -59,6 +61,7 @@ namespace draroTec.Views.Search
 					break;
 				case SearchTypes.PUWG92:
 					Radio92.IsChecked = true;
+					App.Locator.SearchInitial.CoordinatesModel.SearchType = SearchTypes.PUWG92;
 					ClearDMSEntries ();
 					ClearWGSEntries ();
 					SetEntryFontItalic ( EntryXY );

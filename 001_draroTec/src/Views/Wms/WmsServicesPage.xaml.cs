@@ -9,11 +9,24 @@ namespace draroTec.Views.Wms;
 
 public partial class WmsServicesPage
 {
+    /// <summary>
+    /// The menu builds a new page on every language change; only the newest page listens to the
+    /// shared view model, so the pages it replaced are let go.
+    /// </summary>
+    private static WmsServicesPage _listeningPage;
+
     public WmsServicesPage()
     {
         InitializeComponent();
         BindingContext = App.Locator.Wms;
         WmsServicesListView.ItemsSource = App.Locator.Wms.WmsServices;
+        if (_listeningPage != null)
+        {
+            App.Locator.Wms.ItemMoved -= _listeningPage.Wms_ItemMoved;
+            App.Locator.Wms.UpAndDownVisibilityChanged -= _listeningPage.Wms_UpAndDownVisibilityChanged;
+            App.Locator.Wms.StatusesUpdated -= _listeningPage.Wms_StatusesUpdated;
+        }
+        _listeningPage = this;
         App.Locator.Wms.ItemMoved -= Wms_ItemMoved;
         App.Locator.Wms.ItemMoved += Wms_ItemMoved;
         App.Locator.Wms.UpAndDownVisibilityChanged -= Wms_UpAndDownVisibilityChanged;
