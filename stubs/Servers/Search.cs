@@ -14,7 +14,7 @@ namespace draroTec.Stubs
 
         /// <summary>
         /// GetParcelById: one line per parcel with the asked results joined by "|" (teryt, or
-        /// geom_wkt as "SRID=3857;POLYGON((x y,x y,...))", only in EPSG:3857).
+        /// geom_wkt as "SRID=3857;" and the parcel's WKT as stored, only in EPSG:3857).
         /// Get{Voivodeship|County|Commune|Region}ById: the units of that level whose TERYT code starts
         /// with id, as "name|teryt" lines. Line 0 is the status: "0", or "-1 ..." when nothing is found.
         /// </summary>

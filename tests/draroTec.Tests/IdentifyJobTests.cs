@@ -3,7 +3,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using draroTec.Host;
+using draroTec.Model.DatabaseItems;
+using draroTec.Model.Wms;
 using draroTec.Resources.Localization;
+using draroTec.Services;
 using Mapsui.Layers;
 using Xunit;
 
@@ -46,6 +49,14 @@ namespace draroTec.Tests
             _host.Run("map 21.373166 52.054579");
             var again = WaitFor("IdentifyPage");
             _host.Run("back");
+            // Orthophoto services send no feature request: with only two of them on, the page opens at once.
+            var orthophotos = new[] { "Ortofotomapa 1", "Ortofotomapa 2" }.Select((name, i) =>
+                new WmsGroup(new BelmetecWmsService { Name = name, Address = "https://wms.example/ortofotomapa", Connected = true }, 90 + i)).ToList();
+            _host.Ui.Invoke(() => orthophotos.ForEach(App.Locator.Wms.WmsServices.Add));
+            _host.Run("map 21.373166 52.054579");
+            var onlyOrthophotos = WaitFor("IdentifyPage");
+            _host.Ui.Invoke(() => orthophotos.ForEach(x => App.Locator.Wms.WmsServices.Remove(x)));
+            _host.Run("back");
             _host.Run("tap ToolsButton");
             _host.Run("tap ToolsOffButton");
             _host.Run("menu");
@@ -61,6 +72,7 @@ namespace draroTec.Tests
             Assert.Contains("open: https://www.forest-data.example/sciezka-regut", link);
             Assert.Contains(_host.Ui.Invoke(() => AppResources.IdentifyError), none);
             Assert.Contains("IdentifyPage", again);
+            Assert.Contains("IdentifyPage", onlyOrthophotos);
         }
 
         [Fact]
@@ -73,6 +85,13 @@ namespace draroTec.Tests
             _host.Run("map 21.469735 52.109783"); // no forest there
             var none = WaitFor("alert:");
             _host.Run("tap OK");
+            // A request that fails (no server answers) leaves the map ready for the next tap.
+            var servers = ServerSetting.Address;
+            ServerSetting.Address = "http://127.0.0.1:9";
+            _host.Run("map 21.370921 52.060102");
+            for (var i = 0; i < 100 && _host.Ui.Invoke(() => App.Locator.Map.StandDescriptionRunning); i++)
+                Thread.Sleep(100);
+            ServerSetting.Address = servers;
             _host.Run("map 21.370921 52.060102");
             var screen = WaitFor("StandDescriptionPage");
             var outline = _host.Ui.Invoke(() => App.Locator.Map.MapControl.Map.Layers.FindLayer("searchLayer").Single().Extent);

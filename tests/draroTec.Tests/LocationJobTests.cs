@@ -4,6 +4,7 @@ using System.Threading;
 using draroTec.Host;
 using draroTec.Resources.Localization;
 using draroTec.ViewModel.Map;
+using Plugin.Geolocator;
 using Mapsui.Manipulations;
 using Mapsui.Nts;
 using Mapsui.Projections;
@@ -120,6 +121,14 @@ namespace draroTec.Tests
             Run("type Entry Trasa testowa");
             Assert.Contains("location service started", Run("tap ButtonOk"));
 
+            // The new route has its first point only; zooming to it from the list centres the map there.
+            Run("menu");
+            Run("tap " + Ui(() => AppResources.PointsAndRoutes));
+            Run("tap " + Ui(() => AppResources.Routes));
+            OverlaySteps.SelectRows(_host, "RoutesListView", "Trasa testowa");
+            Run("tap " + Ui(() => AppResources.Zoom));
+            Assert.True(DistanceFromCentre(52.2, 21.0) < 1);
+
             Run("gps 52.2005 21.0005");
             Run("gps 52.201 21.001");
             var route = Ui(() => App.Locator.PointsAndRoutes.Routes.Single(r => r.Name == "Trasa testowa"));
@@ -133,7 +142,36 @@ namespace draroTec.Tests
             Assert.False(Ui(() => Map.IsRouteRegistering));
             Assert.Equal(3, Ui(() => App.Database.GetRoutesAsync().Single(r => r.RouteId == route.RouteId).LinePoints.Count));
 
+            // The battery warning closed without a button leaves the switch off.
+            BatteryInfo.BackgroundRestricted = true;
+            Run("menu");
+            Run("toggle \"" + Ui(() => AppResources.RegisterRoute) + "\"");
+            Run("back");
+            BatteryInfo.BackgroundRestricted = false;
+            Assert.False(Ui(() => App.Locator.MasterMenu.MasterMenuItems.Single(x => x.IsRouteRegisterElement).IsSwitchToggled));
+
             _host.Ui.Invoke(() => App.Locator.PointsAndRoutes.DeleteRoute(route));
+            LocationOff();
+        }
+
+        [Fact]
+        public void RouteRecording_ThatCannotListenToTheGpsLeavesNoRouteOrPanel()
+        {
+            Run("gps 52.2 21.0");
+            Run("tap LocationButton");
+            CrossGeolocator.Current.IsGeolocationEnabled = false;
+            Run("menu");
+            Run("toggle \"" + Ui(() => AppResources.RegisterRoute) + "\"");
+            Run("type Entry Bez sygnału");
+            Run("tap ButtonOk");
+            CrossGeolocator.Current.IsGeolocationEnabled = true;
+
+            var screen = ShowWhen(s => s.Contains("alert:"));
+            Assert.Contains(Ui(() => AppResources.CannotSaveRoute), screen);
+            Assert.DoesNotContain("RouteRegisteringPanel", screen);
+            Run("tap OK");
+            Assert.DoesNotContain(Ui(() => App.Database.GetRoutesAsync()), r => r.Name == "Bez sygnału");
+            Assert.False(Ui(() => App.Locator.MasterMenu.MasterMenuItems.Single(x => x.IsRouteRegisterElement).IsSwitchToggled));
             LocationOff();
         }
 
@@ -161,6 +199,16 @@ namespace draroTec.Tests
         [Fact]
         public void Navigation_ArrowAndDistanceFollowFixesAndHeadingUntilArrivalAndEnd()
         {
+            // With no location to be had, navigation does not start and the screen may sleep again.
+            DeviceHost.PermissionStatuses[typeof(Permissions.LocationWhenInUse)] = PermissionStatus.Denied;
+            Run("tap ToolsButton");
+            Run("tap NavigationButton");
+            Run("tap OK");
+            Assert.Contains(Ui(() => AppResources.GpsOff), Run("map 21.0 52.201"));
+            Run("tap OK");
+            DeviceHost.PermissionStatuses.Clear();
+            Assert.False(Ui(() => DeviceDisplay.KeepScreenOn));
+
             Run("gps 52.2 21.0");
             Run("tap ToolsButton");
             Run("tap NavigationButton");

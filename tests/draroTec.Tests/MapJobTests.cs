@@ -9,6 +9,7 @@ using draroTec.Host;
 using draroTec.Resources.Localization;
 using draroTec.Services;
 using draroTec.Views;
+using draroTec.Views.BaseMaps;
 using Mapsui;
 using Mapsui.Projections;
 using Mapsui.Tiling.Layers;
@@ -211,6 +212,11 @@ namespace draroTec.Tests
             Assert.Equal(y, viewport.CenterY, 3);
             Assert.Equal(25000 / (96 / 0.0254), viewport.Resolution, 6);
             Assert.EndsWith("Mapa_fito_draroTec/MapServer/tile/", Layers()[1]);
+            // The base maps list, rebuilt with the map, shows the current one as chosen.
+            var baseMap = Layers()[0];
+            var (current, chosen) = _host.Ui.Invoke(() => (App.Locator.BaseMaps.BaseMapItems.Single(x => x.BaseMapLayer?.Name == baseMap),
+                ((BaseMapsPage)App.Locator.MasterMenu.MasterMenuItems.Single(x => x.NavigationPage is BaseMapsPage).NavigationPage).FindByName<ListView>("ListView").SelectedItem));
+            Assert.Same(current, chosen);
 
             _host.Ui.Invoke(() => Navigator.CenterOnAndZoomTo(centre, resolution));
             ChooseFromMenu(_host.Ui.Invoke(() => AppResources.BelmetecMaps), 0);

@@ -212,9 +212,14 @@ namespace draroTec.Tests
             _host.Run("map 19.51 52.01");
             Assert.Contains(".kml", Share("tap " + R(() => AppResources.SharePoint)));
 
+            // A route of one point elsewhere, which makes no line, does not keep the route's menu from opening.
+            _host.Run("menu");
+            _host.Run("tap " + R(() => AppResources.PointsAndRoutes));
+            Import("<gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><trk><name>Start</name><trkseg><trkpt lat=\"52.3\" lon=\"19.7\"></trkpt></trkseg></trk></gpx>", "start.gpx");
+            ToMap();
             _host.Run("map 19.505 52.01");
             _host.Run("tap " + R(() => AppResources.DeleteRoute));
-            Assert.Empty(Routes());
+            Assert.Equal("Start", Routes().Single().Name);
             ToMap();
         }
 

@@ -7,6 +7,8 @@ using System.Threading;
 using draroTec.Host;
 using draroTec.Resources.Localization;
 using Mapsui.Extensions.Projections;
+using Mapsui.Styles;
+using Mapsui.Tiling.Layers;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using Xunit;
@@ -32,18 +34,26 @@ namespace draroTec.Tests
 
         public ShapefilesJobTests(AppFixture app) => _host = app.Host;
 
+        private static readonly GeometryFactory Factory = new GeometryFactory();
+
+        private static Polygon Ring(params double[] xy) =>
+            Factory.CreatePolygon(Enumerable.Range(0, xy.Length / 2).Select(i => new Coordinate(xy[2 * i], xy[2 * i + 1])).ToArray());
+
+        private static void Write(string folder, string name, Geometry geometry, string prj) =>
+            NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(new[] { new Feature(geometry, new AttributesTable { { "NAZWA", name } }) },
+                Path.Combine(folder, name + ".shp"), projection: prj);
+
         [Fact]
         public void ShapefileZip_IsListedDrawnLabelledTappedAndDeleted()
         {
-            // A triangle in PUWG 1992 (EPSG:2180) and a square in WGS84, one zip.
+            // A triangle in PUWG 1992 (EPSG:2180), a square, a point and a line in WGS84, and a
+            // shapefile named after another with more after it, one zip.
             var folder = Directory.CreateTempSubdirectory().FullName;
-            var factory = new GeometryFactory();
-            Polygon Ring(params double[] xy) =>
-                factory.CreatePolygon(Enumerable.Range(0, xy.Length / 2).Select(i => new Coordinate(xy[2 * i], xy[2 * i + 1])).ToArray());
-            NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(new[] { new Feature(Ring(600000, 300000, 603000, 300000, 603000, 303000, 600000, 300000),
-                new AttributesTable { { "NAZWA", "dzialka" } }) }, Path.Combine(folder, "dzialki.shp"), projection: Puwg92Prj);
-            NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(new[] { new Feature(Ring(15, 50, 15.1, 50, 15.1, 50.1, 15, 50.1, 15, 50),
-                new AttributesTable { { "NAZWA", "las" } }) }, Path.Combine(folder, "lasy.shp"), projection: Wgs84Prj);
+            Write(folder, "dzialki", Ring(600000, 300000, 603000, 300000, 603000, 303000, 600000, 300000), Puwg92Prj);
+            Write(folder, "dzialki_stare", Ring(610000, 300000, 613000, 300000, 613000, 303000, 610000, 300000), Puwg92Prj);
+            Write(folder, "lasy", Ring(15, 50, 15.1, 50, 15.1, 50.1, 15, 50.1, 15, 50), Wgs84Prj);
+            Write(folder, "punkty", Factory.CreatePoint(new Coordinate(16.5, 50.5)), Wgs84Prj);
+            Write(folder, "drogi", Factory.CreateLineString(new[] { new Coordinate(17.0, 50.0), new Coordinate(17.1, 50.1) }), Wgs84Prj);
             ZipFile.CreateFromDirectory(folder, folder + ".zip");
 
             OverlaySteps.ToMap(_host);
@@ -54,6 +64,7 @@ namespace draroTec.Tests
             _host.Run("tap OK");
             OverlaySteps.Until(_host, "dzialki.shp");
             OverlaySteps.Until(_host, "lasy.shp");
+            OverlaySteps.Until(_host, "dzialki_stare.shp");
             _host.Run("pick dzialki.shp 1");
             var shapefiles = _host.Ui.Invoke(() => App.Database.GetShapefilesAsync().Where(x => x.Name == "dzialki" || x.Name == "lasy").ToList());
             var layers = OverlaySteps.Layers(_host);
@@ -64,40 +75,79 @@ namespace draroTec.Tests
             // A tap inside the triangle offers to navigate to it.
             var (lon, lat) = new DotSpatialProjection().Project("EPSG:2180", "EPSG:4326", 602000, 301000);
             _host.Run("back");
-            _host.Run(FormattableString.Invariant($"map {lon} {lat}"));
-            Assert.Contains(_host.Ui.Invoke(() => AppResources.NavigateTo), _host.Run("show"));
-            _host.Run("back");
+            var navigateTo = _host.Ui.Invoke(() => AppResources.NavigateTo);
+            // Near the point, and just beside the line, offer to navigate; 0.1° from the point does not.
+            foreach (var (tap, hit) in new[] { (FormattableString.Invariant($"{lon} {lat}"), true), ("16.5003 50.5002", true),
+                         ("16.6 50.5", false), ("17.05 50.0503", true) })
+            {
+                _host.Run("map " + tap);
+                Assert.Equal(hit, _host.Run("show").Contains(navigateTo));
+                if (hit)
+                    _host.Run("back");
+            }
 
+            // A zip named like a stored shapefile leaves the stored files as they were.
+            var dzialki = shapefiles.Single(x => x.Name == "dzialki");
+            var stored = File.ReadAllBytes(dzialki.Filename);
+            var again = Directory.CreateTempSubdirectory().FullName;
+            Write(again, "dzialki", Ring(0, 0, 1, 0, 1, 1, 0, 0), Puwg92Prj);
+            var sameName = Path.Combine(Directory.CreateTempSubdirectory().FullName, "dzialki.zip");
+            ZipFile.CreateFromDirectory(again, sameName);
             _host.Run("menu");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Shapefiles));
-            OverlaySteps.SelectRows(_host, "ShapefilesListView", "dzialki.shp", "lasy.shp");
+            _host.Run("file " + sameName);
+            _host.Run("tap plus.png");
+            _host.Run("tap OK");
+            Assert.Contains(_host.Ui.Invoke(() => string.Format(AppResources.FilesExist, "dzialki.shp")), OverlaySteps.Until(_host, "alert:"));
+            _host.Run("tap OK");
+            Assert.Equal(stored, File.ReadAllBytes(dzialki.Filename));
+
+            // A new colour is kept when the map is redrawn in full, as a delete does.
+            _host.Ui.Invoke(() => App.Locator.Shapefile.PickColorCommand.Execute(App.Locator.Shapefile.Shapefiles.Single(x => x.Name == "dzialki")));
+            _host.Run("pick ColorPickerName 30");
+            _host.Run("tap ButtonOk");
+            OverlaySteps.SelectRows(_host, "ShapefilesListView", "lasy.shp", "dzialki_stare.shp", "punkty.shp", "drogi.shp");
             _host.Run("tap kosz.png");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Yes));
             _host.Run("tap OK");
             OverlaySteps.Until(_host, "lasy.shp", false);
+            Assert.Equal(_host.Ui.Invoke(() => App.Locator.Shapefile.Shapefiles.Single(x => x.Name == "dzialki").ShpColorAsColor),
+                _host.Ui.Invoke(() => ((VectorStyle)((RasterizingTileLayer)App.Locator.Map.MapControl.Map.Layers.Single(x => x.Name == "shp:" + dzialki.Filename)).SourceLayer.Style).Outline.Color));
+
+            OverlaySteps.SelectRows(_host, "ShapefilesListView", "dzialki.shp");
+            _host.Run("tap kosz.png");
+            _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Yes));
+            _host.Run("tap OK");
+            OverlaySteps.Until(_host, "dzialki.shp", false);
             Assert.DoesNotContain(_host.Ui.Invoke(() => App.Database.GetShapefilesAsync()), x => x.Name == "dzialki" || x.Name == "lasy");
             Assert.All(shapefiles, x => Assert.False(File.Exists(x.Filename)));
             _host.Run("back");
         }
 
         [Fact]
-        public void KmlOverlay_IsListedAndDrawn()
+        public void KmlAndGpxOverlays_AreListedAndDrawn()
         {
-            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "obszar.kml");
-            File.WriteAllText(file, "<kml xmlns=\"http://www.opengis.net/kml/2.2\"><Document><Placemark><Polygon><outerBoundaryIs><LinearRing>" +
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(folder, "obszar.kml"), "<kml xmlns=\"http://www.opengis.net/kml/2.2\"><Document><Placemark><Polygon><outerBoundaryIs><LinearRing>" +
                                     "<coordinates>16.0,51.0 16.02,51.0 16.02,51.02 16.0,51.0</coordinates></LinearRing></outerBoundaryIs></Polygon></Placemark>" +
                                     "<Placemark><Point><coordinates>16.01,51.01</coordinates></Point></Placemark></Document></kml>");
+            // A track whose first segment has one point only.
+            File.WriteAllText(Path.Combine(folder, "slad.gpx"), "<gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><trk><trkseg><trkpt lat=\"51.0\" lon=\"16.0\"/></trkseg>" +
+                                    "<trkseg><trkpt lat=\"51.0\" lon=\"16.0\"/><trkpt lat=\"51.01\" lon=\"16.01\"/></trkseg></trk></gpx>");
 
             OverlaySteps.ToMap(_host);
             _host.Run("menu");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Shapefiles));
-            _host.Run("file " + file);
-            _host.Run("tap plus.png");
-            _host.Run("tap OK");
-            OverlaySteps.Until(_host, "obszar.kml");
-            Assert.Contains("shp:obszar.kml", OverlaySteps.Layers(_host));
+            foreach (var name in new[] { "obszar.kml", "slad.gpx" })
+            {
+                _host.Run("file " + Path.Combine(folder, name));
+                _host.Run("tap plus.png");
+                _host.Run("tap OK");
+                OverlaySteps.Until(_host, name);
+                Assert.Contains("shp:" + name, OverlaySteps.Layers(_host));
+            }
 
-            OverlaySteps.SelectRows(_host, "ShapefilesListView", "obszar.kml");
+            OverlaySteps.SelectRows(_host, "ShapefilesListView", "obszar.kml", "slad.gpx");
             _host.Run("tap kosz.png");
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.Yes));
             _host.Run("tap OK");
