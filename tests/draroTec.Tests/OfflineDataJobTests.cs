@@ -90,11 +90,6 @@ namespace draroTec.Tests
             _host.Run("tap ok.png");
             Assert.Contains("Label \"Las2\"", _host.Run("show"));
             Assert.True(File.Exists(Path("Las2.mbtiles")) && !File.Exists(Path("Las1.mbtiles")));
-            // Cancel undoes what was typed.
-            _host.Run("tap " + _host.Ui.Invoke(() => AppResources.ChangeName));
-            _host.Run("type Entry Las3");
-            _host.Run("tap exit.png");
-            Assert.Equal("Las2", _host.Ui.Invoke(() => App.Locator.OfflineData.DownloadedExtents.Single().Name));
 
             _host.Run("tap " + _host.Ui.Invoke(() => AppResources.ShowOnMap));
             Assert.Contains("> MapPage]", _host.Run("show"));

@@ -519,9 +519,9 @@ namespace draroTec.ViewModel.Map
             if (!selectedRoute.Visible)
                 selectedRoute.Visible = true;
 
-            // An empty route has no extent. With a single point the box is grown by 100 map units
-            // around that point, so the points are taken as a multipoint, which a single point
-            // may form (a line may not).
+            // An empty route has no extent. The points are taken as a multipoint, which one point
+            // may form (a line may not), and the box is grown by 100 map units, so a single point
+            // gets a box around it.
             if (selectedRoute.LinePoints.Count == 0)
                 return;
 

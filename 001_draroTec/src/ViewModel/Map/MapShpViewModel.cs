@@ -56,8 +56,8 @@ namespace draroTec.ViewModel.Map
             if (layerToRefresh != null) App.Locator.Map.MapControl.Map.Layers.Remove(layerToRefresh);
             if (shp.Visible) {
                 // The shape layer is always rebuilt here, unlike the labels, which reuse a cached
-                // layer when one exists. It is kept on the shapefile, which hit-testing, zooming
-                // and the next full refresh use.
+                // layer when one exists. It is kept on the shapefile, which zooming and the next
+                // full refresh use.
                 var layer = shp.Layer = App.Locator.Shapefile.CreateShpLayer(shp);
                 App.Locator.Map.AddLayerToMap(layer, indexOfLayerToRefresh);
             }

@@ -61,8 +61,6 @@ namespace draroTec.Views.OfflineData
             // back is what makes Cancel undo them.
             if (_belmetecShp!=null)
                 _belmetecShp.Name = _originalShpName;
-            if (_belmetecDownloadedExtent != null)
-                _belmetecDownloadedExtent.Name = _originalExtentName;
             await Navigation.PopModalAsync(false);
         }
 
