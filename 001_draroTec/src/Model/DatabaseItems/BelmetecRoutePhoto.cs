@@ -37,32 +37,35 @@ namespace draroTec.Model.DatabaseItems
             ImageCommand = new Command(
                 async sender =>
                 {
-                    // Further taps are ignored while the flag is set. It is cleared only after the
-                    // modal push completes. When no photo matches or the main page is not a
-                    // FlyoutPage, it stays set.
+                    // Further taps are ignored while the flag is set. It is cleared once the modal
+                    // push completes, or when no photo matches, the main page is not a FlyoutPage
+                    // or the push fails.
                     if (_photoAlreadyClicked) return;
 
                     _photoAlreadyClicked = true;
-                    // The command parameter must be the PhotoTempId as text. Non-numeric text
-                    // throws FormatException.
-                    var id = System.Convert.ToInt32(sender.ToString());
-
-                    // The photo is looked up through the app-wide routes list by RouteId, so it
-                    // has to belong to a route held there.
-                    var selectedRoutePhoto = App.Locator.PointsAndRoutes.Routes
-                        .FirstOrDefault(x => x.RouteId == RouteId)
-                        ?.Photos.FirstOrDefault(x => x.PhotoTempId == id);
-
-                    if (selectedRoutePhoto != null)
+                    try
                     {
-                        var photoPage = new PhotoPage(selectedRoutePhoto.PhotoImageSource);
+                        // The command parameter must be the PhotoTempId as text. Non-numeric text
+                        // throws FormatException.
+                        var id = System.Convert.ToInt32(sender.ToString());
 
-                        if (Application.Current.MainPage is FlyoutPage flyoutPage)
+                        // The photo is looked up through the app-wide routes list by RouteId, so it
+                        // has to belong to a route held there.
+                        var selectedRoutePhoto = App.Locator.PointsAndRoutes.Routes
+                            .FirstOrDefault(x => x.RouteId == RouteId)
+                            ?.Photos.FirstOrDefault(x => x.PhotoTempId == id);
+
+                        if (selectedRoutePhoto != null)
                         {
-                            await flyoutPage.Detail.Navigation.PushModalAsync(photoPage);
+                            var photoPage = new PhotoPage(selectedRoutePhoto.PhotoImageSource);
 
-                            _photoAlreadyClicked = false;
+                            if (Application.Current.MainPage is FlyoutPage flyoutPage)
+                                await flyoutPage.Detail.Navigation.PushModalAsync(photoPage);
                         }
+                    }
+                    finally
+                    {
+                        _photoAlreadyClicked = false;
                     }
                 });
         }
