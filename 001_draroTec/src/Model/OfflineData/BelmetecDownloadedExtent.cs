@@ -72,8 +72,7 @@ namespace draroTec.Model.OfflineData
                 {
                     var date = App.Locator.OfflineData.OfflineDataDates.FirstOrDefault(x => x.Key.Equals(BelmetecMapType)).Value;
                     var compare = TimeStampAsDateTime.CompareTo(date);
-                    var min = compare < 0;
-                    return min;
+                    return compare < 0;
                 }
                 catch (Exception)
                 {

@@ -80,8 +80,7 @@ namespace draroTec.Model.OfflineData
                 try
                 {
                     var compare = TimeStampAsDateTime.CompareTo(CurrentPackageTimeStamp);
-                    var min = compare < 0;
-                    return min;
+                    return compare < 0;
                 }
                 catch (Exception)
                 {

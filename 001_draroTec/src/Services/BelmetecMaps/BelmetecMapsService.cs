@@ -195,14 +195,14 @@ namespace draroTec.Services.BelmetecMaps
                 provider.CRS = "EPSG:3857";
                 // The dynamic map is always shown as an ImageLayer here, even though the tourist
                 // entry in the catalogue is built as a plain Layer.
-                var touristLayer = new ImageLayer(belmetecMap.BelmetecMapLayer.Name)
+                var dynamicLayer = new ImageLayer(belmetecMap.BelmetecMapLayer.Name)
                 {
                     DataSource = provider,
                     Name = belmetecMap.BelmetecMapLayer.Name,
                     Style = new RasterStyle() { }
                 };
                 // The rebuilt layer, not the catalogue instance, becomes the current map.
-                App.Locator.Map.CurrentBelmetecMap = touristLayer;
+                App.Locator.Map.CurrentBelmetecMap = dynamicLayer;
             }
             else
                 App.Locator.Map.CurrentBelmetecMap = belmetecMap.BelmetecMapLayer;

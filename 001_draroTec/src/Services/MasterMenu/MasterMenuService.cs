@@ -278,7 +278,7 @@ namespace draroTec.Services.MasterMenu
                     NavigationPage = new HelpPage(),
                     IsSwitchVisible = false,
                     IsItemEnabled = true,
-                }); ;
+                });
 
                 return _masterMenuItems;
             }

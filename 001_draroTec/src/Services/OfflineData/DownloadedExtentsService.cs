@@ -542,27 +542,27 @@ namespace draroTec.Services.OfflineData
             // level outside this schema range yields no tiles.
             var schema = new GlobalSphericalMercator(YAxis.OSM, 10, 17, null);
         
-            var httpTileSourceOsm = new HttpTileSource(schema, url, null, null, "belmetec", configureHttpRequestMessage: ServerSetting.Redirect);
+            var tileSource = new HttpTileSource(schema, url, null, null, "belmetec", configureHttpRequestMessage: ServerSetting.Redirect);
 
             var tileInfos = new List<TileInfo>();
             // Tile counts roughly quadruple with each level, so level 17 dominates both the
             // download time and the size of the progress denominator.
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 10).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 11).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 12).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 13).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 14).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 15).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 16).ToList());
-            tileInfos.AddRange(httpTileSourceOsm.Schema.GetTileInfos(extent, 17).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 10).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 11).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 12).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 13).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 14).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 15).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 16).ToList());
+            tileInfos.AddRange(tileSource.Schema.GetTileInfos(extent, 17).ToList());
             
             var tilesBuffer = new Dictionary<TileInfo, byte[]>();
             var tiles = new List<Tile>();
 
             extentToDownload.ProgressValue = 0;
             
-            var tilesCount = 0;
-            var tilesCounter = tileInfos.Count;
+            var tilesDone = 0;
+            var tilesTotal = tileInfos.Count;
 
             try
             {
@@ -578,7 +578,7 @@ namespace draroTec.Services.OfflineData
                         // A tile that fails to download is logged and fails the download, which
                         // DownloadExtent reports as an error, so no extent is kept with tiles
                         // missing.
-                        tilesBuffer[tileInfo] = httpTileSourceOsm.GetTileAsync(TileClient, tileInfo).Result;
+                        tilesBuffer[tileInfo] = tileSource.GetTileAsync(TileClient, tileInfo).Result;
                     }
                     catch (Exception e)
                     {
@@ -589,7 +589,7 @@ namespace draroTec.Services.OfflineData
                     // The counter is read before it is incremented, so the last tile reports
                     // (n-1)/n and never 100%. For example, with 200 tiles the last report is
                     // Round(199/200, 2) = 1.0 only because of rounding; with 50 tiles it is 0.98.
-                    var progressValue = Math.Round((double) tilesCount++ / (double) tilesCounter, 2);
+                    var progressValue = Math.Round((double) tilesDone++ / tilesTotal, 2);
                     extentToDownload.ProgressValue = progressValue;
                     extentToDownload.ProgressText =
                         $"{mapType} {progressValue * 100}%";

@@ -541,13 +541,13 @@ namespace draroTec.Services.Search
         /// </summary>
         public ObservableCollection<SearchAddressItemModel> GetSearchParcelItems()
         {
-            ObservableCollection<SearchAddressItemModel> SearchAddressItems = new ObservableCollection<SearchAddressItemModel>();
+            ObservableCollection<SearchAddressItemModel> parcelItems = new ObservableCollection<SearchAddressItemModel>();
             AddressParts searchAddressParts = new AddressParts();
-            SearchAddressItems.Add(new SearchAddressItemModel { Title = searchAddressParts.PROVINCE_PARCEL, OldText = "", Text = "", IsEnabled = true });
-            SearchAddressItems.Add(new SearchAddressItemModel { Title = searchAddressParts.COUNTY_PARCEL, OldText = "", Text = "", IsEnabled = false });
-            SearchAddressItems.Add(new SearchAddressItemModel { Title = searchAddressParts.MUNICIP_PARCEL, OldText = "", Text = "", IsEnabled = false });
-            SearchAddressItems.Add(new SearchAddressItemModel { Title = searchAddressParts.COMMUN_PARCEL, OldText = "", Text = "", IsEnabled = false });
-            return SearchAddressItems;
+            parcelItems.Add(new SearchAddressItemModel { Title = searchAddressParts.PROVINCE_PARCEL, OldText = "", Text = "", IsEnabled = true });
+            parcelItems.Add(new SearchAddressItemModel { Title = searchAddressParts.COUNTY_PARCEL, OldText = "", Text = "", IsEnabled = false });
+            parcelItems.Add(new SearchAddressItemModel { Title = searchAddressParts.MUNICIP_PARCEL, OldText = "", Text = "", IsEnabled = false });
+            parcelItems.Add(new SearchAddressItemModel { Title = searchAddressParts.COMMUN_PARCEL, OldText = "", Text = "", IsEnabled = false });
+            return parcelItems;
         }
         /// <summary>
         /// Online counterpart of the offline compartment list. The condition is pasted into the
@@ -805,8 +805,7 @@ namespace draroTec.Services.Search
 
             }
 
-            ObservableCollection<string> returnList = new ObservableCollection<string>(addressesList);
-            return returnList;
+            return new ObservableCollection<string>(addressesList);
         }
         /// <summary>
         /// Online address search. The layer defaults to the LP layer, and the L98 and LNP types

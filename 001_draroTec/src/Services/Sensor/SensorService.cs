@@ -39,7 +39,7 @@ namespace draroTec.Services.Sensor
                     return;
                 }
 
-                // Removed first: a start that failed after this line left the handler attached.
+                // Removed first, since a start that fails after this line leaves the handler attached.
                 Compass.ReadingChanged -= SensorValueChanged;
                 Compass.ReadingChanged += SensorValueChanged;
                 // The handler is attached before starting so that no early readings are lost. The
