@@ -113,10 +113,10 @@ namespace draroTec.ViewModel.Map
             // 1 gives 0°, W = 0 gives 180°.
             var degrees = RadiansToDegrees(Math.Acos(quaternion.W) * 2);
 
-            var feature = App.Locator.Map.MapControl.MyLocationLayer
+            var features = App.Locator.Map.MapControl.MyLocationLayer
                 .GetFeatures(App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent(),
                     App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution);
-            var styles = feature.ElementAt(0).Styles;
+            var styles = features.ElementAt(0).Styles;
             var symbol = styles.ElementAt(0) as IPointStyle;
             if (symbol != null)
                 Device.BeginInvokeOnMainThread(() =>

@@ -60,8 +60,8 @@ namespace draroTec.ViewModel.Map
 
             // A tap on exactly the same coordinates as an existing vertex adds nothing, though the
             // view is still redrawn.
-            var existingPoints = MeasureAreaPoints.FirstOrDefault(x => x.X == point.X && x.Y == point.Y);
-            if(existingPoints == null)
+            var existingPoint = MeasureAreaPoints.FirstOrDefault(x => x.X == point.X && x.Y == point.Y);
+            if(existingPoint == null)
                 MeasureAreaPoints.Add(point);
 
             RefreshMeasureArea(false);
@@ -138,7 +138,7 @@ namespace draroTec.ViewModel.Map
                 // the Mercator scale.
                 var area = polygon.Copy();
                 conv.Project("EPSG:3857", "PUWG_1992", area.ToFeature());
-                var areaInSquaredMeters = area?.Area ?? default(double);
+                var areaInSquaredMeters = area?.Area ?? 0;
                 // At 10,000 m² and above the value is shown in hectares. For example, 25,000 m²
                 // shows as "2.50 ha" and 9,999.4 m² as "9,999 m²". The N formats use the current
                 // culture's separators.
@@ -275,8 +275,8 @@ namespace draroTec.ViewModel.Map
             PrepareDistanceLayers();
 
             // Exact duplicates are not added again.
-            var existingPoints = MeasurePoints.FirstOrDefault(x => x.X == point.X && x.Y == point.Y);
-            if (existingPoints == null)
+            var existingPoint = MeasurePoints.FirstOrDefault(x => x.X == point.X && x.Y == point.Y);
+            if (existingPoint == null)
             {
                 MeasurePoints.Add(point);
                 RefreshCanCurrentMeasureDistanceBeExported();

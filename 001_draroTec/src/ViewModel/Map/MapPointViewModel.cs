@@ -71,7 +71,7 @@ namespace draroTec.ViewModel.Map
             };
         }
 
-        public async Task SavePoint(MPoint mercatorPoint)
+        public async Task SavePoint(MPoint lonLatPoint)
         {
             CreatePointsLayer();
             // X is handed to FromLonLat as longitude and Y as latitude. Both are rounded to 6
@@ -79,8 +79,8 @@ namespace draroTec.ViewModel.Map
             // its marker share coordinates.
             CurrentBelmetecPoint = new BelmetecPoint()
             {
-                X = Math.Round(mercatorPoint.X, 6),
-                Y = Math.Round(mercatorPoint.Y, 6)
+                X = Math.Round(lonLatPoint.X, 6),
+                Y = Math.Round(lonLatPoint.Y, 6)
             };
 
             var pointPage = new PointOrRoutePage(CurrentBelmetecPoint);
@@ -91,7 +91,7 @@ namespace draroTec.ViewModel.Map
                 await App.Locator.PointsAndRoutes.AddPoint(CurrentBelmetecPoint);
 
                 var point = SphericalMercator
-                    .FromLonLat(Math.Round(mercatorPoint.X, 6), Math.Round(mercatorPoint.Y, 6)).ToMPoint();
+                    .FromLonLat(Math.Round(lonLatPoint.X, 6), Math.Round(lonLatPoint.Y, 6)).ToMPoint();
                 
 
                 var featurePoint = new PointFeature(point);

@@ -169,7 +169,7 @@ namespace draroTec.ViewModel.Map
             // The matching feature is found by comparing its geometry with a LineString rebuilt
             // from the route's points. If the points have changed since the last refresh, nothing
             // matches and the styles stay as they were.
-            routePage.RouteEdited += async (object sender, EventArgs args) => { await App.Locator.PointsAndRoutes.SaveEditedRoute(belmetecRoute); var geoms = _routeFeatures.FirstOrDefault(x => x.Geometry.Equals(new LineString(belmetecRoute.LinePoints.ToArray()))); if (geoms != null) { geoms.Styles.Clear(); geoms.Styles.Add(CreateSymbolStyleForRoute(belmetecRoute.RouteColorAsColor)); geoms.Styles.Add(CreateLabelStyleForRoute(belmetecRoute.Name)); App.Locator.Map.MapControl.RefreshGraphics(); } };
+            routePage.RouteEdited += async (object sender, EventArgs args) => { await App.Locator.PointsAndRoutes.SaveEditedRoute(belmetecRoute); var routeFeature = _routeFeatures.FirstOrDefault(x => x.Geometry.Equals(new LineString(belmetecRoute.LinePoints.ToArray()))); if (routeFeature != null) { routeFeature.Styles.Clear(); routeFeature.Styles.Add(CreateSymbolStyleForRoute(belmetecRoute.RouteColorAsColor)); routeFeature.Styles.Add(CreateLabelStyleForRoute(belmetecRoute.Name)); App.Locator.Map.MapControl.RefreshGraphics(); } };
             // Cancelling reloads the routes from the database, so edits made on the page without
             // saving are dropped.
             routePage.Cancelled += (object sender, EventArgs args) => { App.Locator.PointsAndRoutes.RefreshRoutesFromDatabase(); };
@@ -275,12 +275,12 @@ namespace draroTec.ViewModel.Map
         /// </summary>
         public void RefreshRouteOnMap(BelmetecRoute route)
         {
-            var geoms = _routeFeatures.FirstOrDefault(x => x.Geometry.Equals(new LineString(route.LinePoints.ToArray())));
-            if (geoms != null)
+            var routeFeature = _routeFeatures.FirstOrDefault(x => x.Geometry.Equals(new LineString(route.LinePoints.ToArray())));
+            if (routeFeature != null)
             {
-                geoms.Styles.Clear();
-                geoms.Styles.Add(CreateSymbolStyleForRoute(route.RouteColorAsColor));
-                geoms.Styles.Add(CreateLabelStyleForRoute(route.Name));
+                routeFeature.Styles.Clear();
+                routeFeature.Styles.Add(CreateSymbolStyleForRoute(route.RouteColorAsColor));
+                routeFeature.Styles.Add(CreateLabelStyleForRoute(route.Name));
                 App.Locator.Map.MapControl.RefreshGraphics();
             }
         }

@@ -126,13 +126,13 @@ namespace draroTec.ViewModel.Map
                         foreach (var geometry in pointsInMapView) {
                             if (!geometry.Intersects(tapRect.Grow(tolerance).ToPolygon())) continue;
                             if (geometry is NetTopologySuite.Geometries.Point point) {
-                                var lonLat = point.ToMPoint();
+                                var hitPoint = point.ToMPoint();
                                 // The hit is returned in map coordinates, so it is projected back
                                 // the way the tap came in.
-                                if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);
-                                else if (shapeFile.CRS != "EPSG:3857") lonLat = SphericalMercator.FromLonLat(point.X, point.Y).ToMPoint();
+                                if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", hitPoint);
+                                else if (shapeFile.CRS != "EPSG:3857") hitPoint = SphericalMercator.FromLonLat(point.X, point.Y).ToMPoint();
 
-                                return lonLat;
+                                return hitPoint;
                             }
                         }
 
@@ -147,10 +147,10 @@ namespace draroTec.ViewModel.Map
                         foreach (var geometry in polylinesInMapView) {
                             if (!geometry.Intersects(shapeFile.ShapeType == ShapeType.PolyLine ? tapRect.Grow(tolerance).ToPolygon() : worldPositionCopy.ToPoint())) continue;
                             var centroid = geometry.Centroid;
-                            var lonLat = centroid.ToMPoint();
-                            if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", lonLat);
-                            else if (shapeFile.CRS != "EPSG:3857") lonLat = SphericalMercator.FromLonLat(centroid.X, centroid.Y).ToMPoint();
-                            return lonLat;
+                            var hitPoint = centroid.ToMPoint();
+                            if (shapeFile.CRS == "EPSG:2180") projAttributeForPUWG92.Project("PUWG_1992", "EPSG:3857", hitPoint);
+                            else if (shapeFile.CRS != "EPSG:3857") hitPoint = SphericalMercator.FromLonLat(centroid.X, centroid.Y).ToMPoint();
+                            return hitPoint;
                         }
 
                         break;

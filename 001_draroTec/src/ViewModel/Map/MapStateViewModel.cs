@@ -410,9 +410,9 @@ namespace draroTec.ViewModel.Map
                     }
                 }
             }
-            catch (Exception gay)
+            catch (Exception e)
             {
-                Logger.Error(gay);
+                Logger.Error(e);
             }
         }
 

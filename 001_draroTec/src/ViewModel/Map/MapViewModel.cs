@@ -1122,12 +1122,11 @@ namespace draroTec.ViewModel.Map
             {
                 // HideToolsPanel runs first and switches off every tool. If it returns false, a
                 // measurement was kept and nothing below runs.
-                bool cancelled = await HideToolsPanel();
-                if (!cancelled)
+                bool toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
-                var standDescriptionActive = !StandDescriptionActive;
-                StandDescriptionActive = standDescriptionActive;
+                StandDescriptionActive = !StandDescriptionActive;
                 if(StandDescriptionActive)
                 {
                     // The tool use is reported through SoapService only when the tool ends up
@@ -1139,12 +1138,11 @@ namespace draroTec.ViewModel.Map
 
             ActivateIdentify = new Command(async sender =>
             {
-                bool cancelled = await HideToolsPanel();
-                if (!cancelled)
+                bool toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
-            var identifyActive = !IdentifyActive; 
-                IdentifyActive = identifyActive;
+                IdentifyActive = !IdentifyActive;
                 if(IdentifyActive)
                 {
                     SoapService.SaveUsedTool((int)MenuNames.Identify, "");
@@ -1159,12 +1157,11 @@ namespace draroTec.ViewModel.Map
 
             ActivateNavigation = new Command(async sender =>
             {
-                var cancelled = await HideToolsPanel();
-                if (!cancelled)
+                var toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
-                var navigationActive = !NavigationActive;
-                NavigationActive = navigationActive;
+                NavigationActive = !NavigationActive;
                 if(NavigationActive)
                 {
                     // Navigation starts with the point unblocked. The silent setter is used so
@@ -1179,12 +1176,11 @@ namespace draroTec.ViewModel.Map
 
             ActivateShowCoordinates = new Command(async sender =>
             {
-                bool cancelled = await HideToolsPanel();
-                if (!cancelled)
+                bool toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
-                var coordinatesActive = !ShowCoordinatesActive;
-                ShowCoordinatesActive = coordinatesActive;
+                ShowCoordinatesActive = !ShowCoordinatesActive;
                 if (ShowCoordinatesActive)
                 {
                     SoapService.SaveUsedTool((int)MenuNames.ShowCoordinates, "");
@@ -1194,12 +1190,11 @@ namespace draroTec.ViewModel.Map
 
             ActivateMeasureDistance = new Command(async sender =>
             {
-                bool cancelled = await HideToolsPanel();
-                if (!cancelled)
+                bool toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
-                var measureDistanceActive = !MeasureDistanceActive;
-                MeasureDistanceActive = measureDistanceActive;
+                MeasureDistanceActive = !MeasureDistanceActive;
                 if(MeasureDistanceActive)
                 {
                     // The second argument tells a distance measurement from an area measurement,
@@ -1212,12 +1207,11 @@ namespace draroTec.ViewModel.Map
             
             ActivateMeasureArea = new Command(async sender =>
             {
-                bool cancelled = await HideToolsPanel();
-                if (!cancelled)
+                bool toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
-                var measureAreaActive = !MeasureAreaActive;
-                MeasureAreaActive = measureAreaActive;
+                MeasureAreaActive = !MeasureAreaActive;
                 if(MeasureAreaActive)
                 {
                     SoapService.SaveUsedTool((int)MenuNames.Measure, "powierzchnia");
@@ -1227,8 +1221,8 @@ namespace draroTec.ViewModel.Map
 
             DeactivateAllTools = new Command(async sender =>
             {
-                bool cancelled = await HideToolsPanel();
-                if (!cancelled)
+                bool toolsHidden = await HideToolsPanel();
+                if (!toolsHidden)
                     return;
 
                 ResetToolsButtonImage();
@@ -1362,7 +1356,7 @@ namespace draroTec.ViewModel.Map
                 });
 
             ShareMeasurement =
-                new Command((async (sender) =>
+                new Command(async (sender) =>
                 {
                     var filenameInputPage = new FilenameInputPage(AppResources.Measurement);
                     filenameInputPage.FilenameEntered += async (oneFile, fileName, fileType, exportPhotos) =>
@@ -1377,7 +1371,7 @@ namespace draroTec.ViewModel.Map
                     {
                         await mainPage.Detail.Navigation.PushModalAsync(filenameInputPage);
                     }
-                }));
+                });
         }
 
             catch (Exception e)
