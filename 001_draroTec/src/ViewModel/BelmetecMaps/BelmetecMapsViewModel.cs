@@ -133,18 +133,18 @@ namespace draroTec.ViewModel.BelmetecMaps
             {
                 BelmetecMapItems = _belmetecMapsService.GetBelmetecMapItems(true);
                 
-                var fnewTourist =
+                var newTourist =
                     BelmetecMapItems.FirstOrDefault(x => x.BelmetecMapLayer.Name.ToLowerInvariant().Contains("turystyczna"));
-                if (fnewTourist != null)
+                if (newTourist != null)
                 {
-                    fnewTourist.ExpandedGroups = tourist.ExpandedGroups;
+                    newTourist.ExpandedGroups = tourist.ExpandedGroups;
                     // On language change only the expanded groups survive, so capabilities and
                     // legends are loaded again for the new language.
                     if (!ignoreTourist)
                     {
-                        fnewTourist.Capabilities = tourist.Capabilities;
-                        fnewTourist.LegendLayers = tourist.LegendLayers;
-                        fnewTourist.LegendPage = tourist.LegendPage;
+                        newTourist.Capabilities = tourist.Capabilities;
+                        newTourist.LegendLayers = tourist.LegendLayers;
+                        newTourist.LegendPage = tourist.LegendPage;
                     }
 
                 }

@@ -322,9 +322,9 @@ namespace draroTec.ViewModel.Identify
                 // Every field set is checked against the layers of all "l" maps, not only its own
                 // map, so the same row can come from several layers. Duplicates are held back by
                 // Contains.
-                foreach (var mapINfoToQuery in mapInfosToQuery)
+                foreach (var mapInfoToQuery in mapInfosToQuery)
                 {
-                    foreach (var mapLayerName in mapINfoToQuery.MapLayersNames)
+                    foreach (var mapLayerName in mapInfoToQuery.MapLayersNames)
                     {
                         var identifyResult = featureInfoResults.FirstOrDefault(x => x.LayerName.Equals(mapLayerName));
                         if (identifyResult == null)
@@ -376,8 +376,8 @@ namespace draroTec.ViewModel.Identify
             // Forests is added if none exists yet.
             if (isOwnerMap && ThematicData.Count > 0)
             {
-                var elV = ThematicData.FirstOrDefault(x => x.Key.Equals(AppResources.OwnerCatName));
-                if (elV == null)
+                var ownerCatElement = ThematicData.FirstOrDefault(x => x.Key.Equals(AppResources.OwnerCatName));
+                if (ownerCatElement == null)
                 {
                     var el = new IdentifyElement() { Key = AppResources.OwnerCatName, Value = AppResources.StateForests, Order = 1 };
                     ThematicData.Add(el);

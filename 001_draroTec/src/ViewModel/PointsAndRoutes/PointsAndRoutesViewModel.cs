@@ -453,18 +453,18 @@ namespace draroTec.ViewModel.PointsAndRoutes
             }
         }
 
-        private async Task<List<Tuple<FileResult, string>>> Unzip(FileResult zipFileName)
+        private async Task<List<Tuple<FileResult, string>>> Unzip(FileResult zipFile)
         {
             try
             {
                 var filesInZip = new List<Tuple<FileResult, string>>();
 
-                var zipFileNameWithoutExtension = zipFileName.FileName.Substring(0, zipFileName.FileName.Length - 4);
+                var zipFileNameWithoutExtension = zipFile.FileName.Substring(0, zipFile.FileName.Length - 4);
                 var destinationPath = Path.GetFullPath(FileSystemService.GetPathToTempFolder(zipFileNameWithoutExtension));
                 var destinationRoot = destinationPath.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
                     ? destinationPath
                     : destinationPath + Path.DirectorySeparatorChar;
-                var stream = await zipFileName.OpenReadAsync();
+                var stream = await zipFile.OpenReadAsync();
                 using (var s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(stream))
                 {
                     while (s.GetNextEntry() is { } entry)
@@ -508,7 +508,7 @@ namespace draroTec.ViewModel.PointsAndRoutes
             }
             catch (Exception e)
             {
-                await Logger.Error(e, "Błąd podczas rozpakowywania pliku zip " + zipFileName.FileName);
+                await Logger.Error(e, "Błąd podczas rozpakowywania pliku zip " + zipFile.FileName);
                 return new List<Tuple<FileResult, string>>();
             }
         }
@@ -1319,7 +1319,7 @@ namespace draroTec.ViewModel.PointsAndRoutes
                 var doc = await GetXmlDocument(pickedFile);
                 if (doc == null) return;
                 var placemarkNodeList = doc.GetElementsByTagName("trk");
-                var routeNamesFromKml = new List<string>();
+                var routeNamesFromGpx = new List<string>();
                 int nr = GetNumberFromNamePointsOrRoutes(namesToCompare, "trasa");
                 int routesAdded = 0;
                 foreach (XmlNode placemarkNode in placemarkNodeList)
@@ -1333,7 +1333,7 @@ namespace draroTec.ViewModel.PointsAndRoutes
                             if (placemarkChildNode.Name == "name")
                             {
                                 belmetecRoute.Name = placemarkChildNode.InnerText;
-                                routeNamesFromKml.Add(belmetecRoute.Name);
+                                routeNamesFromGpx.Add(belmetecRoute.Name);
                             }
                             else if (placemarkChildNode.Name == "desc")
                             {
@@ -1379,12 +1379,12 @@ namespace draroTec.ViewModel.PointsAndRoutes
                         if (string.IsNullOrEmpty(belmetecRoute.Name))
                         {
                             belmetecRoute.Name = string.Format("trasa{0}", nr++);
-                            routeNamesFromKml.Add(belmetecRoute.Name);
+                            routeNamesFromGpx.Add(belmetecRoute.Name);
                         }
 
-                        var routesFromGpxToCompareLower = namesToCompare.Select(x => x.ToLowerInvariant()).ToList();
+                        var routesNamesToCompareLower = namesToCompare.Select(x => x.ToLowerInvariant()).ToList();
 
-                        if (!routesFromGpxToCompareLower.Contains(belmetecRoute.Name.ToLowerInvariant()))
+                        if (!routesNamesToCompareLower.Contains(belmetecRoute.Name.ToLowerInvariant()))
                         {
                             if (belmetecRoute.LinePoints != null)
                             {
@@ -1399,7 +1399,7 @@ namespace draroTec.ViewModel.PointsAndRoutes
 
                 App.Locator.Map.MapRouteViewModel.RefreshRoutesOnMap();
 
-                var existingNames = namesToCompare.Where(x => routeNamesFromKml.Select(y => y.ToLowerInvariant()).Contains(x.ToLowerInvariant())).ToList();
+                var existingNames = namesToCompare.Where(x => routeNamesFromGpx.Select(y => y.ToLowerInvariant()).Contains(x.ToLowerInvariant())).ToList();
                 if (existingNames.Count == 0)
                 {
                     if (routesAdded == 0)
@@ -1662,19 +1662,19 @@ namespace draroTec.ViewModel.PointsAndRoutes
             {
                 // check wchich one is closest to tapped point
                 var distance = Double.MaxValue;
-                BelmetecRoute rt = null;
-                foreach (var rout in routes)
+                BelmetecRoute closest = null;
+                foreach (var route in routes)
                 {
-                    var line = new NetTopologySuite.Geometries.LineString(rout.LinePoints.ToArray());
+                    var line = new NetTopologySuite.Geometries.LineString(route.LinePoints.ToArray());
                     var d = line.Distance(new NetTopologySuite.Geometries.Point(point.X, point.Y));
                     if (d < distance)
                     {
                         distance = d;
-                        rt = rout;
+                        closest = route;
                     }
                 }
-                if (rt != null) { 
-                    return rt;
+                if (closest != null) { 
+                    return closest;
                 }
             }
             return routes.FirstOrDefault();

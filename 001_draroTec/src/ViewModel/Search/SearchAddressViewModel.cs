@@ -718,8 +718,8 @@ namespace draroTec.ViewModel.Search
             }
             else
             {
-                var firstSearchAddressElement = SearchAddressList[1];
-                SearchButtonVisible = firstSearchAddressElement.Text != "";
+                var secondSearchAddressElement = SearchAddressList[1];
+                SearchButtonVisible = secondSearchAddressElement.Text != "";
             }
         }
 

@@ -427,24 +427,24 @@ namespace draroTec.ViewModel.Shapefile
             return true;
         }
 
-        private bool DoesShpNameAlreadyExist(string fileNameWithoutExtension)
+        private bool DoesShpNameAlreadyExist(string name)
         {
             var shapefiles = App.Database.GetShapefilesAsync();
             // The comparison ignores case, using names read fresh from the database.
             var shapefileNames = shapefiles.Select(x => x.Name.ToLowerInvariant()).ToList();
-            if (shapefileNames.Contains(fileNameWithoutExtension.ToLowerInvariant()))
+            if (shapefileNames.Contains(name.ToLowerInvariant()))
                 return true;
 
             return false;
         }
 
-        private async Task<List<string>> Unzip(FileResult zipFileName)
+        private async Task<List<string>> Unzip(FileResult zipFile)
         {
             try
             {
                 var fileNamesInZip = new List<string>();
-                var zipFileNameWithoutExtension = zipFileName.FileName.Substring(0, zipFileName.FileName.Length - 4);
-                var stream = await zipFileName.OpenReadAsync();
+                var zipFileNameWithoutExtension = zipFile.FileName.Substring(0, zipFile.FileName.Length - 4);
+                var stream = await zipFile.OpenReadAsync();
                 using (var s = new ZipInputStream(stream))
                 {
                     string destinationPath = Path.GetFullPath(FileSystemService.GetPathToShpFolder(zipFileNameWithoutExtension));
@@ -491,7 +491,7 @@ namespace draroTec.ViewModel.Shapefile
             catch (Exception e)
             {
                 await Logger.Error(e,
-                    $"Błąd podczas rozpakowywania pliku zip {zipFileName?.ToString()}");
+                    $"Błąd podczas rozpakowywania pliku zip {zipFile?.ToString()}");
                 // The error is logged and rethrown, so the outer catch in AddShpKmlGpxFile ends
                 // the whole import.
                 throw;
@@ -604,13 +604,13 @@ namespace draroTec.ViewModel.Shapefile
         {
             if (shp.FileType == FileTypes.Kml || shp.FileType == FileTypes.Gpx)
             {
-                var geometryFatures = new List<GeometryFeature>();
+                var geometryFeatures = new List<GeometryFeature>();
                 if (shp.FileType == FileTypes.Kml)
-                    geometryFatures = ReadKMLGeometries(shp);
+                    geometryFeatures = ReadKMLGeometries(shp);
                 else if (shp.FileType == FileTypes.Gpx)
-                    geometryFatures = ReadGPXGeometries(shp);
+                    geometryFeatures = ReadGPXGeometries(shp);
 
-                if (geometryFatures == null || geometryFatures.Count == 0)
+                if (geometryFeatures == null || geometryFeatures.Count == 0)
                     return null;
 
                 // KML and GPX geometries are already converted to spherical mercator. Each feature
@@ -619,7 +619,7 @@ namespace draroTec.ViewModel.Shapefile
                 var featuresLayer = new MemoryLayer()
                 {
                     Name = $"shp:{shp.Name}",
-                    Features = geometryFatures
+                    Features = geometryFeatures
                 };
                 featuresLayer.Style.Enabled = false;
 

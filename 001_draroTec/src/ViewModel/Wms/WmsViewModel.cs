@@ -152,7 +152,7 @@ namespace draroTec.ViewModel.Wms
                 {
                     try
                     {
-                        var capabilities = await _wmsService.GetServiceCapabilitiesAsync(wmsGroup.Service.AddressWithProxyIfNeeded);
+                        await _wmsService.GetServiceCapabilitiesAsync(wmsGroup.Service.AddressWithProxyIfNeeded);
                         wmsGroup.WmsLoadingFailed = false;
                     }
                     catch (Exception e)
