@@ -28,7 +28,7 @@ namespace draroTec.Views
             object sender,
             Xamarin.Forms.Color e)
         {
-            ((Xamarin.Forms.VisualElement)this.ColorLabel).BackgroundColor = e;
+            this.ColorLabel.BackgroundColor = e;
         }
 
         private async void ButtonOk_OnClicked(object sender, System.EventArgs e)

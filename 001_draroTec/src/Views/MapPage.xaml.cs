@@ -576,11 +576,11 @@ namespace draroTec.Views
                         var feature = App.Locator.Map.MapPointViewModel.PointFeatureClicked(clickedPoint);
                         if (feature != null)
                         {
-                            // Despite its name, this holds lon/lat degrees. FindPoint is given
-                            // degrees, while FindRoute gets the mercator point.
-                            var mercatorPoint = SphericalMercator.ToLonLat(clickedPoint.X, clickedPoint.Y).ToMPoint();
+                            // FindPoint is given lon/lat degrees, while FindRoute gets the
+                            // mercator point.
+                            var lonLatPoint = SphericalMercator.ToLonLat(clickedPoint.X, clickedPoint.Y).ToMPoint();
 
-                            var foundPoint = App.Locator.PointsAndRoutes.FindPoint(mercatorPoint);
+                            var foundPoint = App.Locator.PointsAndRoutes.FindPoint(lonLatPoint);
                             if (foundPoint != null)
                             {
                                 var listActionList = new List<string>();
@@ -1041,7 +1041,7 @@ namespace draroTec.Views
         /// Looks up the stand description in three services in turn, stopping at the first that returns
         /// results. Only when the third also returns nothing is "no subarea" shown.
         /// </summary>
-        private void RequestOnlineStandDescription(MRect point)
+        private void RequestOnlineStandDescription(MRect clickedRect)
         {
             var identify = new ArcGISRequests("https://gis.example");
             identify.IdentifyFinished += (sender, info) =>
@@ -1161,7 +1161,7 @@ namespace draroTec.Views
                         Logger.Error(new Exception("IdentifyFailed"), message3);
                     };
 
-                    identifyDiagnSubarea.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_98_draroTec/MapServer", 2, new[] { "0" }, point,
+                    identifyDiagnSubarea.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_98_draroTec/MapServer", 2, new[] { "0" }, clickedRect,
                         App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
                         App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
                         App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
@@ -1180,7 +1180,7 @@ namespace draroTec.Views
                     Logger.Error(new Exception("IdentifyFailed"), message2);
                 };
 
-                identifyLnpModel.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_lnp_draroTec/MapServer", 2, new[] { "0" }, point,
+                identifyLnpModel.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_lnp_draroTec/MapServer", 2, new[] { "0" }, clickedRect,
                     App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
                     App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
                     App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,
@@ -1197,7 +1197,7 @@ namespace draroTec.Views
                 Logger.Error(new Exception("IdentifyFailed"), message);
             };
 
-            identify.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_draroTec/MapServer", 2, new[] { "0" }, point,
+            identify.Identify("https://gis.example/arcgis/rest/services/Mobile/Opis_taksacyjny_draroTec/MapServer", 2, new[] { "0" }, clickedRect,
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MinY,
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxX, App.Locator.Map.MapControl.Map.Navigator.Viewport.ToExtent().MaxY,
                 App.Locator.Map.MapControl.Map.Navigator.Viewport.Width, App.Locator.Map.MapControl.Map.Navigator.Viewport.Height, App.Locator.Map.MapControl.Map.Navigator.Viewport.Resolution,

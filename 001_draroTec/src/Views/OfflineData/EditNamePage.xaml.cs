@@ -50,8 +50,7 @@ namespace draroTec.Views.OfflineData
                 // Strips the last four characters, the extension hidden while editing, so
                 // "trail.gpx" shows as "trail"; this relies on both extensions being a dot plus
                 // three letters.
-                var result = _belmetecShp.Name.Substring(0, _belmetecShp.Name.Length - 4);
-                _belmetecShp.Name = result;
+                _belmetecShp.Name = _belmetecShp.Name.Substring(0, _belmetecShp.Name.Length - 4);
             }
         }
 

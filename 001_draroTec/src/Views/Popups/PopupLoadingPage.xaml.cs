@@ -18,7 +18,7 @@ namespace draroTec.Views.Popups {
 
 			var task = Task.Run(taskToRun);
 
-			// Closes the overlay whenever the job ends, whether it finished, faulted or was
+			// Closes the overlay whenever the task ends, whether it finished, faulted or was
 			// cancelled, on the UI thread, unless the cancel button has already closed it.
 			task.ContinueWith(t => Device.BeginInvokeOnMainThread(async () =>
 			{
@@ -31,7 +31,7 @@ namespace draroTec.Views.Popups {
 			var answer = await Application.Current.MainPage.DisplayAlert(Localization.AppResources.Question,
 				Localization.AppResources.CancelAddingWms, Localization.AppResources.Yes, Localization.AppResources.No);
 			if (answer) {
-				// Cancellation is cooperative: this only signals the token, so the job stops only
+				// Cancellation is cooperative: this only signals the token, so the task stops only
 				// if it checks it.
 				_tokenSource.Cancel();
 				await PopupNavigation.Instance.PopAsync(false);

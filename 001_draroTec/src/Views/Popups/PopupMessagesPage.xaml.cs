@@ -81,8 +81,7 @@ namespace draroTec.Views.Popups
 
         private async void MessagesView_CurrentItemChanged(object sender, CurrentItemChangedEventArgs e)
         {
-            var message = e.CurrentItem;
-            if (message is BelmetecMessage currentMessage)
+            if (e.CurrentItem is BelmetecMessage currentMessage)
             {
                 currentMessage.MessageSeen = true;
                 await App.Database.SaveMessageAsync(currentMessage);

@@ -118,7 +118,7 @@ namespace draroTec.Views.Search
 
 
 		/// <summary>
-		/// These fields keep the controls that the partial class's event handlers read or toggle;
+		/// These fields keep the controls that the page's event handlers read or toggle;
 		/// everything else on the page is held only by the visual tree.
 		/// </summary>
 		private Label LabelNoOfParcel;
@@ -227,8 +227,7 @@ namespace draroTec.Views.Search
 				Placeholder = AppResources.TypeIdenOfParcel
 			};
 			identEntry.SetBinding(Entry.TextProperty, "ParcelIdent");
-			// Entry_TextChanged is defined in the partial class; it reacts to each keystroke in
-			// the identifier entry.
+			// Entry_TextChanged reacts to each keystroke in the identifier entry.
 			identEntry.TextChanged += this.Entry_TextChanged;
 
 			this.LabelNoOfParcel = new Label { Text = AppResources.NoOfParcel };
@@ -312,8 +311,7 @@ namespace draroTec.Views.Search
 				Placeholder = AppResources.AddressSearch
 			};
 			addressEntry.SetBinding(Entry.TextProperty, "Address");
-			// AddressEntry_TextChanged in the partial class reacts to each change of the address
-			// text.
+			// AddressEntry_TextChanged reacts to each change of the address text.
 			addressEntry.TextChanged += this.AddressEntry_TextChanged;
 			AutomationProperties.SetIsInAccessibleTree(addressEntry, true);
 			AutomationProperties.SetName(addressEntry, AppResources.AddressSearch);
@@ -386,8 +384,8 @@ namespace draroTec.Views.Search
 
 			this.EntryNE = new Entry { Placeholder = AppResources.TypeNE };
 			this.EntryNE.SetBinding(Entry.TextProperty, "CoordinatesModel.NE");
-			// The combined NE entry and the separate N and E entries use different handlers, so
-			// edits in one form can be mirrored into the other by the partial class.
+			// The combined NE entry and the separate N and E entries use different handlers: the
+			// combined one also accepts a comma and a space, and focusing a form selects it.
 			this.EntryNE.TextChanged += this.NEEntryBoth_TextChanged;
 			this.EntryNE.Focused += this.EntryNEBoth_OnFocused;
 

@@ -86,10 +86,7 @@ public partial class WmsServicesPage
     {
         if (App.Locator.Wms.SelectedItem != null)
         {
-            if (DeviceInfo.Platform == DevicePlatform.iOS)
-            {
-            }
-            else if (DeviceInfo.Platform == DevicePlatform.Android)
+            if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 int selectedItemIndex = App.Locator.Wms.WmsServices.IndexOf(App.Locator.Wms.SelectedItem);
                 // Scroll to the group after the selection unless it is last; with 5 services,
